@@ -13,6 +13,12 @@ namespace PriroTia.Games.Packs.QATool.Analyzers
     {
         public override ImmutableArray<WarningType> WarningTypes { get; } = [WarningType.CreatesNewSystemRandom];
 
+        public override void Initialize(AnalysisContext context)
+        {
+            base.Initialize(context);
+            context.RegisterSyntaxNodeAction(AnalyzeObjectCreation, SyntaxKind.ObjectCreationExpression);
+        }
+
         private void AnalyzeObjectCreation(SyntaxNodeAnalysisContext context)
         {
             if (context.Node is not ObjectCreationExpressionSyntax objCreation)
@@ -48,7 +54,8 @@ namespace PriroTia.Games.Packs.QATool.Analyzers
                 return;
 
             bool usesRng = false;
-            foreach (var member in symbol.GetMembers("RNG"))
+            for (INamedTypeSymbol? type_ = symbol; type_ != null && !usesRng; type_ = type_.BaseType)
+            foreach (var member in type_.GetMembers("RNG"))
             {
                 if (member is IPropertySymbol prop
                     && !prop.IsStatic

@@ -43,9 +43,8 @@ namespace PriroTia.Games.Packs.QATool.Analyzers
                 return;
             }
 
-            // Here returnNodeWhenNotFound is false, unlike the fix-all path. A span outside the
-            // root throws instead of falling back to the root.
-            SyntaxNode node = root.FindNode(diagnosticSpan, getInnermostNodeForTie: false, returnNodeWhenNotFound: false);
+            // A span outside the root throws; the diagnostic comes from this document, so it fits.
+            SyntaxNode node = root.FindNode(diagnosticSpan, getInnermostNodeForTie: false);
             // The span may cover a wrapper node, such as a cast or a parenthesized expression. In
             // that case the first creation inside it is used.
             ObjectCreationExpressionSyntax creation = node as ObjectCreationExpressionSyntax
@@ -334,10 +333,9 @@ namespace PriroTia.Games.Packs.QATool.Analyzers
                             // process back-to-front to preserve spans
                             foreach (Diagnostic diagnostic in treeGroup.OrderByDescending(d => d.Location.SourceSpan.Start))
                             {
-                                // Here returnNodeWhenNotFound is true, so a stale span falls back
-                                // to the root. The creation search then takes the first creation
-                                // in the file.
-                                SyntaxNode node = root.FindNode(diagnostic.Location.SourceSpan, getInnermostNodeForTie: false, returnNodeWhenNotFound: true);
+                                // The node covering the span; the creation search then takes the
+                                // first creation inside it.
+                                SyntaxNode node = root.FindNode(diagnostic.Location.SourceSpan, getInnermostNodeForTie: false);
                                 ObjectCreationExpressionSyntax creation = node as ObjectCreationExpressionSyntax
                                     ?? node.DescendantNodesAndSelf().OfType<ObjectCreationExpressionSyntax>().FirstOrDefault();
                                 if (creation == null)

@@ -18,18 +18,22 @@ namespace PriroTia.Games.Packs.QATool.Analyzers
     {
         public override ImmutableArray<WarningType> WarningTypes { get; } = ImmutableArray.Create<WarningType>(WarningType.InconsistentConnectorCallSize);
         /// <summary>
-        /// Keyed by file path, then by address; the inner lists are plain List&lt;T&gt;, so
-        /// concurrent Add calls from parallel operation callbacks are not synchronized here.
+        /// Keyed by file path, then by address; the inner lists are plain List&lt;T&gt;, so each
+        /// Add takes the list's lock. Cleared when a compilation starts.
         /// </summary>
         private readonly ConcurrentDictionary<string, ConcurrentDictionary<ulong, List<AnalysisMetadata>>> _addressSizes = new ConcurrentDictionary<string, ConcurrentDictionary<ulong, List<AnalysisMetadata>>>();
 
         public override void Initialize(AnalysisContext context)
         {
             base.Initialize(context);
-            // Invocations are only collected here; reporting waits for the compilation action,
+            // Invocations are only collected here; reporting waits for the compilation end action,
             // because a mismatch can only be seen once every call in the file has been recorded.
-            context.RegisterOperationAction(AnalyzeSymbol, OperationKind.Invocation);
-            context.RegisterCompilationAction(CompleteAnalysis);
+            context.RegisterCompilationStartAction(start =>
+            {
+                _addressSizes.Clear();
+                start.RegisterOperationAction(AnalyzeSymbol, OperationKind.Invocation);
+                start.RegisterCompilationEndAction(CompleteAnalysis);
+            });
         }
 
         /// <summary>
@@ -96,10 +100,10 @@ namespace PriroTia.Games.Packs.QATool.Analyzers
             }
             // Calls in different files are grouped separately, so the same address used with
             // different sizes in two files is not reported.
-            _addressSizes
+            var list = _addressSizes
                 .GetOrAdd(invocation.Syntax.SyntaxTree.FilePath, _ => new ConcurrentDictionary<ulong, List<AnalysisMetadata>>())
-                .GetOrAdd(analysis.Address, _ => new List<AnalysisMetadata>())
-                .Add(analysis);
+                .GetOrAdd(analysis.Address, _ => new List<AnalysisMetadata>());
+            lock (list) list.Add(analysis);
         }
 
         /// <summary>

@@ -31,7 +31,7 @@ public sealed class MessageFormat : PriroTiaAnalyzerBase
 			return;
 
 		// Only an override is reported; inheriting the base MessageFormat is the expected case.
-		var property = typeSymbol.GetMembers(nameof(IPipelinePack.MessageFormat)).OfType<IPropertySymbol>().FirstOrDefault(x => x.IsOverride);
+		var property = typeSymbol.GetMembers("MessageFormat").OfType<IPropertySymbol>().FirstOrDefault(x => x.IsOverride);
 		if (property is null)
 			return;
 

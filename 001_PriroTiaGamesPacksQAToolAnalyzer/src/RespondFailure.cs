@@ -70,15 +70,15 @@ namespace PriroTia.Games.Packs.QATool.Analyzers
                     if (statusParam is null)
                         continue;
 
-                    // At least two arguments are assumed. The status argument is then indexed by
-                    // the parameter's ordinal, which presumes positional arguments reach that far.
+                    // At least two arguments are assumed. Each argument is found by its parameter's
+                    // name or position; an omitted optional argument gives null.
                     if (invocation.ArgumentList.Arguments.Count >= 2)
                     {
                         // Get the status argument
-                        var statusArg = invocation.ArgumentList.Arguments[statusParam.Ordinal];
+                        var statusArg = GetArgument(invocation.ArgumentList, method_, statusParam.Name);
                         // Only a Type.Member form naming one of the three failure statuses counts.
                         // A status held in a variable or passed qualified further is not checked.
-                        if (statusArg.Expression is not MemberAccessExpressionSyntax memberAccess ||
+                        if (statusArg?.Expression is not MemberAccessExpressionSyntax memberAccess ||
                         memberAccess.Expression is not IdentifierNameSyntax ||
                         memberAccess.Name.Identifier.Text is not "FailTemporary" and not "FailPermanent" and not "FailBidWar")
                             continue;
@@ -87,9 +87,9 @@ namespace PriroTia.Games.Packs.QATool.Analyzers
                         var standardErrorsParam = method_.Parameters.FirstOrDefault(p => IsAssignableTo(p.Type, "PriroTia.Games.StandardErrors?", strict: false));
                         // A non-null constant StandardErrors value counts as a reason, so no
                         // message is needed.
-                        if (standardErrorsParam is not null)
+                        if (standardErrorsParam is not null && GetArgument(invocation.ArgumentList, method_, standardErrorsParam.Name) is { } standardErrorsArg)
                         {
-                            var arg = invocation.ArgumentList.Arguments[standardErrorsParam.Ordinal].Expression;
+                            var arg = standardErrorsArg.Expression;
                             var standardErrorsValue = semanticModel.GetConstantValue(arg, context.CancellationToken);
                             if (standardErrorsValue.HasValue && standardErrorsValue.Value != null)
                                 continue;
@@ -105,9 +105,9 @@ namespace PriroTia.Games.Packs.QATool.Analyzers
                             var messageParam = method_.Parameters.FirstOrDefault(p =>
                             p.Name.ToLower().Contains("message") && p.Type.SpecialType == SpecialType.System_String);
 
-                            if (messageParam is not null)
+                            if (messageParam is not null && GetArgument(invocation.ArgumentList, method_, messageParam.Name) is { } messageArg)
                             {
-                                var reasonArg = invocation.ArgumentList.Arguments[messageParam.Ordinal].Expression;
+                                var reasonArg = messageArg.Expression;
                                 // Only compile-time constants are measured. An interpolated or
                                 // computed message has no constant value and is reported as
                                 // lacking a reason.
@@ -132,7 +132,7 @@ namespace PriroTia.Games.Packs.QATool.Analyzers
                             context.ReportDiagnostic(
                             Diagnostic.Create(
                                 Rules[WarningType.RespondFailureWithoutReason],
-                                invocation.GetLocation()));
+                                invocation.GetLocation(), method.Name, invocation.GetLocation().GetLineSpan().StartLinePosition.Line + 1));
                         }
                     }
                 }

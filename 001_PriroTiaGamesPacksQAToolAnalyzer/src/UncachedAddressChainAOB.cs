@@ -11,6 +11,7 @@ namespace PriroTia.Games.Packs.QATool.Analyzers;
 /// Flags results of the static AddressChain&lt;T&gt;.AOB lookup that end up in a field, property,
 /// return value or argument without a Cache call on the way.
 /// </summary>
+[DiagnosticAnalyzer(LanguageNames.CSharp)]
 public class UncachedAddressChainAOB : PriroTiaAnalyzerBase
 {
     public override ImmutableArray<WarningType> WarningTypes { get; } = [WarningType.UncachedAddressChainAOB];

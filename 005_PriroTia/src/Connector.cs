@@ -215,6 +215,8 @@ namespace PriroTia
 
             // Cleared first so a second call returns early and the listener loop stops.
             IsRunning = false;
+            // Nothing can be reported any more, so Pause/ResumeEffects must not write to the closed stream.
+            ActiveTimedEffects.Clear();
 
             if (Stream != null)
             {
@@ -289,9 +291,9 @@ namespace PriroTia
                     {
                         CCTimedResponse ccTimedResponse = ActiveTimedEffects[i];
 
-                        // A paused effect keeps status 6 or 7 and is skipped here; it is checked
-                        // again only once its status is Running.
-                        if (ccTimedResponse.status == (int)Status.Running && ccTimedResponse.CheckFinished())
+                        // A paused effect (status 6) is skipped here; it is checked again once it is
+                        // Running or Resumed.
+                        if ((ccTimedResponse.status == (int)Status.Running || ccTimedResponse.status == (int)Status.Resumed) && ccTimedResponse.CheckFinished())
                         {
                             // The callback runs before the report is sent, so the scale is already
                             // restored when the app learns it finished.

@@ -173,13 +173,13 @@ namespace PriroTia {
         }
 
         /// <summary>
-        /// With useFilter true textures are smoothed; with it false they use point sampling for
-        /// sharp pixels. Both clamp at the edges. With useMatrix false, drawing is in raw window
+        /// With pixelArt true textures are smoothed; with it false they use point sampling for
+        /// sharp pixels. Both clamp at the edges. With toneMapping false, drawing is in raw window
         /// pixels instead of base-resolution coordinates.
         /// </summary>
-        public static bool Begin(SpriteBatch spriteBatch, bool useMatrix = true, bool useFilter = true, SpriteSortMode sort = SpriteSortMode.Immediate, BlendState blend = null, Effect effect = null)
+        public static bool Begin(SpriteBatch spriteBatch, bool toneMapping = true, bool pixelArt = true, SpriteSortMode sort = SpriteSortMode.Immediate, BlendState blendState = null, Effect shader = null)
         {
-            spriteBatch.Begin(sortMode: sort, blendState: blend, samplerState: useFilter ? LinearSampler : PointSampler, transformMatrix: !useMatrix ? null : TransformMatrix, effect: effect);
+            spriteBatch.Begin(sortMode: sort, blendState: blendState, samplerState: pixelArt ? LinearSampler : PointSampler, transformMatrix: !toneMapping ? null : TransformMatrix, effect: shader);
             return true;
         }
         public static void End(SpriteBatch spriteBatch)
@@ -187,12 +187,17 @@ namespace PriroTia {
             spriteBatch.End();
         }
 
+        public static void Draw(SpriteBatch spriteBatch, Texture2D texture, Vector2 position, Rectangle source, float rotation, Vector2 origin, Vector2 scale, SpriteEffects effects = SpriteEffects.None)
+        {
+            Draw(spriteBatch, texture, position, source, rotation, origin, scale, effects, Color.White);
+        }
+
         public static void Draw(SpriteBatch spriteBatch, Texture2D texture, Vector2 position, Rectangle source, float rotation, Vector2 origin, Vector2 scale, SpriteEffects effects, Color color, float layer = 0)
         {
             spriteBatch.Draw(texture, position, source, color, rotation, origin, scale, effects, layer);
         }
 
-        public static void DrawText(SpriteBatch spriteBatch, BitmapFont font, string text, Vector2 position, Color color, float rotation, Justify justify, float scale, SpriteEffects effects, float layer = 0)
+        public static void DrawText(SpriteBatch spriteBatch, BitmapFont font, string text, Vector2 position, Color color, float rotation, Justify justify, float scale, SpriteEffects effects = SpriteEffects.None, float layer = 0)
         {
             Vector2 origin = Vector2.Zero;
             switch ((int)justify)

@@ -49,6 +49,9 @@ namespace PriroTia
                     // The level is unloaded only after the pause state and effect pause are
                     // cleared, so the menu starts with no paused state left behind.
                     Manager.UnloadLevel();
+                    // Quit is allowed while dead, so the death screen is cleared as Give Up does.
+                    Elements["giveUp"].Visible = false;
+                    Manager.UnsetState(GameState.Dead);
                     Manager.UnsetState(GameState.InGame);
                     Manager.SetState(GameState.Menu);
                     Audio.PlaySong(Audio.SongCache["menu"], 1f, true);

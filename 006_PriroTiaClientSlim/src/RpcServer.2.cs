@@ -64,6 +64,7 @@ namespace PriroTia.Client.Slim
             RegisterHandler(_session);
 
             RegisterHandler(new RpcHandlers.sd2snesHelper(_session));
+            RegisterHandler(new RpcHandlers.EDN8Helper(_session));
             RegisterHandler(new RpcHandlers.ROMTools());
 
             // Announces this client to the host as soon as the handlers are registered.
@@ -89,6 +90,8 @@ namespace PriroTia.Client.Slim
                 try
                 {
                     string? line = _reader.ReadLine();
+                    if (line is null)
+                        break;
                     if (String.IsNullOrWhiteSpace(line))
                     {
                         continue;

@@ -108,7 +108,7 @@ namespace PriroTia.Client.Slim
 			PriroTiaBlock.IDSource = () => NUlid.Ulid.NewUlid().ToGuid();
 
 			// The named semaphore is shared by every process that opens it under the same name.
-			using var running = new Semaphore(int.MaxValue, int.MaxValue, nameof(PriroTia));
+			using var running = new Semaphore(int.MaxValue, int.MaxValue, OperatingSystem.IsWindows() ? nameof(PriroTia) : null);
 			// A zero timeout never blocks, so the result only tells whether this process took a
 			// slot.
 			var isRunning = running.WaitOne(TimeSpan.Zero);

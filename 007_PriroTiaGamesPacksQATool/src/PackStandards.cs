@@ -21,10 +21,10 @@ namespace PriroTia.Games.Packs.QATool
 {
 	public static class PackStandards
 	{
-		internal const string GAME_SAFENAME = @"[_a-zA-Z][_a-zA-Z0-9]*";
+		internal const string GAME_SAFENAME = @"^[_a-zA-Z][_a-zA-Z0-9]*$";
 		private static readonly Regex GameSafename = new Regex(GAME_SAFENAME);
 
-		internal const string EFFECT_SAFENAME = @"[_a-zA-Z0-9\-]+";
+		internal const string EFFECT_SAFENAME = @"^[_a-zA-Z0-9\-]+$";
 		private static readonly Regex EffectSafename = new Regex(EFFECT_SAFENAME);
 
 		private readonly static PropertyInfo InjectEffectPack_VersionProfiles = typeof(InjectEffectPack).GetProperty("VersionProfiles", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
@@ -59,7 +59,7 @@ namespace PriroTia.Games.Packs.QATool
 			foreach (var suppression in target.GetType().GetCustomAttributes<SuppressMessageAttribute>())
 			{
 				if (!string.Equals(suppression.Category, "PriroTia", StringComparison.InvariantCultureIgnoreCase)) continue;
-				if (!string.Equals(suppression.CheckId, Enum.GetName(check), StringComparison.InvariantCultureIgnoreCase)) continue;
+				if (!string.Equals(suppression.CheckId, check.ToDiagnosticID(), StringComparison.InvariantCultureIgnoreCase)) continue;
 
 				suppressed = true;
 				break;
@@ -85,7 +85,7 @@ namespace PriroTia.Games.Packs.QATool
 				.Concat(type.GetEvents(BINDING_FLAGS).Where(_ => string.Equals(_.Name, element)).SelectMany(_ => _.GetCustomAttributes<SuppressMessageAttribute>())))
 			{
 				if (!string.Equals(suppression.Category, "PriroTia", StringComparison.InvariantCultureIgnoreCase)) continue;
-				if (!string.Equals(suppression.CheckId, Enum.GetName(check), StringComparison.InvariantCultureIgnoreCase)) continue;
+				if (!string.Equals(suppression.CheckId, check.ToDiagnosticID(), StringComparison.InvariantCultureIgnoreCase)) continue;
 
 				return true;
 			}
@@ -99,7 +99,7 @@ namespace PriroTia.Games.Packs.QATool
 			foreach (var suppression in target.GetType().GetMethods(BINDING_FLAGS).Where(_ => string.Equals(_.Name, method)).Where(_ => _.GetParameters().Select(p => p.ParameterType).SequenceEqual(parameters)).SelectMany(_ => _.GetCustomAttributes<SuppressMessageAttribute>()))
 			{
 				if (!string.Equals(suppression.Category, "PriroTia", StringComparison.InvariantCultureIgnoreCase)) continue;
-				if (!string.Equals(suppression.CheckId, Enum.GetName(check), StringComparison.InvariantCultureIgnoreCase)) continue;
+				if (!string.Equals(suppression.CheckId, check.ToDiagnosticID(), StringComparison.InvariantCultureIgnoreCase)) continue;
 
 				return true;
 			}
@@ -426,7 +426,7 @@ namespace PriroTia.Games.Packs.QATool
 
 		private static void Verify(InjectEffectPack pack, Report report)
 		{
-			var data = (List<VersionProfile>)InjectEffectPack_VersionProfiles_get.Invoke(pack, null);
+			var data = (List<ConnectorLib.Inject.VersionProfiles.VersionProfile>)InjectEffectPack_VersionProfiles_get.Invoke(pack, null);
 			// Both a null list and an empty list of version profiles produce CCPK1003.
 			if (!(data?.Any() ?? false))
 			{
@@ -1236,7 +1236,7 @@ namespace PriroTia.Games.Packs.QATool
 				// Undefined values have no enum name, so Enum.GetName returns null and the warning
 				// carries no name.
 				var gameState = (GameState)(sbyte)stateValue;
-				enumName = Enum.IsDefined(gameState) ? $"{nameof(PriroTia.Common.GameState)}.{Enum.GetName(gameState)}" : Enum.GetName(gameState);
+				enumName = Enum.IsDefined(gameState) ? $"{nameof(PriroTia.Games.GameState)}.{Enum.GetName(gameState)}" : Enum.GetName(gameState);
 			}
 		}
 
@@ -1257,7 +1257,7 @@ namespace PriroTia.Games.Packs.QATool
 					report.Add(WarningType.CCPK2000.ToWarning(category));
 				}
 
-				if (effect.Duration <= 0)
+				if ((effect.Duration ?? 0) <= 0)
 				{
 					if (IsSuppressed(pack, WarningType.CCPK2001) || IsSuppressed(effect, WarningType.CCPK2001))
 					{

@@ -49,7 +49,7 @@ namespace PriroTia.Games.Packs.QATool
             try
             {
                 // check to see if source is specified.
-                if (string.IsNullOrWhiteSpace(options.SrcPath))
+                if (string.IsNullOrWhiteSpace(options.AsmPath))
                 {
                     Console.Error.WriteLine("Pack assembly path was null or blank.");
                     destPath = null;
@@ -58,12 +58,12 @@ namespace PriroTia.Games.Packs.QATool
                 // set default destination path
                 if (string.IsNullOrWhiteSpace(options.DestPath))
                 {
-                    options.DestPath = Path.GetDirectoryName(options.SrcPath);
+                    options.DestPath = Path.GetDirectoryName(options.AsmPath);
                 }
 
-                // The full path is upper-cased with trailing separators removed, then one
-                // backslash is appended so the destination is treated as a directory below.
-                destPath = NormalizePath(Path.GetFullPath(options.DestPath.Trim('"'))) + @"\";
+                // The full path has trailing separators removed, then one separator is
+                // appended so the destination is treated as a directory below.
+                destPath = NormalizePath(Path.GetFullPath(options.DestPath.Trim('"'))) + Path.DirectorySeparatorChar;
 
                 // When validation fails, nothing is written and SUCCESS is still returned.
                 if (PackStandards.TryValidate(options.AsmPath, options.SrcPath, out var pack, out var report))
@@ -76,7 +76,7 @@ namespace PriroTia.Games.Packs.QATool
 
                         // if destPath is a directory
                         string writePath = Directory.Exists(destPath) ?
-                            destPath + @"\" + Path.GetFileNameWithoutExtension(options.AsmPath) + ".txt"
+                            destPath + Path.GetFileNameWithoutExtension(options.AsmPath) + ".txt"
                             : destPath; // assume it's a path to a file 
 
                         int w = report.WarningCount;
@@ -142,28 +142,27 @@ namespace PriroTia.Games.Packs.QATool
         {
             // The by-game text must be written before master is cleared and reused to build the
             // by-type text.
-            File.WriteAllText(destPath + @"\qa_master_report_by_game.txt", master.ToString());
+            File.WriteAllText(Path.Combine(destPath, "qa_master_report_by_game.txt"), master.ToString());
 
             master.Clear();
             foreach (var kvp in byType)
             {
-                master.Append(Enum.GetName(kvp.Key) + Environment.NewLine.Repeat(2));
+                master.Append(kvp.Key.ToDiagnosticID() + Environment.NewLine.Repeat(2));
                 foreach (var (gameID, warning) in kvp.Value)
                 {
                     master.Append($"{gameID} : {warning}" + Environment.NewLine);
                 }
                 master.Append(Environment.NewLine + REPORT_SEPERATOR + Environment.NewLine.Repeat(2));
             }
-            File.WriteAllText(destPath + @"\qa_master_report_by_type.txt", master.ToString());
+            File.WriteAllText(Path.Combine(destPath, "qa_master_report_by_type.txt"), master.ToString());
             master.Clear();
         }
 
         private static string NormalizePath(string path)
         {
-            // For example c:\out\ becomes C:\OUT.
+            // For example /tmp/out/ becomes /tmp/out.
             return Path.GetFullPath(new Uri(path).LocalPath)
-                .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)
-                .ToUpperInvariant();
+                .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
         }
 
         /// <summary>

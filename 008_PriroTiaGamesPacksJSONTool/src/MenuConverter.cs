@@ -22,7 +22,7 @@ namespace PriroTia.Games.Packs.JSONTool
 		static MenuConverter()
 		{
 			CONNECTORS = new Dictionary<ConnectorType, List<ConnectorProfile>>();
-			foreach (KeyValuePair<ConnectorLib.ConnectorType, Dictionary<string, ConnectorProfile>> profileSet in ConnectorFactory.Available)
+			foreach (KeyValuePair<ConnectorType, Dictionary<string, ConnectorProfile>> profileSet in ConnectorFactory.Available)
 			{
 				ConnectorType key = profileSet.Key;
 				CONNECTORS.TryAdd(key, new List<ConnectorProfile>());

@@ -34,15 +34,13 @@ namespace PriroTia.Games.Packs.JSONTool
 
 				string src = options.SrcPath;
 				string dst = System.IO.Path.GetFullPath(options.DestPath.Trim('"'));
-				// Upper-cased and given a trailing backslash so it is always treated as a folder.
-				dst = NormalizePath(dst) + "\\";
+				// Given a trailing separator so it is always treated as a folder.
+				dst = NormalizePath(dst) + System.IO.Path.DirectorySeparatorChar;
 
 				if (JSONBuilder.TryGetMenu(src, out string jsonOutput))
 				{
 					try
 					{
-						// Only true where the separator is a backslash, so folder creation is
-						// skipped elsewhere.
 						if (dst.Last() == System.IO.Path.DirectorySeparatorChar)
 						{
 							System.IO.Directory.CreateDirectory(dst);
@@ -52,7 +50,7 @@ namespace PriroTia.Games.Packs.JSONTool
 						{
 							// Output file is named after the assembly, e.g. Pack.dll gives
 							// Pack.json.
-							dst += "\\" + System.IO.Path.GetFileNameWithoutExtension(src) + ".json";
+							dst = System.IO.Path.Combine(dst, System.IO.Path.GetFileNameWithoutExtension(src) + ".json");
 						}
 
 						File.WriteAllText(dst, jsonOutput);
@@ -79,8 +77,7 @@ namespace PriroTia.Games.Packs.JSONTool
 		{
 			// Uri accepts file URIs as well as plain paths.
 			return System.IO.Path.GetFullPath(new Uri(path).LocalPath)
-					   .TrimEnd(System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar)
-					   .ToUpperInvariant();
+					   .TrimEnd(System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar);
 		}
 
 		public enum RETURN : int

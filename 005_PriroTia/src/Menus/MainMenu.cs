@@ -207,6 +207,9 @@ public class MainMenu
     {
         Elements["disconnect"].Visible = false;
         Elements["connect"].Visible = true;
+        // Start sits under Connect, so it waits for the next connection's first effect again.
+        Elements["start"].Visible = false;
+        SentFirstEffect = false;
     }
 
     public static bool HasState(MainMenuState state) => (MainMenuState & state) == state;

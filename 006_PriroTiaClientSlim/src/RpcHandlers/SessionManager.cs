@@ -527,6 +527,12 @@ namespace PriroTia.Client.Slim.RpcHandlers
                     if(respEffect.Status.IsDelay())
                         return true;
 
+                    if(_response_overrides.TryRemove(respEffect.ID, out var responseOverride))
+                    {
+                        responseOverride(respEffect);
+                        break;
+                    }
+
                     _server.CallVoid("effectResponse", format(respEffect));
                     break;
 

@@ -1,0 +1,10 @@
+namespace ConnectorLib
+{
+    public enum ConnectionStatus
+    {
+        Closed,
+        Opening,
+        Open,
+        Error
+    }
+}

@@ -1,0 +1,9 @@
+namespace PriroTia.Entities;
+
+public enum Direction
+{
+    North,
+    South,
+    East,
+    West
+}

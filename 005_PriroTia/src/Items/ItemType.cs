@@ -1,0 +1,7 @@
+namespace PriroTia.Items;
+
+public enum ItemType
+{
+    Passive,
+    Weapon
+}

@@ -1,0 +1,7 @@
+namespace PriroTia.Menus;
+
+[Flags]
+public enum MainMenuState
+{
+    Title = 1
+}

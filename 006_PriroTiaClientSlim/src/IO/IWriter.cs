@@ -1,0 +1,7 @@
+namespace PriroTia.Client.Slim.IO
+{
+    public interface IWriter
+    {
+        void WriteLine(string value);
+    }
+}

@@ -1,0 +1,7 @@
+namespace PriroTia.Client.Slim
+{
+    public interface IPackProvider
+    {
+        PackContainer LoadedPack { get; }
+    }
+}

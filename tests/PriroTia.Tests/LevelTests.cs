@@ -1,0 +1,119 @@
+using System.Linq;
+using Microsoft.Xna.Framework;
+using PriroTia.Entities;
+using PriroTia.Entities.Enemies;
+using PriroTia.Events;
+using Xunit;
+
+namespace PriroTia.Tests
+{
+    public class LevelTests
+    {
+        // G4: Start loads Content/levels/moon.evt; its events fire at their times and the spawners spawn.
+        [Fact]
+        public void MoonLevel_EventsFireAndSpawnersSpawn()
+        {
+            TestGame.StartLevel();
+            // The background at 0 fired in LoadLevel; each fired event holds the next back one tick.
+            Assert.Equal(7, Manager.Events.Count);
+            Manager.DoTick(TestGame.Frame());
+            SpawnerEvent flies = Assert.Single(Manager.Spawners);
+            Assert.Equal((EnemyType.Fly, 1, 2040d), (flies.Enemy, flies.Density, flies.TickRate));
+
+            Manager.Ticks = 2040 - 17;
+            Manager.DoTick(TestGame.Frame());
+            Assert.Single(Manager.Entities.OfType<Fly>());
+
+            Manager.Ticks = 180000;
+            for (int i = 0; i < 2; i++)
+                Manager.DoTick(TestGame.Frame(0));
+            Assert.Equal(new[] { EnemyType.Fly, EnemyType.BotFly, EnemyType.BombSpider }, Manager.Spawners.Select(s => s.Enemy));
+            Assert.Equal(0.6f, Manager.World.ToBrightness);
+
+            foreach (double ticks in new[] { 240000d, 300016d, 300033d, 306000d })
+            {
+                Manager.Ticks = ticks;
+                Manager.DoTick(TestGame.Frame(0));
+            }
+            Assert.Equal(EnemyType.BossFly, Assert.Single(Manager.Spawners).Enemy);
+            Assert.Single(Manager.Entities.OfType<BossFly>());
+        }
+
+        [Theory]
+        [InlineData("SetSpawner(0, botfly, 2, 17);", 1)]
+        [InlineData("SetSpawner(0, Fly);", -1)]
+        [InlineData("SetPlayerSpeedScale(0, 2);", 0)]
+        [InlineData("// SetSpawner(0, Fly, 1, 17);", 0)]
+        public void EventFile_ParsingRules(string line, int count)
+        {
+            string file = System.IO.Path.GetTempFileName();
+            System.IO.File.WriteAllText(file, line);
+            Assert.Equal(count, EventParser.Parse(file)?.Count ?? -1);
+            Assert.Equal(EnemyType.Unknown, EventParser.StringToEnemy("Wasp"));
+        }
+
+        // G5: enemies chase and hit the player, die, fade and are removed after Manager.CorpseTime.
+        [Fact]
+        public void Enemies_ChaseHitDieAndAreRemoved()
+        {
+            TestGame.StartLevel();
+            BotFly fly = new BotFly();
+            fly.SetPosition(Manager.Player.Position + new Vector2(300, 0));
+            Manager.Entities.Add(fly);
+
+            fly.Update(TestGame.Frame(1));
+            Assert.Equal(125f, fly.Position.X, 1);
+            fly.SetPosition(Manager.Player.Position + new Vector2(10, 0));
+            fly.Update(TestGame.Frame());
+            Assert.Equal(100 - fly.Attack, Manager.Player.Health);
+
+            fly.DoDamage(Manager.Player, 100, Vector2.UnitX, 0);
+            Assert.False(fly.Alive);
+            fly.Update(TestGame.Frame(Manager.CorpseTime / 2));
+            Assert.Contains(fly, Manager.Entities);
+            fly.Update(TestGame.Frame(Manager.CorpseTime / 2));
+            Assert.DoesNotContain(fly, Manager.Entities);
+        }
+
+        // G5: kills give XP to the player, a level-up offers three different items, and a pick adds it.
+        [Fact]
+        public void Kills_GiveXP_LevelUpOffersThreeItems_PickIsAdded()
+        {
+            TestGame.StartLevel();
+            Manager.SpawnEnemy(EnemyType.Fly, 10);
+            Player player = Manager.Player;
+
+            foreach (Enemy enemy in Manager.Entities.OfType<Fly>().Take(5).ToList())
+                enemy.DoDamage(player, 100, Vector2.Zero, 0);
+
+            Assert.Equal(5, player.XP);
+            Assert.True(Manager.HasState(GameState.LevelUp));
+            Assert.Equal(2, player.Level);
+            Assert.Equal(3, Manager.NextItems.Select(i => i.ID).Distinct().Count());
+            Assert.DoesNotContain(Manager.NextItems, i => i.ID == "null");
+
+            string pick = Manager.NextItems[1].ID;
+            HUD.FinishLevelUp(pick);
+            HUD.Update(TestGame.Frame(1));
+            Assert.False(Manager.HasState(GameState.LevelUp));
+            Assert.NotNull(player.FindItem(pick));
+        }
+
+        // Fault: Quit from the pause menu while dead left Dead set, so the next run started dead.
+        [Fact]
+        public void QuitWhileDead_NextRunStartsAlive()
+        {
+            TestGame.StartLevel();
+            Manager.FirstDeath = false;
+            Manager.Player.DoDamage(1000);
+            HUD.ShowPaused();
+
+            ((PriroTia.Menus.Button)HUD.Elements["quit"]).Callback.Invoke(null);
+            Assert.True(Manager.HasState(GameState.Menu));
+            TestGame.StartLevel();
+
+            Assert.False(Manager.HasState(GameState.Dead));
+            Assert.False(HUD.Elements["giveUp"].Visible);
+        }
+    }
+}
