@@ -52,7 +52,7 @@ namespace PriroTia.Games.Packs.Other                                            
 
         public override Game Game => new Game("FaultyInject", "Faulty Inject", "PC", ConnectorType.InjectConnector);
 
-        public override EffectList Effects => new EffectList();
+        public override EffectList Effects => new EffectList(new Effect[0]);
 
         public override void StartEffect(EffectRequest request) => Respond(request, EffectStatus.Success);
     }
@@ -64,7 +64,7 @@ namespace PriroTia.Games.Packs.Other                                            
 
         public override Game Game => new Game("FaultyTcp", "Faulty TCP", "PC", ConnectorType.SimpleTCPServerConnector);
 
-        public override EffectList Effects => new EffectList();
+        public override EffectList Effects => new EffectList(new Effect[0]);
 
         public override void StartEffect(EffectRequest request) => Respond(request, EffectStatus.Success);
 
@@ -86,7 +86,7 @@ namespace PriroTia.Games.Packs.Other                                            
 
         public override Game Game => new Game("FaultyHandler", "Faulty Handler", "PC", ConnectorType.SimpleTCPServerConnector);
 
-        public override EffectList Effects => new EffectList();
+        public override EffectList Effects => new EffectList(new Effect[0]);
 
         public override void StartEffect(EffectRequest request) => Respond(request, EffectStatus.Success);
 

@@ -121,7 +121,7 @@ namespace PriroTia.Common.Tests
 
             var first = Request("lives");
             var second = Request("lives");
-            var rejected = Next();
+            var rejected = _responses.GetConsumingEnumerable().First(r => r.Status != EffectStatus.Retry);
             Assert.Equal((second.ID, EffectStatus.FailTemporary, "The effect queue is full."), (rejected.ID, rejected.Status, rejected.Message));
 
             await _pack.FlushQueue();

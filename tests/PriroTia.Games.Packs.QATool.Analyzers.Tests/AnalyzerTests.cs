@@ -73,14 +73,14 @@ namespace PriroTia.Games.Packs.QATool.Analyzers.Tests
                 {
                     public FaultyInject(UserRecord p, Func<PriroTiaBlock, bool> r, Action<string> s) : base(p, r, s) { }
                     public override Game Game => new Game("FaultyInject", "Faulty", "PC", ConnectorType.InjectConnector);
-                    public override EffectList Effects => new EffectList();
+                    public override EffectList Effects => new EffectList(new Effect[0]);
                     public override void StartEffect(EffectRequest request) => Respond(request, EffectStatus.Success);
                 }
                 public class FaultyTcp : SimpleTCPPack<ConnectorBase>
                 {
                     public FaultyTcp{{CTOR}}
                     public override Game Game => new Game("FaultyTcp", "Faulty", "PC", ConnectorType.SimpleTCPServerConnector);
-                    public override EffectList Effects => new EffectList();
+                    public override EffectList Effects => new EffectList(new Effect[0]);
                     public override void StartEffect(EffectRequest request) => Respond(request, EffectStatus.Success);
                     public override string MessageFormat => "text";
                     public override LoginPromptType LoginPrompt => LoginPromptType.Host | LoginPromptType.Port;
@@ -91,7 +91,7 @@ namespace PriroTia.Games.Packs.QATool.Analyzers.Tests
                 {
                     public FaultyHandler{{CTOR}}
                     public override Game Game => new Game("FaultyHandler", "Faulty", "PC", ConnectorType.SimpleTCPServerConnector);
-                    public override EffectList Effects => new EffectList();
+                    public override EffectList Effects => new EffectList(new Effect[0]);
                     public override void StartEffect(EffectRequest request) => Respond(request, EffectStatus.Success);
                     public override Func<string, string> LoginErrorHandler => m => m;
                 }
@@ -126,7 +126,7 @@ namespace PriroTia.Games.Packs.QATool.Analyzers.Tests
                 {
                     public CleanInject(UserRecord p, Func<PriroTiaBlock, bool> r, Action<string> s) : base(p, r, s) { VersionProfiles = new List<VersionProfile> { new VersionProfile() }; }
                     public override Game Game => new Game("CleanInject", "Clean", "PC", ConnectorType.InjectConnector);
-                    public override EffectList Effects => new EffectList();
+                    public override EffectList Effects => new EffectList(new Effect[0]);
                     public override void StartEffect(EffectRequest request) => Respond(request, EffectStatus.Success);
                     protected override GameState GetGameState() => base.GetGameState();
                     public override bool StopAllEffects() => base.StopAllEffects();
@@ -135,7 +135,7 @@ namespace PriroTia.Games.Packs.QATool.Analyzers.Tests
                 {
                     public CleanTcp{{CTOR}}
                     public override Game Game => new Game("CleanTcp", "Clean", "PC", ConnectorType.SimpleTCPServerConnector);
-                    public override EffectList Effects => new EffectList();
+                    public override EffectList Effects => new EffectList(new Effect[0]);
                     public override void StartEffect(EffectRequest request) => Respond(request, EffectStatus.Success);
                     public override LoginPromptType LoginPrompt => LoginPromptType.Password;
                     public override string Host => "localhost";
@@ -221,17 +221,17 @@ namespace PriroTia.Games.Packs.QATool.Analyzers.Tests
         public static IEnumerable<object[]> Fixes => new[]
         {
             new object[] { "CreatesNewSystemRandom", "CreatesNewSystemRandom", "Use RNG property (remove local variable)", "SNESEffectPack",
-                "public override EffectList Effects => new EffectList();\npublic override void StartEffect(EffectRequest request) { var rng = new Random(); Respond(request, EffectStatus.Success, rng.Next(3).ToString()); }",
-                "public override EffectList Effects => new EffectList();\npublic override void StartEffect(EffectRequest request) { Respond(request, EffectStatus.Success, RNG.Next(3).ToString()); }" },
+                "public override EffectList Effects => new EffectList(new Effect[0]);\npublic override void StartEffect(EffectRequest request) { var rng = new Random(); Respond(request, EffectStatus.Success, rng.Next(3).ToString()); }",
+                "public override EffectList Effects => new EffectList(new Effect[0]);\npublic override void StartEffect(EffectRequest request) { Respond(request, EffectStatus.Success, RNG.Next(3).ToString()); }" },
             new object[] { "EffectDefinition", "EffectAlignment", "Add default alignment", "SNESEffectPack",
                 "public override EffectList Effects => new EffectList(new[] { new Effect(\"Ice\", \"ice\") });\n" + START,
                 "public override EffectList Effects => new EffectList(new[] { new Effect(\"Ice\", \"ice\") { Alignment = (Alignment)Morality.Neutral + Orderliness.Neutral } });\n" + START },
             new object[] { "LoginPromptClash", "LoginPromptClash", "Remove Host flag from LoginPrompt", "SimpleTCPPack<ConnectorBase>",
-                "public override EffectList Effects => new EffectList();\n" + START + "\npublic override LoginPromptType LoginPrompt => LoginPromptType.Host | LoginPromptType.Password;\npublic override string Host => \"localhost\";",
-                "public override EffectList Effects => new EffectList();\n" + START + "\npublic override LoginPromptType LoginPrompt => LoginPromptType.Password;\npublic override string Host => \"localhost\";" },
+                "public override EffectList Effects => new EffectList(new Effect[0]);\n" + START + "\npublic override LoginPromptType LoginPrompt => LoginPromptType.Host | LoginPromptType.Password;\npublic override string Host => \"localhost\";",
+                "public override EffectList Effects => new EffectList(new Effect[0]);\n" + START + "\npublic override LoginPromptType LoginPrompt => LoginPromptType.Password;\npublic override string Host => \"localhost\";" },
             new object[] { "MessageFormat", "MessageFormat", "Remove MessageFormat property", "SimpleTCPPack<ConnectorBase>",
-                "public override EffectList Effects => new EffectList();\n" + START + "\npublic override string MessageFormat => \"text\";",
-                "public override EffectList Effects => new EffectList();\n" + START },
+                "public override EffectList Effects => new EffectList(new Effect[0]);\n" + START + "\npublic override string MessageFormat => \"text\";",
+                "public override EffectList Effects => new EffectList(new Effect[0]);\n" + START },
         };
 
         private static async Task<string> ApplyFix(string analyzer, string fix, string title, string source)
@@ -265,7 +265,7 @@ namespace PriroTia.Games.Packs.QATool.Analyzers.Tests
         [Fact]
         public async Task GameDefinitionFix_RenamesTheClassToTheGameID()
         {
-            var members = "public override EffectList Effects => new EffectList();\n" + START;
+            var members = "public override EffectList Effects => new EffectList(new Effect[0]);\n" + START;
             var result = await ApplyFix("GameDefinition", "GameDefinition", "Rename class to 'Dmo'", Pack("SNESEffectPack", members, "Dmo", "Dmo"));
             Assert.Equal(Squeeze(Pack("SNESEffectPack", members, "Dmo", "Dmo").Replace("Demo(", "Dmo(").Replace("class Demo", "class Dmo")), Squeeze(result));
         }
