@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Text;
 using ConnectorLib;
 using Xunit;
@@ -52,6 +53,24 @@ namespace ConnectorLib.Tests
             Assert.Equal(QUICK_PATCHED, result);
         }
 
+        // windows.xdelta: xdelta3 -e -W 65536 -s, so LZMA-compressed sections whose xz streams run on through four
+        // windows. The target is the source with every 97th byte changed and 12 KB inserted at 100000.
+        [Fact]
+        public void XDELTA_ReadsLzmaSectionsAcrossWindows()
+        {
+            uint x = 1;
+            byte[] Bytes(int count) => Enumerable.Range(0, count).Select(_ => (byte)((x = x * 1103515245 + 12345) >> 16)).ToArray();
+            byte[] source = Bytes(200 * 1024), changed = source.Select((b, i) => i % 97 == 0 ? (byte)(b + 1) : b).ToArray();
+            byte[] target = [.. changed[..100000], .. Bytes(12 * 1024), .. changed[100000..]];
+            using MemoryStream stream = new MemoryStream();
+            stream.Write(source);
+
+            var (success, message) = Patching.XDELTA(stream, File.ReadAllBytes("windows.xdelta"), true);
+
+            Assert.True(success, message);
+            Assert.Equal(target, stream.ToArray());
+        }
+
         [Theory]
         [InlineData("BPS", "The quick brown fox jumps over the lazy cat.", BPS_PATCH, "source checksum")]
         [InlineData("BPS", QUICK, "42505331ACB480A489726564F29EA7CAE925905194995735FF57153B", "own checksum")]
@@ -73,11 +92,11 @@ namespace ConnectorLib.Tests
         }
 
         [Theory]
-        [InlineData("D6C3C4000102")]
-        [InlineData("D6C3C40000052C001A3401080603EDDE122B72656420646F672E1A04131D0615000F56")]
+        [InlineData("D6C3C4000101")]
+        [InlineData("D6C3C4000110")]
         public void XDELTA_RefusesSecondaryCompression(string patch)
         {
-            // In the file header (DJW), or in the window's delta indicator (VCD_DATACOMP).
+            // DJW and FGK; only LZMA is read.
             var (success, message, _) = Apply(Patching.XDELTA, QUICK, patch);
             Assert.False(success);
             Assert.Contains("secondary compression", message);

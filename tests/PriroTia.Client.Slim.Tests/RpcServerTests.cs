@@ -73,6 +73,20 @@ namespace PriroTia.Client.Slim.Tests
             Assert.Equal(new byte[] { 0, 0xAA, 0xBB, 3, 4 }, File.ReadAllBytes(dest));
         }
 
+        [Fact]
+        public void PatchFileRefusedLeavesTheDestination()
+        {
+            string dir = Directory.CreateTempSubdirectory().FullName;
+            string source = Path.Combine(dir, "game.bin"), patch = Path.Combine(dir, "game.ips");
+            File.WriteAllBytes(source, new byte[] { 0, 1, 2, 3, 4 });
+            File.WriteAllBytes(patch, Convert.FromHexString("5041544348" + "000001" + "0001" + "AA"));
+
+            var reply = H.Call("patchFile", source, patch, source, "ips");
+
+            Assert.False((bool)reply["value"]![0]!);
+            Assert.Equal(new byte[] { 0, 1, 2, 3, 4 }, File.ReadAllBytes(source));
+        }
+
         [Theory]
         [InlineData("missing.ips", "ips", "The specified patch file does not exist.")]
         [InlineData("game.bin", "zip", "Wrong type or number of parameters for method \"patchFile\".")]

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using SharpCompress.Compressors.Xz;
 
 namespace ConnectorLib
 {
@@ -119,17 +120,18 @@ namespace ConnectorLib
 
         /// <summary>
         /// VCDIFF (RFC 3284) as xdelta3 writes it: its application header is skipped and, when useChecksum,
-        /// each window's Adler-32 is checked. Secondary compression is refused.
+        /// each window's Adler-32 is checked. Of the secondary compressors only LZMA is read.
         /// </summary>
         public static (bool, string) XDELTA(Stream stream, byte[] patch, bool useChecksum)
         {
             if (patch.Length < 5 || patch[0] != 0xD6 || patch[1] != 0xC3 || patch[2] != 0xC4 || patch[3] != 0) return (false, "The file was not an xdelta (VCDIFF) patch.");
-            if ((patch[4] & 0x01) != 0) return (false, "The xdelta patch uses secondary compression, which is not supported; create it with xdelta3 -S none.");
             if ((patch[4] & 0x02) != 0) return (false, "The xdelta patch uses its own code table, which is not supported.");
 
             byte[] source = ReadSource(stream);
             MemoryStream target = new MemoryStream();
             int p = 5;
+            byte secondary = (patch[4] & 0x01) != 0 ? patch[p++] : (byte)0;
+            if (secondary is not 0 and not 2) return (false, "The xdelta patch uses DJW or FGK secondary compression, which is not supported; create it with xdelta3 -S lzma or -S none.");
             int Number(ref int at)
             {
                 int value = 0;
@@ -149,6 +151,9 @@ namespace ConnectorLib
                 p += header;
             }
 
+            // Each kind of section is one xz stream that runs on through the windows.
+            MemoryStream[] feeds = new MemoryStream[3];
+            XZStream[] decoders = new XZStream[3];
             while (p < patch.Length)
             {
                 byte window = patch[p++];
@@ -160,13 +165,41 @@ namespace ConnectorLib
                 }
                 Number(ref p); // length of the delta encoding
                 byte[] output = new byte[Number(ref p)];
-                if ((patch[p++] & 0x07) != 0) return (false, "The xdelta patch uses secondary compression, which is not supported; create it with xdelta3 -S none.");
+                byte compressed = patch[p++];
+                if ((compressed & 0x07) != 0 && secondary == 0) return (false, "The xdelta patch compresses a section but names no secondary compressor.");
                 int dataLength = Number(ref p), instructionsLength = Number(ref p), addressesLength = Number(ref p);
                 uint checksum = 0;
                 if ((window & 0x04) != 0)
                 {
                     checksum = (uint)((patch[p] << 24) | (patch[p + 1] << 16) | (patch[p + 2] << 8) | patch[p + 3]);
                     p += 4;
+                }
+                if ((compressed & 0x07) != 0)
+                {
+                    // A compressed section is its decompressed length and the next part of its kind's xz stream;
+                    // the window's sections are put back into the patch decompressed.
+                    int[] lengths = { dataLength, instructionsLength, addressesLength };
+                    MemoryStream sections = new MemoryStream();
+                    int at = p;
+                    for (int i = 0; i < 3; i++)
+                    {
+                        int next = at + lengths[i];
+                        if ((compressed & (1 << i)) != 0)
+                        {
+                            byte[] section = new byte[lengths[i] = Number(ref at)];
+                            feeds[i] ??= new MemoryStream();
+                            long position = feeds[i].Position;
+                            feeds[i].Seek(0, SeekOrigin.End);
+                            feeds[i].Write(patch, at, next - at);
+                            feeds[i].Position = position;
+                            (decoders[i] ??= new XZStream(feeds[i])).ReadExactly(section);
+                            sections.Write(section);
+                        }
+                        else sections.Write(patch, at, lengths[i]);
+                        at = next;
+                    }
+                    patch = [.. patch[..p], .. sections.ToArray(), .. patch[at..]];
+                    (dataLength, instructionsLength, addressesLength) = (lengths[0], lengths[1], lengths[2]);
                 }
                 // d, p and a walk the data, instructions and addresses sections; o the output.
                 int d = p, a = p + dataLength + instructionsLength, o = 0;

@@ -326,9 +326,9 @@ namespace PriroTia.Client.Slim.RpcHandlers
                 throw new ArgumentNullException("source", "The source path (0) parameter was empty.");
 
             if(string.IsNullOrWhiteSpace(patch))
-                throw new ArgumentNullException("source", "The patch path (1) parameter was empty.");
+                throw new ArgumentNullException("patch", "The patch path (1) parameter was empty.");
 
-            if(string.IsNullOrWhiteSpace(source))
+            if(string.IsNullOrWhiteSpace(dest))
                 throw new ArgumentNullException("dest", "The destination path (2) parameter was empty.");
 
             if(!File.Exists(source))
@@ -343,7 +343,7 @@ namespace PriroTia.Client.Slim.RpcHandlers
                 PatchMethod.BPS => Patching.BPS,
                 PatchMethod.XDELTA => Patching.XDELTA,
 
-                _ => throw new ArgumentOutOfRangeException("method", method, $"The patch method (2) parameter was an unknown value. Allowed values: {string.Join(", ", Enum.GetNames<PatchMethod>())}")
+                _ => throw new ArgumentOutOfRangeException("method", method, $"The patch method (3) parameter was an unknown value. Allowed values: {string.Join(", ", Enum.GetNames<PatchMethod>())}")
             };
 
             try
@@ -356,10 +356,9 @@ namespace PriroTia.Client.Slim.RpcHandlers
 
                     var (success, message) = patch_op(stream, patchData, useChecksum);
 
-                    using var fs = File.Create(dest);
-
                     if(success)
                     {
+                        using var fs = File.Create(dest);
                         stream.Position = 0;
                         stream.CopyTo(fs);
                     }
