@@ -117,7 +117,7 @@ namespace PriroTia.Games.Packs.BuildTool
             using (MemoryStream pe = new MemoryStream(), pdb = new MemoryStream())
             {
                 EmitResult result = compilation.Emit(pe, pdb, options: new EmitOptions(debugInformationFormat: DebugInformationFormat.PortablePdb));
-                diagnostics.AddRange(result.Diagnostics.Where(d => d.Severity == DiagnosticSeverity.Error && !diagnostics.Contains(d)));
+                diagnostics.AddRange(result.Diagnostics.Where(d => d.Severity == DiagnosticSeverity.Error && !diagnostics.Any(e => e.ToString() == d.ToString())));
                 foreach (Diagnostic d in diagnostics.Where(d => d.Severity == DiagnosticSeverity.Warning)) Console.WriteLine(d);
                 List<Diagnostic> errors = diagnostics.Where(d => d.Severity == DiagnosticSeverity.Error).ToList();
                 if (!result.Success || errors.Count > 0)

@@ -66,6 +66,8 @@ namespace PriroTia
                     // Give Up has no matching hide call elsewhere here, so it hides itself before
                     // the level is torn down.
                     button.Visible = false;
+                    // The death paused every timed effect; they run on to their end as after Quit.
+                    Manager.Connector.ResumeEffects();
                     Manager.UnloadLevel();
                     // Both Dead and InGame are cleared before Menu is set, since states are flags
                     // that can be held together.

@@ -35,7 +35,9 @@ namespace PriroTia.Games.Packs.BuildTool.Tests
         }
 
         [Theory]
-        [InlineData("{\"warnings\":{\"ignore\":[\"CCPK5006\"],\"asError\":[\"CCPK1008\"]}}", 1, "error CCPK1008", "CCPK5006")]
+        // The failing pack also includes a file with a compile error, which the analyzer run and Emit both report: each
+        // error is counted and printed once.
+        [InlineData("{\"include\":[\"Broken.cs\"],\"warnings\":{\"ignore\":[\"CCPK5006\"],\"asError\":[\"CCPK1008\"]}}", 1, "build failed with 2 errors.", "CCPK5006")]
         [InlineData("{\"warnings\":{\"ignore\":[\"CCPK1008\"]}}", 0, "warning CCPK5006", "CCPK1008")]
         public void Pragma_IgnoresAndRaisesWarnings(string pragma, int failures, string shown, string hidden)
         {
@@ -43,6 +45,7 @@ namespace PriroTia.Games.Packs.BuildTool.Tests
             Directory.CreateDirectory(pack);
             File.WriteAllText(Path.Combine(pack, "PixelKnight.cs"), "// CCPragma " + pragma + Environment.NewLine
                 + File.ReadAllText(Path.Combine(Examples, "PixelKnight", "PixelKnight.cs")));
+            File.WriteAllText(Path.Combine(pack, "Broken.cs"), "class Broken { string A() => 5; }");
 
             var (result, output) = Run(new CmdOptions { SrcPath = pack, NoSign = true, Errors = true });
 
@@ -50,6 +53,7 @@ namespace PriroTia.Games.Packs.BuildTool.Tests
             Assert.Equal(failures == 0, File.Exists(Path.Combine(pack, "PixelKnight.dll")));
             Assert.Contains(shown, output);
             Assert.DoesNotContain(hidden, output);
+            Assert.Equal(failures * 2, output.Split(": error ").Length - 1);
         }
 
         [Fact]

@@ -115,5 +115,25 @@ namespace PriroTia.Tests
             Assert.False(Manager.HasState(GameState.Dead));
             Assert.False(HUD.Elements["giveUp"].Visible);
         }
+
+        // Fault: Give Up after the second death left the running timed effects paused (status 6).
+        [Fact]
+        public void GiveUpWhileDead_ResumesTimedEffects()
+        {
+            TestGame.Init();
+            using App app = new App();
+            app.Connect();
+            TestGame.StartLevel();
+            Manager.FirstDeath = false;
+            Assert.Equal(5, (int)app.Send("player_slow_down")["status"]);
+            Manager.Player.DoDamage(1000);
+            Assert.Equal(6, (int)app.Read()["status"]);
+
+            PriroTia.Menus.Button giveUp = (PriroTia.Menus.Button)HUD.Elements["giveUp"];
+            giveUp.Callback.Invoke(giveUp);
+
+            Assert.Equal(7, (int)app.Read()["status"]);
+            Assert.True(Manager.HasState(GameState.Menu));
+        }
     }
 }
