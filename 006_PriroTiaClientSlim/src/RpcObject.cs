@@ -268,11 +268,11 @@ namespace PriroTia.Client.Slim
             LogType = type;
         }
         [JsonConstructor]
-        public RpcLog(Guid id, string message, LogLevel type)
+        public RpcLog(Guid id, string message, LogLevel logType)
         {
             ID = id;
             Message = message;
-            LogType = type;
+            LogType = logType;
         }
     }
 }

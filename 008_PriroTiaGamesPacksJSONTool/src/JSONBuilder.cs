@@ -43,9 +43,7 @@ namespace PriroTia.Games.Packs.JSONTool
 				Assembly assembly = Assembly.LoadFile(packPath);
 
 				// Attempt to find the EffectPack with the same name as the assembly file.
-				Type type = assembly.GetTypes().FirstOrDefault(t => String.Equals(t.Name, Path.GetFileNameWithoutExtension(packPath), StringComparison.InvariantCultureIgnoreCase)) ?? assembly.GetTypes().FirstOrDefault(t => typeof(EffectPack).IsAssignableFrom(t));
-				// A type named like the file wins even if it is not an EffectPack; the cast below
-				// then throws and is logged.
+				Type type = assembly.GetTypes().FirstOrDefault(t => String.Equals(t.Name, Path.GetFileNameWithoutExtension(packPath), StringComparison.InvariantCultureIgnoreCase) && typeof(EffectPack).IsAssignableFrom(t)) ?? assembly.GetTypes().FirstOrDefault(t => typeof(EffectPack).IsAssignableFrom(t));
 				if (type is null)
 				{
 					Log.Error("Could not find a valid EffectPack within the assembly.");

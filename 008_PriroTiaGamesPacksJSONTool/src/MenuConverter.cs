@@ -231,15 +231,14 @@ namespace PriroTia.Games.Packs.JSONTool
 		}
 
 		/// <summary>
-		/// Formats as hours:minutes:seconds.millis without padding, e.g. 90.5 seconds gives
-		/// "0:1:30.500" only if millis are 500, written "0:1:30.500"; 1.05 s gives "0:0:1.50"? no:
-		/// gives "0:0:1.50" is wrong, it gives "0:0:1.50" not; it gives "0:0:1.50".
+		/// Formats as hours:minutes:seconds.millis, the millis in three digits, e.g. 90.5 seconds
+		/// gives "0:1:30.500" and 1.05 s gives "0:0:1.050".
 		/// </summary>
 		private static string FormatDuration(SITimeSpan? duration)
 		{
 			if (duration is null) return null;
 
-			return duration == SITimeSpan.Zero ? "0" : $"{Math.Floor(duration.Value.TotalHours)}:{duration.Value.Minutes}:{duration.Value.Seconds}.{duration.Value.Milliseconds}";
+			return duration == SITimeSpan.Zero ? "0" : $"{Math.Floor(duration.Value.TotalHours)}:{duration.Value.Minutes}:{duration.Value.Seconds}.{duration.Value.Milliseconds:000}";
 		}
 
 		/// <summary>

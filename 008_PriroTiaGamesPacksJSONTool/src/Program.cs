@@ -29,10 +29,10 @@ namespace PriroTia.Games.Packs.JSONTool
 				if (String.IsNullOrWhiteSpace(options.DestPath))
 				{
 					// Defaults to the assembly's own folder.
-					options.DestPath = System.IO.Path.GetDirectoryName(options.SrcPath);
+					options.DestPath = System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(options.SrcPath));
 				}
 
-				string src = options.SrcPath;
+				string src = System.IO.Path.GetFullPath(options.SrcPath);
 				string dst = System.IO.Path.GetFullPath(options.DestPath.Trim('"'));
 				// Given a trailing separator so it is always treated as a folder.
 				dst = NormalizePath(dst) + System.IO.Path.DirectorySeparatorChar;

@@ -31,6 +31,17 @@ namespace PriroTia.Client.Slim.Tests
             Assert.Equal(info["args"]![0], reply["value"]);
         }
 
+        // A log message from the host keeps its level, read from "logType" and not from the "type" of the message.
+        [Fact]
+        public void IncomingLogKeepsItsLevel()
+        {
+            string line = "{\"type\":\"log\",\"id\":\"" + Guid.NewGuid() + "\",\"message\":\"hi\",\"logType\":\"warning\"}";
+
+            Assert.True(RpcObject.TryDeserialize(line, out RpcObject rpc));
+            Assert.Equal(PriroTia.Common.LogLevel.Warning, ((RpcLog)rpc).LogType);
+            Assert.Equal("hi", ((RpcLog)rpc).Message);
+        }
+
         [Theory]
         [InlineData("logLevel", "[\"error\",\"Warning\",\"message\"]", null)]
         [InlineData("logLevel", "[\"loud\"]", "The logLevel parameter \"loud\" was not a known value.")]

@@ -21,13 +21,13 @@ namespace PriroTia.Games.Packs.JSONTool.Tests
 
             JObject game = (JObject)menu["effects"]["game"];
             Assert.Equal(new[] { "lives", "heal", "kill", "slow", "fast", "shield", "color" }, game.Properties().Select(p => p.Name));
-            Assert.Equal("0:0:30.0", (string)game["slow"]["duration"]["value"]);
+            Assert.Equal("0:0:30.000", (string)game["slow"]["duration"]["value"]);
             Assert.Null(game["slow"]["duration"]["immutable"]);
             Assert.True((bool)game["fast"]["duration"]["immutable"]);
-            Assert.Equal("0:1:0.0", (string)game["slow"]["scale"]["duration"]);
+            Assert.Equal("0:1:0.000", (string)game["slow"]["scale"]["duration"]);
             Assert.Equal(9, (int)game["lives"]["quantity"]["max"]);
             Assert.Null(game["heal"]["quantity"]);
-            Assert.Equal("0:2:0.0", (string)game["kill"]["sessionCooldown"]);
+            Assert.Equal("0:2:0.000", (string)game["kill"]["sessionCooldown"]);
 
             Assert.Equal("[NULL]", (string)menu["effects"]["meta"]["variables"]["color"]);
             Assert.Equal(new[] { "slow", "fast" }, menu["scaleGroups"]["speed"].Values<string>());
@@ -42,6 +42,18 @@ namespace PriroTia.Games.Packs.JSONTool.Tests
             Assert.Equal(Program.RETURN.SUCCESS, result);
             Assert.Contains("\"scaleGroups\"", File.ReadAllText(Path.Combine(dest, "StarPilot.json")));
             Directory.Delete(Path.GetDirectoryName(dest), true);
+        }
+
+        // J1 with a bare file name and no destination: the menu is written beside the assembly.
+        [Fact]
+        public void BareSourceNameWritesBesideTheAssembly()
+        {
+            string dir = Path.GetDirectoryName(PackPath);
+            Directory.SetCurrentDirectory(dir);
+            File.Delete(Path.Combine(dir, "StarPilot.json"));
+
+            Assert.Equal(Program.RETURN.SUCCESS, Program.Main(new CmdOptions { SrcPath = "StarPilot.dll" }));
+            Assert.Contains("\"scaleGroups\"", File.ReadAllText(Path.Combine(dir, "StarPilot.json")));
         }
 
         [Theory]

@@ -66,6 +66,7 @@ namespace PriroTia.Client.Slim.RpcHandlers
             if(url?.EndsWith('/') ?? true)
                 if(!PackLoader.TryGetPackURL(url, safename, out url, out var file_error))
                 {
+                    _pack?.Dispose();
                     _pack = null;
                     return (false, file_error);
                 }
