@@ -203,7 +203,7 @@ namespace PriroTia.Games.Packs.QATool
 
 			// Symbols are read so that sequence points can supply line numbers. Without them,
 			// lines are reported as 0.
-			var adef = AssemblyDefinition.ReadAssembly(path, new ReaderParameters(ReadingMode.Deferred) { ReadSymbols = true });
+			using var adef = AssemblyDefinition.ReadAssembly(path, new ReaderParameters(ReadingMode.Deferred) { ReadSymbols = true });
 
 			var type = ((object)pack).GetType();
 			var baseType = type.BaseType;
@@ -630,10 +630,11 @@ namespace PriroTia.Games.Packs.QATool
 					if (!IsRespondCall(ins[i])) continue;
 
 					var optr = BackUntil(ins[i], _ => _?.OpCode.Code == Code.Ldc_I4_0 || _?.OpCode.Code == Code.Ldc_I4_S);
-					// Ldc_I4_0 has no operand, so the null falls back to (sbyte)0. Ldc_I4_S
-					// carries an sbyte. Either value is read as the EffectStatus passed to
-					// Respond, and calls without a failure status are skipped.
-					if (!((EffectStatus)(sbyte)(optr.Operand ?? (sbyte)0)).IsFailure()) continue;
+					// Ldc_I4_0 has no operand, so the null falls back to (sbyte)0, as does a call
+					// with no such load before it. Ldc_I4_S carries an sbyte. Either value is read
+					// as the EffectStatus passed to Respond, and calls without a failure status are
+					// skipped.
+					if (!((EffectStatus)(sbyte)(optr?.Operand ?? (sbyte)0)).IsFailure()) continue;
 
 					var hasMessage = false;
 					// Walks forward from the status load to the Respond call. Any string literal
@@ -789,7 +790,7 @@ namespace PriroTia.Games.Packs.QATool
 					if (mRef.Resolve() is not IMemberDefinition mem) continue;
 					if (mem.CustomAttributes.All(attr => attr.AttributeType.FullName != typeof(ObsoleteAttribute).FullName)) continue;
 
-					if (localSuppressed || IsSuppressed(pack, mDef.Name, WarningType.CCPK3000))
+					if (localSuppressed || IsSuppressed(pack, mDef.Name, warning))
 					{
 						report.SuppressionCount++;
 					}
@@ -963,7 +964,7 @@ namespace PriroTia.Games.Packs.QATool
 					exitState &= nIResult;
 					if (res.marks.Contains(MARK_MIXED))
 						mixed = true;
-					else if (!firstRun && exitState != lastResult)
+					else if (!firstRun && nIResult != lastResult)
 						mixed = true;
 
 					return exitState;
@@ -1042,7 +1043,7 @@ namespace PriroTia.Games.Packs.QATool
 			while (tRef.DeclaringType != null)
 			{
 				tRef = tRef.DeclaringType;
-				tFullName = $"{tRef.Namespace}.{tRef.Name}+{tFullName}";
+				tFullName = $"{tRef.Namespace}.{tRef.Name}+{tFullName.TrimStart('.')}";
 			}
 			return tFullName;
 		}
@@ -1435,6 +1436,7 @@ namespace PriroTia.Games.Packs.QATool
 			public CodePath(CodeStep start)
 			{
 				this.start = new PathNode(this, start);
+				lookup.Add(start, this.start);
 				var steps = new HashSet<CodeStep>() { start };
 				breadcrumbs.Add(GetKey(start.method), steps);
 			}

@@ -65,7 +65,8 @@ namespace PriroTia.Games.Packs.QATool
                 // appended so the destination is treated as a directory below.
                 destPath = NormalizePath(Path.GetFullPath(options.DestPath.Trim('"'))) + Path.DirectorySeparatorChar;
 
-                // When validation fails, nothing is written and SUCCESS is still returned.
+                // When the pack can't be loaded or validated, nothing is written and
+                // ERROR_CANT_FIND_PACK is returned.
                 if (PackStandards.TryValidate(options.AsmPath, options.SrcPath, out var pack, out var report))
                 {
                     try
@@ -127,6 +128,8 @@ namespace PriroTia.Games.Packs.QATool
                         return RETURN.ERROR_EXCEPTION;
                     }
                 }
+                else
+                    return RETURN.ERROR_CANT_FIND_PACK;
 
                 return RETURN.SUCCESS;
             }

@@ -52,16 +52,39 @@ namespace PriroTia.Games.Packs.Other
 }
 ";
 
+		// A console pack whose StartEffect hands the request to a Helper that each test fills in.
+		private const string HELPER_PACK = @"using System;
+using ConnectorLib;
+using PriroTia.Common;
+
+namespace PriroTia.Games.Packs.HelperPack
+{
+    public class HelperPack : NESEffectPack
+    {
+        public HelperPack(UserRecord player, Func<PriroTiaBlock, bool> responseHandler, Action<object> statusUpdate)
+            : base(player, responseHandler, statusUpdate) { }
+
+        public override Game Game { get; } = new Game(""HelperPack"", ""Helper Pack"", ""NES"", ConnectorType.NESConnector);
+
+        public override EffectList Effects { get; } = new EffectList(new[] { new Effect(""Go"", ""go"") });
+
+        public override void StartEffect(EffectRequest request) => Helper(request);
+
+        /*HELPER*/
+    }
+}
+";
+
 		private static string NewFolder() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "qatool-" + Path.GetRandomFileName())).FullName;
 
 		private static int Run(params string[] args) => (int)typeof(Program).Assembly.EntryPoint.Invoke(null, new object[] { args });
 
-		private static string BuildBadPack(string folder)
+		private static string BuildBadPack(string folder, string source = BAD_PACK)
 		{
 			string src = Path.Combine(folder, "BadPack.cs");
-			File.WriteAllText(src, BAD_PACK);
+			File.WriteAllText(src, source);
 			var refs = ((string)AppContext.GetData("TRUSTED_PLATFORM_ASSEMBLIES")).Split(Path.PathSeparator).Select(p => MetadataReference.CreateFromFile(p));
-			var compilation = CSharpCompilation.Create("BadPack", new[] { CSharpSyntaxTree.ParseText(BAD_PACK, path: src, encoding: System.Text.Encoding.UTF8) }, refs,
+			var compilation = CSharpCompilation.Create("BadPack", new[] { CSharpSyntaxTree.ParseText(source, path: src, encoding: System.Text.Encoding.UTF8) }, refs,
 				new CSharpCompilationOptions(OutputKind.DynamicallyLinkedLibrary, optimizationLevel: OptimizationLevel.Release));
 			string dll = Path.Combine(folder, "BadPack.dll");
 			using (var pe = File.Create(dll))
@@ -126,6 +149,32 @@ namespace PriroTia.Games.Packs.Other
 			string byType = File.ReadAllText(Path.Combine(folder, "qa_master_report_by_type.txt"));
 			Assert.StartsWith("CCPK1001" + Environment.NewLine, byType);
 			Assert.Equal(2, byType.Split("2 Bad : CCPK4000: StartEffect:").Length - 1);
+			Directory.Delete(folder, true);
+		}
+
+		[Fact]
+		public void RespondWithAStatusFromAFieldStillGetsItsReport()
+		{
+			string folder = NewFolder();
+			string dll = BuildBadPack(folder, HELPER_PACK.Replace("/*HELPER*/",
+				"private EffectStatus status; private void Helper(EffectRequest request) => Respond(request, status);"));
+
+			Assert.Equal(0, Run("-a", dll));
+			Assert.StartsWith("QA Report for Helper Pack", File.ReadAllText(Path.Combine(folder, "BadPack.txt")));
+			Directory.Delete(folder, true);
+		}
+
+		[Fact]
+		public void HelperFailingOnItsBranchButRespondingOnFallThroughHasDifferingOutcomes()
+		{
+			string folder = NewFolder();
+			string dll = BuildBadPack(folder, HELPER_PACK.Replace("/*HELPER*/",
+				"private void Helper(EffectRequest request) { if (request.Code == \"go\") Respond(request, EffectStatus.Success); }"));
+
+			Assert.Equal(0, Run("-a", dll));
+			string report = File.ReadAllText(Path.Combine(folder, "BadPack.txt"));
+			Assert.Contains("CCPK6001: Helper has paths with differing outcomes", report);
+			Assert.DoesNotContain("CCPK6000", report);
 			Directory.Delete(folder, true);
 		}
 
