@@ -63,8 +63,8 @@ namespace PriroTia.Games.Packs.JSONTool
 					}
 				}
 
-				// A menu that fails to build still returns SUCCESS; the error is only logged.
-				return RETURN.SUCCESS;
+				// A menu that fails to build writes nothing; the error is logged.
+				return RETURN.ERROR_CANT_FIND_PACK;
 			}
 			catch (Exception ex)
 			{

@@ -59,6 +59,7 @@ namespace PriroTia.Games.Packs.JSONTool.Tests
         [Theory]
         [InlineData(null)]
         [InlineData("  ")]
+        [InlineData("/nonexistent/Nope.dll")]
         public void MissingSourceIsRejected(string src)
         {
             Assert.Equal(Program.RETURN.ERROR_CANT_FIND_PACK, Program.Main(new CmdOptions { SrcPath = src }));

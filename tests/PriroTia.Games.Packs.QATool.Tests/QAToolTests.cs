@@ -189,5 +189,11 @@ namespace PriroTia.Games.Packs.HelperPack
 			Assert.Equal(-1, rc);
 			Assert.Equal("Pack assembly path was null or blank.", error.Trim());
 		}
+
+		[Fact]
+		public void PackThatCannotBeLoadedIsAFailure()
+		{
+			Assert.Equal(-1, Run("-a", Path.Combine(NewFolder(), "Nope.dll")));
+		}
 	}
 }
