@@ -49,6 +49,9 @@ namespace PriroTia
 
         public List<CCQueue> QueuedEffects = new List<CCQueue>();
 
+        // Held by the listener thread and the game thread around ActiveTimedEffects and the stream writes.
+        private readonly object Sync = new object();
+
         public Connector(string ip, int port)
         {
             IP = ip;
@@ -188,7 +191,7 @@ namespace PriroTia
                 // Start the thread that makes the connection
                 ListenerThread = new Thread(Update);
                 // From here on, the listener thread and whatever calls PauseEffects and
-                // ResumeEffects use the same lists and stream.
+                // ResumeEffects use the same list and stream, each under Sync.
                 ListenerThread.Start();
             }
             catch (Exception ex)
@@ -216,7 +219,8 @@ namespace PriroTia
             // Cleared first so a second call returns early and the listener loop stops.
             IsRunning = false;
             // Nothing can be reported any more, so Pause/ResumeEffects must not write to the closed stream.
-            ActiveTimedEffects.Clear();
+            lock (Sync)
+                ActiveTimedEffects.Clear();
 
             if (Stream != null)
             {
@@ -238,8 +242,11 @@ namespace PriroTia
             Buffer.BlockCopy(data, 0, dataToSend, 0, data.Length);
             dataToSend[data.Length] = 0;
 
-            Stream.Write(dataToSend, 0, dataToSend.Length);
-            Stream.Flush();
+            lock (Sync)
+            {
+                Stream.Write(dataToSend, 0, dataToSend.Length);
+                Stream.Flush();
+            }
         }
 
         /// <summary>
@@ -247,30 +254,36 @@ namespace PriroTia
         /// </summary>
         public void PauseEffects()
         {
-            foreach (CCTimedResponse timedResponse in ActiveTimedEffects)
+            lock (Sync)
             {
-                timedResponse.Pause();
-                string response = JsonConvert.SerializeObject(timedResponse);
-                Logger.InfoLog(response);
+                foreach (CCTimedResponse timedResponse in ActiveTimedEffects)
+                {
+                    timedResponse.Pause();
+                    string response = JsonConvert.SerializeObject(timedResponse);
+                    Logger.InfoLog(response);
 
-                Send(response);
+                    Send(response);
+                }
             }
         }
 
         public void ResumeEffects()
         {
-            foreach (CCTimedResponse timedResponse in ActiveTimedEffects)
+            lock (Sync)
             {
-                timedResponse.Resume();
-                string response = JsonConvert.SerializeObject(timedResponse);
-                Logger.InfoLog(response);
+                foreach (CCTimedResponse timedResponse in ActiveTimedEffects)
+                {
+                    timedResponse.Resume();
+                    string response = JsonConvert.SerializeObject(timedResponse);
+                    Logger.InfoLog(response);
 
-                Send(response);
+                    Send(response);
+                }
             }
         }
 
         /// <summary>
-        /// Listener loop: finishes timed effects, retries the queue, then handles one read from the
+        /// Listener loop: finishes timed effects, retries the queue, then handles one message from the
         /// app, repeating until IsRunning is false.
         /// </summary>
         private void Update()
@@ -284,29 +297,34 @@ namespace PriroTia
             try
             {
                 byte[] data = new byte[1024];
+                // What has been read but not yet handled: whole messages and a partial one at the end.
+                string pending = "";
                 while (IsRunning)
                 {
                     // Check Running Timed Responses
-                    for(int i = 0; i < ActiveTimedEffects.Count; i++)
+                    lock (Sync)
                     {
-                        CCTimedResponse ccTimedResponse = ActiveTimedEffects[i];
-
-                        // A paused effect (status 6) is skipped here; it is checked again once it is
-                        // Running or Resumed.
-                        if ((ccTimedResponse.status == (int)Status.Running || ccTimedResponse.status == (int)Status.Resumed) && ccTimedResponse.CheckFinished())
+                        for(int i = 0; i < ActiveTimedEffects.Count; i++)
                         {
-                            // The callback runs before the report is sent, so the scale is already
-                            // restored when the app learns it finished.
-                            ccTimedResponse.onFinished?.Invoke();
+                            CCTimedResponse ccTimedResponse = ActiveTimedEffects[i];
 
-                            string responseJson = JsonConvert.SerializeObject(ccTimedResponse);
-                            Logger.InfoLog(responseJson);
+                            // A paused effect (status 6) is skipped here; it is checked again once it is
+                            // Running or Resumed.
+                            if ((ccTimedResponse.status == (int)Status.Running || ccTimedResponse.status == (int)Status.Resumed) && ccTimedResponse.CheckFinished())
+                            {
+                                // The callback runs before the report is sent, so the scale is already
+                                // restored when the app learns it finished.
+                                ccTimedResponse.onFinished?.Invoke();
 
-                            Send(responseJson);
+                                string responseJson = JsonConvert.SerializeObject(ccTimedResponse);
+                                Logger.InfoLog(responseJson);
 
-                            // Removed while iterating forward, so the entry after it is skipped
-                            // this pass and checked on the next one.
-                            ActiveTimedEffects.Remove(ccTimedResponse);
+                                Send(responseJson);
+
+                                // Removed while iterating forward, so the entry after it is skipped
+                                // this pass and checked on the next one.
+                                ActiveTimedEffects.Remove(ccTimedResponse);
+                            }
                         }
                     }
 
@@ -335,14 +353,19 @@ namespace PriroTia
                         }
                     }
 
-                    // Check for anything sent from the app
-                    if (Stream.DataAvailable)
+                    // Check for anything sent from the app, or a whole message left from an earlier read
+                    if (Stream.DataAvailable || pending.Contains('\0'))
                     {
                         // Get the data passed in
-                        int bytes = Stream.Read(data, 0, data.Length);
-                        if (bytes > 0)
+                        int bytes = Stream.DataAvailable ? Stream.Read(data, 0, data.Length) : 0;
+                        pending += Encoding.ASCII.GetString(data, 0, bytes);
+                        // Each message ends in a zero byte; one is handled per pass, and a partial one
+                        // waits for the rest.
+                        int end = pending.IndexOf('\0');
+                        if (end >= 0)
                         {
-                            string response = Encoding.ASCII.GetString(data, 0, bytes);
+                            string response = pending.Substring(0, end);
+                            pending = pending.Substring(end + 1);
                             Logger.DebugLog(response);
 
                             // we convert the JSON Object that is sent by the app into a C# object
@@ -368,8 +391,8 @@ namespace PriroTia
 
                                 if (result != null)
                                 {
-                                    // Acquire our response and call the effect with the Id
-                                    responseResult = Effects[result.ToObject<string>()]?.Invoke(id);
+                                    // Acquire our response and call the effect with the Id; an unknown code fails
+                                    responseResult = Effects.TryGetValue(result.ToObject<string>(), out var effect) ? effect(id) : new CCResponse(id, 0, (int)Status.Failure);
 
                                     if (responseResult != null)
                                     {
@@ -412,7 +435,8 @@ namespace PriroTia
                                         {
                                             CCTimedResponse ccTimedResponse = responseResult as CCTimedResponse;
                                             // Tracked so the loop can finish it and send Finished.
-                                            ActiveTimedEffects.Add(ccTimedResponse);
+                                            lock (Sync)
+                                                ActiveTimedEffects.Add(ccTimedResponse);
                                             ccResponseResult = JsonConvert.SerializeObject(ccTimedResponse);
                                         }
                                         else
@@ -428,9 +452,9 @@ namespace PriroTia
                                 }
                                 else
                                 {
-                                    // A message without a code ends the listener thread without
-                                    // shutting down the connection.
-                                    return;
+                                    // A message without a code, such as a keep-alive, gets no reply and
+                                    // the loop goes on.
+                                    continue;
                                 }
                             }
                         }

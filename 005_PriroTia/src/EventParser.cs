@@ -19,7 +19,7 @@ namespace PriroTia
         private static readonly Regex Comment = new Regex(@"^\s*//.*", RegexOptions.Multiline | RegexOptions.Compiled);
         /// <summary>
         /// SetSpawner(time, enemy[, density][, tickRate]); the last two groups are optional in the
-        /// pattern.
+        /// pattern, and a missing one gives density 1 or a tick rate of 1020 (about one second).
         /// </summary>
         private static readonly Regex SetSpawnerRegex = new Regex(@"SetSpawner\((\d+),\s*(\w+)(?:,\s*(\d+))?(?:,\s*(\d+))?\);", RegexOptions.Compiled);
         private static readonly Regex ClearEnemyRegex = new Regex(@"ClearSpawner\(\s*(\d+)\s*\);", RegexOptions.Compiled);
@@ -58,10 +58,8 @@ namespace PriroTia
                     {
                         int timestamp = int.Parse(match.Groups[1].Value);
                         string enemyString = match.Groups[2].Value;
-                        // int.Parse throws on an empty optional group, so a SetSpawner without
-                        // density and tick rate makes the file fail to parse.
-                        int density = int.Parse(match.Groups[3].Value);
-                        int tickRate = int.Parse(match.Groups[4].Value);
+                        int density = match.Groups[3].Success ? int.Parse(match.Groups[3].Value) : 1;
+                        int tickRate = match.Groups[4].Success ? int.Parse(match.Groups[4].Value) : 1020;
                         result.Add(CreateSpawnerEvent(timestamp, enemyString, density, tickRate));
                         continue;
                     }

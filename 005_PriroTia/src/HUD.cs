@@ -347,7 +347,7 @@ namespace PriroTia
                 if (Manager.HasState(GameState.LevelUp))
                     rect.Width = tex.Width - 27; // Little workaround for leveled up/not leveled up.
                 else
-                    rect.Width = (int)MathF.Ceiling(tex.Width * ((float)Manager.Player.XP - Manager.Player.PrevNeededXP) / ((float)Manager.Player.NeededXP - Manager.Player.PrevNeededXP));
+                    rect.Width = (int)MathF.Ceiling((tex.Width - 27) * ((float)Manager.Player.XP - Manager.Player.PrevNeededXP) / ((float)Manager.Player.NeededXP - Manager.Player.PrevNeededXP));
 
                 Graphics.Draw(spriteBatch, tex, new Vector2(xpPos.X + 7, xpPos.Y), rect, 0, Vector2.Zero, new Vector2(iconScale), SpriteEffects.None, Color.White, 0);
 
@@ -457,7 +457,8 @@ namespace PriroTia
         }
         public static void ShowLevelUp()
         {
-            // Viewer effects are held while the player chooses; FinishLevelUp resumes them.
+            // Viewer effects are held while the player chooses; FinishLevelUp resumes them, or the
+            // end below when nothing is offered.
             Manager.Connector.PauseEffects();
             BubbleAnimTimer = 0f;
             Selected = "";
@@ -482,6 +483,7 @@ namespace PriroTia
 
             if (doContinue)
             {
+                Manager.Connector.ResumeEffects();
                 SetDimmer(0.0f, 7);
                 Manager.UnsetState(GameState.LevelUp);
             }

@@ -298,8 +298,9 @@ namespace PriroTia
                     if (Events[i].Timestamp <= Ticks)
                     {
                         Events[i].Fire();
-                        // remove event
+                        // remove event; the index steps back so the next event is checked this tick too
                         Events.Remove(Events[i]);
+                        i--;
                     }
                 }
             }

@@ -79,8 +79,12 @@ public class World
     {
         Alpha = 1f;
 
+        // An immediate switch also drops a fade still in progress, so it cannot replace the texture later.
         if (immediate)
+        {
             Texture = texture;
+            NextTexture = null;
+        }
         else
         {
             NextTexture = texture;

@@ -58,6 +58,45 @@ namespace PriroTia.Tests
             Assert.Equal(31, Manager.Entities.OfType<Enemy>().Count());
         }
 
+        // Fault: an unknown code threw in the listener and closed the link instead of answering Failure.
+        [Fact]
+        public void UnknownCode_AnswersFailure_LinkStays()
+        {
+            TestGame.Init();
+            using App app = new App();
+            app.Connect();
+
+            Assert.Equal(1, (int)app.Send("wasp")["status"]);
+            Assert.Equal(253, (int)app.Send(null)["status"]);
+        }
+
+        // Fault: a message without a code, such as a keep-alive, ended the listener, so nothing after it was answered.
+        [Fact]
+        public void MessageWithoutCode_IsSkipped()
+        {
+            TestGame.Init();
+            using App app = new App();
+            app.Connect();
+
+            app.Write("{\"id\":99,\"type\":255}\0");
+            Assert.Equal(4, (int)app.Send("spawn_flys")["status"]);
+        }
+
+        // Fault: each read was parsed as one message, so messages sharing a read, or one split over two, were lost.
+        [Fact]
+        public void Messages_AreSplitOnTheZeroByte()
+        {
+            TestGame.Init();
+            using App app = new App();
+            app.Connect();
+
+            app.Write("{\"id\":7,\"type\":253}\0{\"id\":8,\"type\":253}\0{\"id\":9,");
+            Assert.Equal(7, (int)app.Read()["id"]);
+            Assert.Equal(8, (int)app.Read()["id"]);
+            app.Write("\"type\":253}\0");
+            Assert.Equal(9, (int)app.Read()["id"]);
+        }
+
         // G3: a timed effect reports Running, then Finished after 5 s, and undoes its change.
         [Fact]
         public void TimedEffect_RunsThenFinishes()

@@ -1,5 +1,9 @@
+using System;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
 using PriroTia.Entities;
 using PriroTia.Entities.Enemies;
 using PriroTia.Events;
@@ -14,8 +18,8 @@ namespace PriroTia.Tests
         public void MoonLevel_EventsFireAndSpawnersSpawn()
         {
             TestGame.StartLevel();
-            // The background at 0 fired in LoadLevel; each fired event holds the next back one tick.
-            Assert.Equal(7, Manager.Events.Count);
+            // The background and the spawner at 0 fired in LoadLevel; events due on the same tick fire together.
+            Assert.Equal(6, Manager.Events.Count);
             Manager.DoTick(TestGame.Frame());
             SpawnerEvent flies = Assert.Single(Manager.Spawners);
             Assert.Equal((EnemyType.Fly, 1, 2040d), (flies.Enemy, flies.Density, flies.TickRate));
@@ -25,8 +29,7 @@ namespace PriroTia.Tests
             Assert.Single(Manager.Entities.OfType<Fly>());
 
             Manager.Ticks = 180000;
-            for (int i = 0; i < 2; i++)
-                Manager.DoTick(TestGame.Frame(0));
+            Manager.DoTick(TestGame.Frame(0));
             Assert.Equal(new[] { EnemyType.Fly, EnemyType.BotFly, EnemyType.BombSpider }, Manager.Spawners.Select(s => s.Enemy));
             Assert.Equal(0.6f, Manager.World.ToBrightness);
 
@@ -39,9 +42,25 @@ namespace PriroTia.Tests
             Assert.Single(Manager.Entities.OfType<BossFly>());
         }
 
+        // Fault: an immediate background switch during a fade was overwritten by the fade's texture when it ended.
+        [Fact]
+        public void ImmediateBackground_DuringAFade_Stays()
+        {
+            World world = new World();
+            Texture2D fading = (Texture2D)RuntimeHelpers.GetUninitializedObject(typeof(Texture2D));
+            Texture2D now = (Texture2D)RuntimeHelpers.GetUninitializedObject(typeof(Texture2D));
+            GC.SuppressFinalize(fading);
+            GC.SuppressFinalize(now);
+
+            world.SetNextTexture(fading, 1f);
+            world.SetNextTexture(now, immediate: true);
+            world.Update(TestGame.Frame(10));
+            Assert.Same(now, typeof(World).GetField("Texture", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(world));
+        }
+
         [Theory]
         [InlineData("SetSpawner(0, botfly, 2, 17);", 1)]
-        [InlineData("SetSpawner(0, Fly);", -1)]
+        [InlineData("SetSpawner(0, Fly);", 1)]
         [InlineData("SetPlayerSpeedScale(0, 2);", 0)]
         [InlineData("// SetSpawner(0, Fly, 1, 17);", 0)]
         public void EventFile_ParsingRules(string line, int count)
@@ -99,6 +118,25 @@ namespace PriroTia.Tests
             Assert.NotNull(player.FindItem(pick));
         }
 
+        // Fault: stinger clones shared one hit list, so firing another let the first strike the same enemy again.
+        [Fact]
+        public void Stinger_FiringAnother_FirstDoesNotHitAgain()
+        {
+            TestGame.StartLevel();
+            BossFly boss = new BossFly();
+            boss.SetPosition(Manager.Player.Position + new Vector2(300, 0));
+            Manager.Entities.Add(boss);
+            Projectile first = Manager.ProjectileType["stinger"].Clone();
+            first.SetAttributes(Manager.Player, null, boss.Position, Vector2.Zero, 0, 0, 5, 0);
+
+            first.Update(TestGame.Frame());
+            float health = boss.Health;
+            Assert.True(health < boss.MaxHealth);
+            Manager.ProjectileType["stinger"].Clone();
+            first.Update(TestGame.Frame());
+            Assert.Equal(health, boss.Health);
+        }
+
         // Fault: Quit from the pause menu while dead left Dead set, so the next run started dead.
         [Fact]
         public void QuitWhileDead_NextRunStartsAlive()
@@ -134,6 +172,23 @@ namespace PriroTia.Tests
 
             Assert.Equal(7, (int)app.Read()["status"]);
             Assert.True(Manager.HasState(GameState.Menu));
+        }
+
+        // Fault: a level-up with nothing to offer ended at once but left the timed effects paused.
+        [Fact]
+        public void LevelUpWithNothingOffered_ResumesTimedEffects()
+        {
+            TestGame.Init();
+            using App app = new App();
+            app.Connect();
+            TestGame.StartLevel();
+            Assert.Equal(5, (int)app.Send("enemies_speed_up")["status"]);
+            Manager.NextItems.Clear();
+            Manager.NextItems.AddRange(Enumerable.Repeat(Manager.FindItem("null"), 3));
+
+            HUD.ShowLevelUp();
+            Assert.Equal(6, (int)app.Read()["status"]);
+            Assert.Equal(7, (int)app.Read()["status"]);
         }
     }
 }

@@ -81,9 +81,15 @@ namespace PriroTia.Tests
         {
             Id++;
             string request = code == null ? "{\"id\":" + Id + ",\"type\":253}" : "{\"id\":" + Id + ",\"type\":1,\"code\":\"" + code + "\"}";
-            byte[] data = Encoding.ASCII.GetBytes(request + "\0");
-            Stream.Write(data, 0, data.Length);
+            Write(request + "\0");
             return Read();
+        }
+
+        // Bytes as given, so a test chooses where the zero bytes fall.
+        public void Write(string text)
+        {
+            byte[] data = Encoding.ASCII.GetBytes(text);
+            Stream.Write(data, 0, data.Length);
         }
 
         // One zero-terminated reply; null when the game closed the link.

@@ -141,10 +141,10 @@ public class Projectile : Entity
 
     public Projectile Clone()
     {
-        // The hit list is cleared first because MemberwiseClone copies the list reference, so the
-        // clone and this projectile share one list.
-        EntitiesHit.Clear();
+        // MemberwiseClone copies the list reference, so the clone gets a hit list of its own.
+        Projectile projectile = (Projectile)MemberwiseClone();
+        projectile.EntitiesHit = new List<Entity>();
 
-        return (Projectile)MemberwiseClone();
+        return projectile;
     }
 }

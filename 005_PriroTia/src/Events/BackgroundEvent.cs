@@ -11,6 +11,7 @@ public class BackgroundEvent : EventTick
     {
         Background = background;
         Rate = rate;
+        Scale = scale;
         Immediate = immediate;
     }
 

@@ -66,7 +66,7 @@ public class BombSpider : Enemy
 
             if (HitTime > 0)
             {
-                rect.X = SpriteSize * 2;
+                rect.X = SpriteSize * 3;
             }
             else
             {
