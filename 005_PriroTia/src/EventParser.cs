@@ -19,7 +19,7 @@ namespace PriroTia
         private static readonly Regex Comment = new Regex(@"^\s*//.*", RegexOptions.Multiline | RegexOptions.Compiled);
         /// <summary>
         /// SetSpawner(time, enemy[, density][, tickRate]); the last two groups are optional in the
-        /// pattern, and a missing one gives density 1 or a tick rate of 1020 (about one second).
+        /// pattern, and a missing one gives density 1 or a tick rate of 0 (a spawn on every tick).
         /// </summary>
         private static readonly Regex SetSpawnerRegex = new Regex(@"SetSpawner\((\d+),\s*(\w+)(?:,\s*(\d+))?(?:,\s*(\d+))?\);", RegexOptions.Compiled);
         private static readonly Regex ClearEnemyRegex = new Regex(@"ClearSpawner\(\s*(\d+)\s*\);", RegexOptions.Compiled);

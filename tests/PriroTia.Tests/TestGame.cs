@@ -38,6 +38,9 @@ namespace PriroTia.Tests
         {
             Init();
             Manager.Connector ??= new Connector("127.0.0.1", 0);
+            // The menu is reached through UnloadLevel (Give Up, Quit), which clears what the last level left.
+            if (Manager.Player != null)
+                Manager.UnloadLevel();
             Manager.LoadLevel("moon");
             Manager.UnsetState(GameState.Menu);
             Manager.SetState(GameState.InGame);
