@@ -16,15 +16,15 @@ namespace PriroTia.Games.Packs.QATool.Analyzers
         public override void Initialize(AnalysisContext context)
         {
             base.Initialize(context);
-            context.RegisterSyntaxNodeAction(AnalyzeObjectCreation, SyntaxKind.ObjectCreationExpression);
+            context.RegisterSyntaxNodeAction(AnalyzeObjectCreation, SyntaxKind.ObjectCreationExpression, SyntaxKind.ImplicitObjectCreationExpression);
         }
 
         private void AnalyzeObjectCreation(SyntaxNodeAnalysisContext context)
         {
-            if (context.Node is not ObjectCreationExpressionSyntax objCreation)
+            if (context.Node is not BaseObjectCreationExpressionSyntax objCreation)
                 return;
 
-            if (!objCreation.Type.ToString().EndsWith("Random"))
+            if (objCreation is ObjectCreationExpressionSyntax { Type: var typeSyntax } && !typeSyntax.ToString().EndsWith("Random"))
                 return;
 
             if (IsInGeneratedFile(objCreation.SyntaxTree, context.CancellationToken))

@@ -101,12 +101,12 @@ namespace PriroTia.Games.Packs.QATool.Analyzers
 
         /// <summary>
         /// Only the creation expression changes. The declaration and its type stay, so "Random r =
-        /// new Random();" becomes "Random r = RNG;".
+        /// new Random();" becomes "Random r = RNG;", or "this.RNG" where the member names RNG too.
         /// </summary>
         private static Task<Document> ReplaceWithRngAsync(Document document, SyntaxNode root, ObjectCreationExpressionSyntax creation)
         {
             // Copying trivia keeps the comments and spacing that surrounded the creation.
-            SyntaxNode newExpression = SyntaxFactory.IdentifierName("RNG").WithTriviaFrom(creation);
+            SyntaxNode newExpression = CreateRngExpression(HasRngNameConflict(creation.FirstAncestorOrSelf<MemberDeclarationSyntax>(), null)).WithTriviaFrom(creation);
             SyntaxNode newRoot = root.ReplaceNode(creation, newExpression);
             return Task.FromResult(document.WithSyntaxRoot(newRoot));
         }
@@ -126,7 +126,7 @@ namespace PriroTia.Games.Packs.QATool.Analyzers
                 return Task.FromResult(document);
             }
 
-            bool nameConflict = HasRngNameConflict(block, localDecl);
+            bool nameConflict = HasRngNameConflict(block.FirstAncestorOrSelf<MemberDeclarationSyntax>(), localDecl);
 
             // Uses are matched by name text only, in statements after the declaration within the
             // same block. A nested local or lambda parameter with the same name is rewritten too.
@@ -170,9 +170,9 @@ namespace PriroTia.Games.Packs.QATool.Analyzers
 
             // Exterior trivia is kept, so comments above the removed declaration are not lost.
             newRoot = newRoot.RemoveNode(newRoot.GetCurrentNode(localDecl), SyntaxRemoveOptions.KeepExteriorTrivia);
-            // This runs after every replacement. When there is no conflict it strips "this." from
-            // RNG, and it also turns "RNG?.X" into "RNG.X".
-            newRoot = NormalizeRngUsage(newRoot, nameConflict);
+            // This runs after every replacement. When nothing in the file is named RNG it strips
+            // "this." from RNG, and it also turns "RNG?.X" into "RNG.X".
+            newRoot = NormalizeRngUsage(newRoot, HasRngNameConflict(newRoot, null));
 
             return Task.FromResult(document.WithSyntaxRoot(newRoot));
         }
@@ -219,7 +219,7 @@ namespace PriroTia.Games.Packs.QATool.Analyzers
             }
 
             newRoot = newRoot.RemoveNode(newRoot.GetCurrentNode(fieldStatement), SyntaxRemoveOptions.KeepExteriorTrivia);
-            newRoot = NormalizeRngUsage(newRoot, nameConflict);
+            newRoot = NormalizeRngUsage(newRoot, HasRngNameConflict(newRoot, null));
 
             return Task.FromResult(document.WithSyntaxRoot(newRoot));
         }
@@ -421,7 +421,7 @@ namespace PriroTia.Games.Packs.QATool.Analyzers
                         return false;
                     }
 
-                    bool nameConflict = HasRngNameConflict(block, localDecl);
+                    bool nameConflict = HasRngNameConflict(block.FirstAncestorOrSelf<MemberDeclarationSyntax>(), localDecl);
 
                     // replace later uses of the local
                     List<IdentifierNameSyntax> identifierUses = block.Statements
@@ -571,9 +571,9 @@ namespace PriroTia.Games.Packs.QATool.Analyzers
                     }
                 }
 
-                // The same three shapes are handled when the receiver is a member access ending in
-                // RNG, such as "this.RNG?.Next()".
-                if (node.Expression is MemberAccessExpressionSyntax ma && ma.Name is IdentifierNameSyntax mi && mi.Identifier.Text == "RNG")
+                // The same three shapes are handled when the receiver is "this.RNG", such as
+                // "this.RNG?.Next()"; another object's RNG keeps its null check.
+                if (node.Expression is MemberAccessExpressionSyntax ma && ma.Expression is ThisExpressionSyntax && ma.Name is IdentifierNameSyntax mi && mi.Identifier.Text == "RNG")
                 {
                     if (node.WhenNotNull is MemberBindingExpressionSyntax mb2)
                     {

@@ -27,9 +27,10 @@ namespace PriroTia.Games.Packs.QATool.Analyzers
             if (root == null) return;
             var diagnostic = context.Diagnostics[0];
             var span = diagnostic.Location.SourceSpan;
-            // The diagnostic is reported on the whole creation expression, so the outer node is
-            // taken and must itself be the creation.
-            var node = root.FindNode(span, getInnermostNodeForTie: false);
+            // The diagnostic is reported on the whole creation expression, so the inner node is
+            // taken (an argument holding only the creation has the same span) and must itself be
+            // the creation.
+            var node = root.FindNode(span, getInnermostNodeForTie: true);
             var objectCreation = node as BaseObjectCreationExpressionSyntax;
             if (objectCreation == null) return;
             context.RegisterCodeFix(

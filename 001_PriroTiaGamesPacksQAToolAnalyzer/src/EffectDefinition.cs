@@ -10,8 +10,8 @@ using Microsoft.CodeAnalysis.Diagnostics;
 namespace PriroTia.Games.Packs.QATool.Analyzers
 {
     /// <summary>
-    /// Checks every Effect creation inside a type's members for alignment, ID format, duration
-    /// naming and duplicate IDs within that type.
+    /// Checks every Effect creation inside a type's members, other than its nested types, for
+    /// alignment, ID format, duration naming and duplicate IDs within that type.
     /// </summary>
     [DiagnosticAnalyzer(LanguageNames.CSharp)]
     public class EffectDefinition : PriroTiaAnalyzerBase
@@ -39,7 +39,7 @@ namespace PriroTia.Games.Packs.QATool.Analyzers
             foreach (var syntaxRef in namedType.DeclaringSyntaxReferences)
             {
                 if (syntaxRef.GetSyntax(context.CancellationToken) is not TypeDeclarationSyntax typeDecl) continue;
-                var creations = typeDecl.Members
+                var creations = typeDecl.Members.Where(m => m is not TypeDeclarationSyntax)
                     .SelectMany(m => m.DescendantNodes())
                     .Where(n => n is ObjectCreationExpressionSyntax || n is ImplicitObjectCreationExpressionSyntax);
 

@@ -69,6 +69,10 @@ namespace PriroTia.Games.Packs.QATool.Analyzers
                     var returnStatement = getter.Body.Statements.OfType<ReturnStatementSyntax>().FirstOrDefault();
                     CheckExpression(context, returnStatement?.Expression);
                 }
+                else if (getter?.ExpressionBody != null)
+                {
+                    CheckExpression(context, getter.ExpressionBody.Expression);
+                }
             }
         }
 
@@ -79,16 +83,16 @@ namespace PriroTia.Games.Packs.QATool.Analyzers
                 // empty object creation
                 case ObjectCreationExpressionSyntax ex:
                     // A creation with no argument list gives null here, which is not 0, so it is
-                    // not reported.
-                    if (ex.ArgumentList?.Arguments.Count == 0)
+                    // not reported; nor is one whose initializer adds entries.
+                    if (ex.ArgumentList?.Arguments.Count == 0 && !(ex.Initializer?.Expressions.Count > 0))
                         break;
                     return;
 
                 // new ROM[0] { }
                 case ArrayCreationExpressionSyntax ex:
                     // This compares the size text, so only a literal 0 counts; a constant or
-                    // expression that evaluates to zero passes.
-                    if (ex.Type.RankSpecifiers.Any(r => r.Sizes.Any(s => s.ToString() == "0")))
+                    // expression that evaluates to zero passes. An empty initializer counts too.
+                    if (ex.Type.RankSpecifiers.Any(r => r.Sizes.Any(s => s.ToString() == "0")) || ex.Initializer?.Expressions.Count == 0)
                         break;
                     return;
 

@@ -59,14 +59,15 @@ namespace PriroTia.Games.Packs.QATool.Analyzers
             if (gameProp is not null && gameProp.DeclaringSyntaxReferences.Length > 0)
             {
                 // Only an initializer of the form "new Game(...)" or target-typed "new(...)" is
-                // recognised. An expression-bodied or getter-based property yields no ID.
+                // recognised. An expression-bodied or getter-based property yields no ID. The
+                // property may sit in another file of a partial class, so that tree's model is used.
                 if (await gameProp.DeclaringSyntaxReferences[0].GetSyntaxAsync(context.CancellationToken) is
                     PropertyDeclarationSyntax { Initializer.Value: BaseObjectCreationExpressionSyntax creation } &&
-                    semanticModel.GetSymbolInfo(creation, context.CancellationToken).Symbol is IMethodSymbol ctor &&
+                    semanticModel.Compilation.GetSemanticModel(creation.SyntaxTree).GetSymbolInfo(creation, context.CancellationToken).Symbol is IMethodSymbol ctor &&
                     GetNamedParameter(creation, ctor, "id") is { } idArg)
                 {
                     gameIDArgNode = idArg;
-                    var val = semanticModel.GetConstantValue(idArg.Expression, context.CancellationToken);
+                    var val = semanticModel.Compilation.GetSemanticModel(creation.SyntaxTree).GetConstantValue(idArg.Expression, context.CancellationToken);
                     if (val.HasValue && val.Value is string s) currentGameID = s;
                 }
             }
@@ -176,6 +177,9 @@ namespace PriroTia.Games.Packs.QATool.Analyzers
 
         private static async Task<Document> ChangeGameIDAsync(Document document, ArgumentSyntax gameIDArg, string newValue, CancellationToken ct)
         {
+            // The ID is written in the file that holds it, which for a partial class may be
+            // another file of the project.
+            document = document.Project.GetDocument(gameIDArg.SyntaxTree)!;
             var root = await document.GetSyntaxRootAsync(ct).ConfigureAwait(false);
             if (root == null) return document;
             // SyntaxFactory.Literal escapes the value, so the written token is a correctly quoted
@@ -207,10 +211,11 @@ namespace PriroTia.Games.Packs.QATool.Analyzers
         private static async Task<Solution> ApplyUnifiedAsync(Document document, INamedTypeSymbol typeSymbol,
             ClassDeclarationSyntax classDecl, ArgumentSyntax gameIDArg, BaseNamespaceDeclarationSyntax? nsDecl, string unified, CancellationToken ct)
         {
-            // Order matters. The ID and namespace edits are plain syntax replacements on one
-            // document. The solution-wide rename runs last, so its result carries both earlier
-            // edits.
+            // Order matters. The ID and namespace edits are plain syntax replacements, the ID in
+            // its own file and the namespace in this document. The solution-wide rename runs last,
+            // so its result carries both earlier edits.
             var doc = await ChangeGameIDAsync(document, gameIDArg, unified, ct).ConfigureAwait(false);
+            doc = doc.Project.GetDocument(document.Id)!;
             if (nsDecl != null)
             {
                 var updatedRoot = await doc.GetSyntaxRootAsync(ct).ConfigureAwait(false);

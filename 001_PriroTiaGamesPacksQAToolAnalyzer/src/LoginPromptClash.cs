@@ -126,7 +126,8 @@ namespace PriroTia.Games.Packs.QATool.Analyzers
 					break;
 				}
 
-				if (syntax is FieldDeclarationSyntax fieldDecl)
+				// A field's declaring syntax is its variable declarator inside the field declaration.
+				if (syntax is VariableDeclaratorSyntax { Parent.Parent: FieldDeclarationSyntax fieldDecl })
 				{
 					// One field declaration may declare several variables, so only the LoginPrompt
 					// declarator's initializer is checked.

@@ -112,6 +112,9 @@ public class UncachedAddressChainAOB : PriroTiaAnalyzerBase
             // Offset to Cache, so the whole chain is judged as one.
             while (parentChainOperation.Parent is IInvocationOperation pInv && pInv.Instance == parentChainOperation)
                 parentChainOperation = pInv;
+            // The chain is judged once, when the top call itself is analyzed.
+            if (parentChainOperation != invocationOperation)
+                return;
 
             IOperation topOp = parentChainOperation;
             // Conversions and parentheses are skipped so a cast result still counts as stored.

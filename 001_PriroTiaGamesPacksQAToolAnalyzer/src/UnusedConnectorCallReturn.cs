@@ -40,9 +40,10 @@ namespace PriroTia.Games.Packs.QATool.Analyzers
             {
                 return;
             }
-            // The whole parent chain is walked, so a call nested anywhere inside, say, an argument
-            // or a condition counts as used; only a call with no such ancestor is reported.
-            for (var parent = invocation.Parent; parent != null; parent = parent.Parent)
+            // The parent chain is walked up to the enclosing expression statement, so a call nested
+            // inside, say, an argument or a condition counts as used; a call whose value the
+            // statement drops, even in an if body or a lambda, is reported.
+            for (var parent = invocation.Parent; parent != null && parent.Kind != OperationKind.ExpressionStatement; parent = parent.Parent)
             {
                 switch (parent.Kind)
                 {

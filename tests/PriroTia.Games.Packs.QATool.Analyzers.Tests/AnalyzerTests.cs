@@ -218,14 +218,40 @@ namespace PriroTia.Games.Packs.QATool.Analyzers.Tests
 
         private const string START = "public override void StartEffect(EffectRequest request) => Respond(request, EffectStatus.Success);";
 
+        private const string EFFECTS = "public override EffectList Effects => new EffectList(new Effect[0]);\n";
+
+        [Theory]
+        [InlineData("EmptyROMTable", "SNESEffectPack", EFFECTS + START + "\npublic override ROMTable ROMTable => new ROMTable() { Entries = { new ROMInfo(\"Demo (USA)\", null, \"0123\") } };", "")]
+        [InlineData("EmptyROMTable", "SNESEffectPack", EFFECTS + START + "\npublic new ROMInfo[] ROMTable => new ROMInfo[] { };", "CCPK1008")]
+        [InlineData("LoginPromptClash", "SimpleTCPPack<ConnectorBase>", EFFECTS + START + "\npublic new LoginPromptType LoginPrompt = LoginPromptType.Host;\npublic override string Host => \"localhost\";", "CCPK1004 CCPK1004 CCPK1004")]
+        [InlineData("UnusedConnectorCallReturn", "SNESEffectPack", EFFECTS + "public override void StartEffect(EffectRequest request) { if (request != null) Connector.Write8(0x7E0010, 1); Respond(request, EffectStatus.Success); }", "CCPK4000")]
+        [InlineData("EffectDefinition", "SNESEffectPack", EFFECTS + START + "\nprivate class Inner { public Effect Ice = new Effect(\"Ice\", \"ice\"); }", "CCPK2002")]
+        public async Task Analyzer_ReportsExactlyTheFaultsOfThePack(string analyzer, string baseType, string members, string expected)
+        {
+            var ids = (await Analyze(Pack(baseType, members), Analyzer(analyzer))).Select(d => d.Id);
+            Assert.Equal(expected.Split(' ', StringSplitOptions.RemoveEmptyEntries), ids);
+        }
+
         public static IEnumerable<object[]> Fixes => new[]
         {
             new object[] { "CreatesNewSystemRandom", "CreatesNewSystemRandom", "Use RNG property (remove local variable)", "SNESEffectPack",
                 "public override EffectList Effects => new EffectList(new Effect[0]);\npublic override void StartEffect(EffectRequest request) { var rng = new Random(); Respond(request, EffectStatus.Success, rng.Next(3).ToString()); }",
                 "public override EffectList Effects => new EffectList(new Effect[0]);\npublic override void StartEffect(EffectRequest request) { Respond(request, EffectStatus.Success, RNG.Next(3).ToString()); }" },
+            new object[] { "CreatesNewSystemRandom", "CreatesNewSystemRandom", "Use RNG property (remove local variable)", "SNESEffectPack",
+                EFFECTS + START + "\nprivate int Roll(int RNG) { var rng = new Random(); return rng.Next(RNG); }",
+                EFFECTS + START + "\nprivate int Roll(int RNG) { return this.RNG.Next(RNG); }" },
+            new object[] { "CreatesNewSystemRandom", "CreatesNewSystemRandom", "Use RNG property (remove local variable)", "SNESEffectPack",
+                EFFECTS + "public override void StartEffect(EffectRequest request) { var rng = new Random(); Respond(request, EffectStatus.Success, rng.Next(3).ToString()); }\nprivate int Roll(int RNG) => this.RNG.Next(RNG);",
+                EFFECTS + "public override void StartEffect(EffectRequest request) { Respond(request, EffectStatus.Success, RNG.Next(3).ToString()); }\nprivate int Roll(int RNG) => this.RNG.Next(RNG);" },
+            new object[] { "CreatesNewSystemRandom", "CreatesNewSystemRandom", "Use RNG property (remove local variable)", "SNESEffectPack",
+                EFFECTS + "public override void StartEffect(EffectRequest request) { var rng = new Random(); Respond(request, EffectStatus.Success, rng.Next(3).ToString()); }\nprivate int Roll(Demo other) => other.RNG?.Next(6) ?? 0;",
+                EFFECTS + "public override void StartEffect(EffectRequest request) { Respond(request, EffectStatus.Success, RNG.Next(3).ToString()); }\nprivate int Roll(Demo other) => other.RNG?.Next(6) ?? 0;" },
             new object[] { "EffectDefinition", "EffectAlignment", "Add default alignment", "SNESEffectPack",
                 "public override EffectList Effects => new EffectList(new[] { new Effect(\"Ice\", \"ice\") });\n" + START,
                 "public override EffectList Effects => new EffectList(new[] { new Effect(\"Ice\", \"ice\") { Alignment = (Alignment)Morality.Neutral + Orderliness.Neutral } });\n" + START },
+            new object[] { "EffectDefinition", "EffectAlignment", "Add default alignment", "SNESEffectPack",
+                "public override EffectList Effects { get { var list = new EffectList(new Effect[0]); list.Add(new Effect(\"Ice\", \"ice\")); return list; } }\n" + START,
+                "public override EffectList Effects { get { var list = new EffectList(new Effect[0]); list.Add(new Effect(\"Ice\", \"ice\") { Alignment = (Alignment)Morality.Neutral + Orderliness.Neutral }); return list; } }\n" + START },
             new object[] { "LoginPromptClash", "LoginPromptClash", "Remove Host flag from LoginPrompt", "SimpleTCPPack<ConnectorBase>",
                 "public override EffectList Effects => new EffectList(new Effect[0]);\n" + START + "\npublic override LoginPromptType LoginPrompt => LoginPromptType.Host | LoginPromptType.Password;\npublic override string Host => \"localhost\";",
                 "public override EffectList Effects => new EffectList(new Effect[0]);\n" + START + "\npublic override LoginPromptType LoginPrompt => LoginPromptType.Password;\npublic override string Host => \"localhost\";" },
@@ -234,23 +260,29 @@ namespace PriroTia.Games.Packs.QATool.Analyzers.Tests
                 "public override EffectList Effects => new EffectList(new Effect[0]);\n" + START },
         };
 
-        private static async Task<string> ApplyFix(string analyzer, string fix, string title, string source)
+        /// <summary>
+        /// Fixes the diagnostics in source; other, when given, is a second file of the pack, and
+        /// the result is then both files' text.
+        /// </summary>
+        private static async Task<string> ApplyFix(string analyzer, string fix, string title, string source, string other = null)
         {
             using var workspace = new AdhocWorkspace();
             var document = workspace.AddProject("Pack", LanguageNames.CSharp)
                 .WithCompilationOptions(new CSharpCompilationOptions(OutputKind.DynamicallyLinkedLibrary))
                 .AddMetadataReferences(REFERENCES).AddDocument("Pack.cs", source);
+            if (other != null) document = document.Project.AddDocument("Other.cs", other).Project.GetDocument(document.Id);
             var diagnostics = await Analyze(await document.Project.GetCompilationAsync(), Analyzer(analyzer));
             var fixer = (CodeFixProvider)Activator.CreateInstance(typeof(PriroTiaAnalyzerBase).Assembly.GetTypes().Single(t => t.Name == fix + "CodeFixProvider"));
             var actions = new List<CodeAction>();
-            foreach (var diagnostic in diagnostics.Where(d => fixer.FixableDiagnosticIds.Contains(d.Id)))
+            var tree = await document.GetSyntaxTreeAsync();
+            foreach (var diagnostic in diagnostics.Where(d => fixer.FixableDiagnosticIds.Contains(d.Id) && d.Location.SourceTree == tree))
                 await fixer.RegisterCodeFixesAsync(new CodeFixContext(document, diagnostic, (a, _) => actions.Add(a), CancellationToken.None));
             var operations = await actions.First(a => a.Title == title).GetOperationsAsync(CancellationToken.None);
             var changed = operations.OfType<ApplyChangesOperation>().Single().ChangedSolution;
             var fixedDocument = changed.GetDocument(document.Id);
             // The fixed pack still compiles and no longer has the fault.
             Assert.Empty(await Analyze(await fixedDocument.Project.GetCompilationAsync(), Analyzer(analyzer)));
-            return (await fixedDocument.GetTextAsync()).ToString();
+            return string.Concat(await Task.WhenAll(fixedDocument.Project.Documents.Select(async d => (await d.GetTextAsync()).ToString())));
         }
 
         private static string Squeeze(string text) => Regex.Replace(text, @"\s+", "");
@@ -268,6 +300,16 @@ namespace PriroTia.Games.Packs.QATool.Analyzers.Tests
             var members = "public override EffectList Effects => new EffectList(new Effect[0]);\n" + START;
             var result = await ApplyFix("GameDefinition", "GameDefinition", "Rename class to 'Dmo'", Pack("SNESEffectPack", members, "Dmo", "Dmo"));
             Assert.Equal(Squeeze(Pack("SNESEffectPack", members, "Dmo", "Dmo").Replace("Demo(", "Dmo(").Replace("class Demo", "class Dmo")), Squeeze(result));
+        }
+
+        [Fact]
+        public async Task GameDefinitionFix_ChangesTheGameIDInTheOtherFileOfAPartialClass()
+        {
+            var pack = Pack("SNESEffectPack", EFFECTS + START).Replace("public override Game Game { get; } = new Game(\"Demo\", \"Demo\", \"SNES\", ConnectorType.SNESConnector);", "")
+                .Replace("public class Demo", "public partial class Demo");
+            var game = USINGS + "namespace PriroTia.Games.Packs.Demo { public partial class Demo { public override Game Game { get; } = new Game(\"Dmo\", \"Demo\", \"SNES\", ConnectorType.SNESConnector); } }";
+            var result = await ApplyFix("GameDefinition", "GameDefinition", "Unify to class name 'Demo'", pack, game);
+            Assert.Equal(Squeeze(pack + game.Replace("\"Dmo\"", "\"Demo\"")), Squeeze(result));
         }
     }
 }
