@@ -59,7 +59,7 @@ namespace PriroTia
                         int timestamp = int.Parse(match.Groups[1].Value);
                         string enemyString = match.Groups[2].Value;
                         int density = match.Groups[3].Success ? int.Parse(match.Groups[3].Value) : 1;
-                        int tickRate = match.Groups[4].Success ? int.Parse(match.Groups[4].Value) : 1020;
+                        int tickRate = match.Groups[4].Success ? int.Parse(match.Groups[4].Value) : 0;
                         result.Add(CreateSpawnerEvent(timestamp, enemyString, density, tickRate));
                         continue;
                     }

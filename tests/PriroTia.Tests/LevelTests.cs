@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
@@ -59,15 +60,18 @@ namespace PriroTia.Tests
         }
 
         [Theory]
-        [InlineData("SetSpawner(0, botfly, 2, 17);", 1)]
-        [InlineData("SetSpawner(0, Fly);", 1)]
-        [InlineData("SetPlayerSpeedScale(0, 2);", 0)]
-        [InlineData("// SetSpawner(0, Fly, 1, 17);", 0)]
-        public void EventFile_ParsingRules(string line, int count)
+        [InlineData("SetSpawner(0, botfly, 2, 17);", 1, 17)]
+        [InlineData("SetSpawner(0, Fly);", 1, 0)]
+        [InlineData("SetPlayerSpeedScale(0, 2);", 0, 0)]
+        [InlineData("// SetSpawner(0, Fly, 1, 17);", 0, 0)]
+        public void EventFile_ParsingRules(string line, int count, double tickRate)
         {
             string file = System.IO.Path.GetTempFileName();
             System.IO.File.WriteAllText(file, line);
-            Assert.Equal(count, EventParser.Parse(file)?.Count ?? -1);
+            List<EventTick> events = EventParser.Parse(file);
+            Assert.Equal(count, events?.Count ?? -1);
+            if (events?.FirstOrDefault() is SpawnerEvent spawner)
+                Assert.Equal(tickRate, spawner.TickRate);
             Assert.Equal(EnemyType.Unknown, EventParser.StringToEnemy("Wasp"));
         }
 
