@@ -63,11 +63,12 @@ namespace PriroTia.Games.Packs.QATool.Analyzers
                 // property may sit in another file of a partial class, so that tree's model is used.
                 if (await gameProp.DeclaringSyntaxReferences[0].GetSyntaxAsync(context.CancellationToken) is
                     PropertyDeclarationSyntax { Initializer.Value: BaseObjectCreationExpressionSyntax creation } &&
-                    semanticModel.Compilation.GetSemanticModel(creation.SyntaxTree).GetSymbolInfo(creation, context.CancellationToken).Symbol is IMethodSymbol ctor &&
+                    semanticModel.Compilation.GetSemanticModel(creation.SyntaxTree) is var propModel &&
+                    propModel.GetSymbolInfo(creation, context.CancellationToken).Symbol is IMethodSymbol ctor &&
                     GetNamedParameter(creation, ctor, "id") is { } idArg)
                 {
                     gameIDArgNode = idArg;
-                    var val = semanticModel.Compilation.GetSemanticModel(creation.SyntaxTree).GetConstantValue(idArg.Expression, context.CancellationToken);
+                    var val = propModel.GetConstantValue(idArg.Expression, context.CancellationToken);
                     if (val.HasValue && val.Value is string s) currentGameID = s;
                 }
             }
