@@ -1,6 +1,6 @@
 // Uploads one file through 003's S3Uploader and prints whether the stored object's ETag matched its MD5.
 // dotnet run Upload.cs -- <service URL> <access key> <secret key> <bucket> <file>
-#:project ../../003_PriroTiaCommonInternal/PriroTia.Common.Internal.csproj
+#:project ../../src/PriroTia.Common.Internal/PriroTia.Common.Internal.csproj
 using System;
 using System.IO;
 using PriroTia.Common.Internal;
