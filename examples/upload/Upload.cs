@@ -1,4 +1,4 @@
-// Uploads one file through 003's S3Uploader and prints whether the stored object's ETag matched its MD5.
+// Uploads one file through S3Uploader and prints whether the stored object's ETag matched its MD5.
 // dotnet run Upload.cs -- <service URL> <access key> <secret key> <bucket> <file>
 #:project ../../src/PriroTia.Common.Internal/PriroTia.Common.Internal.csproj
 using System;

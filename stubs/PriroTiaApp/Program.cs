@@ -1,4 +1,4 @@
-// Stand-in for the PriroTia app that the game (005) connects to over TCP. It listens on 127.0.0.1 (port from the
+// Stand-in for the PriroTia app that the game (src/PriroTia) connects to over TCP. It listens on 127.0.0.1 (port from the
 // first argument or the PRIROTIA_APP_PORT setting, default 43384 as in the game), accepts the game's connection and
 // reads lines from standard input: an effect code is sent as {"id":N,"type":1,"code":"..."}, the word "update" as the
 // game-update request {"id":N,"type":253}, each followed by a zero byte. It sends one request at a time (the next

@@ -1,4 +1,4 @@
-// Stand-in for the S3-compatible object store that 003's S3Uploader uploads to: a small HTTPS server on this machine
+// Stand-in for the S3-compatible object store that S3Uploader uploads to: a small HTTPS server on this machine
 // that stores each PUT object under <root>/<bucket>/<key> and answers with the body's MD5 as its ETag.
 // Settings (environment): S3SERVER_URL (default https://127.0.0.1:9443), S3SERVER_ROOT (default ./s3data),
 // S3SERVER_CERT and S3SERVER_KEY (PEM files; make-cert.sh makes a pair and adds the certificate to this machine's trust).

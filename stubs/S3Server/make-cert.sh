@@ -1,6 +1,6 @@
 #!/bin/sh
 # Makes the S3 stand-in's certificate for 127.0.0.1 and localhost and adds it to this machine's trusted certificates,
-# so that 003's S3Uploader reaches the stand-in over HTTPS with every check in force. Needs root.
+# so that S3Uploader reaches the stand-in over HTTPS with every check in force. Needs root.
 set -e
 [ -f /usr/local/share/ca-certificates/s3server.crt ] && exit 0
 mkdir -p /etc/ssl/private /usr/local/share/ca-certificates
