@@ -299,7 +299,7 @@ namespace PriroTia.Games
                 DateTime end = DateTime.UtcNow + length;
                 try
                 {
-                    while (DateTime.UtcNow + (TimeSpan)interval <= end)
+                    while (DateTime.UtcNow + interval <= end)
                     {
                         await Task.Delay(interval, active.Cancel.Token);
                         if (!action()) break;
