@@ -83,7 +83,7 @@ namespace ConnectorLib
             p += metadata;
             if (sourceSize != (ulong)source.Length) return (false, $"The source file was {source.Length} bytes; the BPS patch expects {sourceSize}.");
 
-            int output = 0, sourceOffset = 0, targetOffset = 0;
+            int outputOffset = 0, sourceOffset = 0, targetOffset = 0;
             while (p < end)
             {
                 ulong data = Number();
@@ -91,23 +91,23 @@ namespace ConnectorLib
                 switch (data & 3)
                 {
                     case 0: // SourceRead
-                        Array.Copy(source, output, target, output, length);
-                        output += length;
+                        Array.Copy(source, outputOffset, target, outputOffset, length);
+                        outputOffset += length;
                         break;
                     case 1: // TargetRead
-                        Array.Copy(patch, p, target, output, length);
+                        Array.Copy(patch, p, target, outputOffset, length);
                         p += length;
-                        output += length;
+                        outputOffset += length;
                         break;
                     case 2: // SourceCopy
                         sourceOffset += RelativeOffset(Number());
-                        Array.Copy(source, sourceOffset, target, output, length);
+                        Array.Copy(source, sourceOffset, target, outputOffset, length);
                         sourceOffset += length;
-                        output += length;
+                        outputOffset += length;
                         break;
                     default: // TargetCopy, byte by byte as it may overlap the output
                         targetOffset += RelativeOffset(Number());
-                        while (length-- > 0) target[output++] = target[targetOffset++];
+                        while (length-- > 0) target[outputOffset++] = target[targetOffset++];
                         break;
                 }
             }
@@ -277,7 +277,7 @@ namespace ConnectorLib
         {
             private readonly int[] _near = new int[4];
             private readonly int[] _same = new int[3 * 256];
-            private int _next;
+            private int _nextSlot;
 
             public int Decode(byte mode, int here, Func<int> number, Func<byte> next)
             {
@@ -288,8 +288,8 @@ namespace ConnectorLib
                     < 6 => _near[mode - 2] + number(),
                     _ => _same[(mode - 6) * 256 + next()]
                 };
-                _near[_next] = address;
-                _next = (_next + 1) % _near.Length;
+                _near[_nextSlot] = address;
+                _nextSlot = (_nextSlot + 1) % _near.Length;
                 _same[address % _same.Length] = address;
                 return address;
             }
