@@ -46,7 +46,7 @@ public class UncachedAddressChainAOB : PriroTiaAnalyzerBase
         {
             // True means "still uncached"; it flips to false once a Cache call is met whose
             // receiver is the chain so far.
-            bool hasCacheInChain = true;
+            bool uncached = true;
             IOperation current = invocationOperation;
 
             // Climbs toward the root, passing through calls, conversions and parentheses until the
@@ -57,8 +57,8 @@ public class UncachedAddressChainAOB : PriroTiaAnalyzerBase
                 {
                     case IInvocationOperation pInv:
                         // Did we hit a Cache method?
-                        if (hasCacheInChain && string.Equals(pInv.TargetMethod.Name, "Cache", StringComparison.Ordinal) && pInv.Instance == current)
-                            hasCacheInChain = false;
+                        if (uncached && string.Equals(pInv.TargetMethod.Name, "Cache", StringComparison.Ordinal) && pInv.Instance == current)
+                            uncached = false;
                         current = pInv;
                         break;
                     case IConversionOperation pConv:
@@ -68,17 +68,17 @@ public class UncachedAddressChainAOB : PriroTiaAnalyzerBase
                         current = pPar;
                         break;
                     case IFieldInitializerOperation:
-                        if (hasCacheInChain)
+                        if (uncached)
                             context.ReportDiagnostic(Diagnostic.Create(Rules[WarningType.UncachedAddressChainAOB],
                                 invocationOperation.Syntax.GetLocation(), className, memberName));
                         return;
                     case IPropertyInitializerOperation:
-                        if (hasCacheInChain)
+                        if (uncached)
                             context.ReportDiagnostic(Diagnostic.Create(Rules[WarningType.UncachedAddressChainAOB],
                                invocationOperation.Syntax.GetLocation(), className, memberName));
                         return;
                     case IAssignmentOperation assignment:
-                        if (assignment.Target is IFieldReferenceOperation or IPropertyReferenceOperation && hasCacheInChain)
+                        if (assignment.Target is IFieldReferenceOperation or IPropertyReferenceOperation && uncached)
                             context.ReportDiagnostic(Diagnostic.Create(Rules[WarningType.UncachedAddressChainAOB],
                                invocationOperation.Syntax.GetLocation(), className, memberName));
                         return;
@@ -86,7 +86,7 @@ public class UncachedAddressChainAOB : PriroTiaAnalyzerBase
                     // of the member.
                     case IReturnOperation { Kind: OperationKind.Return }:
                     case IArgumentOperation:
-                        if (hasCacheInChain)
+                        if (uncached)
                             context.ReportDiagnostic(Diagnostic.Create(Rules[WarningType.UncachedAddressChainAOB],
                                 invocationOperation.Syntax.GetLocation(), className, memberName));
                         return;
