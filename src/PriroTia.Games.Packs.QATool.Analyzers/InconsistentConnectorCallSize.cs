@@ -31,7 +31,7 @@ namespace PriroTia.Games.Packs.QATool.Analyzers
             context.RegisterCompilationStartAction(start =>
             {
                 _addressSizes.Clear();
-                start.RegisterOperationAction(AnalyzeSymbol, OperationKind.Invocation);
+                start.RegisterOperationAction(AnalyzeOperation, OperationKind.Invocation);
                 start.RegisterCompilationEndAction(CompleteAnalysis);
             });
         }
@@ -75,7 +75,7 @@ namespace PriroTia.Games.Packs.QATool.Analyzers
         /// Records one connector call with a literal address under its file path and address; calls
         /// that do not qualify are dropped without a diagnostic.
         /// </summary>
-        private void AnalyzeSymbol(OperationAnalysisContext context)
+        private void AnalyzeOperation(OperationAnalysisContext context)
         {
             if (!(context.Operation is IInvocationOperation invocation))
             {

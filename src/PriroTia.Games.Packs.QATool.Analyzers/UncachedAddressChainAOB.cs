@@ -19,10 +19,10 @@ public class UncachedAddressChainAOB : PriroTiaAnalyzerBase
     public override void Initialize(AnalysisContext context)
     {
         base.Initialize(context);
-        context.RegisterOperationAction(AnalyzeSymbol, OperationKind.Invocation);
+        context.RegisterOperationAction(AnalyzeOperation, OperationKind.Invocation);
     }
 
-    private void AnalyzeSymbol(OperationAnalysisContext context)
+    private void AnalyzeOperation(OperationAnalysisContext context)
     {
         if (context.Operation is not IInvocationOperation invocationOperation)
             return;

@@ -17,10 +17,10 @@ namespace PriroTia.Games.Packs.QATool.Analyzers
         public override void Initialize(AnalysisContext context)
         {
             base.Initialize(context);
-            context.RegisterOperationAction(AnalyzeSymbol, OperationKind.Invocation);
+            context.RegisterOperationAction(AnalyzeOperation, OperationKind.Invocation);
         }
 
-        private void AnalyzeSymbol(OperationAnalysisContext context)
+        private void AnalyzeOperation(OperationAnalysisContext context)
         {
             if (!(context.Operation is IInvocationOperation invocation))
             {
