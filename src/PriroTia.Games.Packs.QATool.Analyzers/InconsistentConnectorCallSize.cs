@@ -297,20 +297,20 @@ namespace PriroTia.Games.Packs.QATool.Analyzers
             /// </summary>
             public static bool TryCreate(IInvocationOperation invocation, out AnalysisMetadata result)
             {
-                if (METHOD_SIZES.TryGetValue(invocation.TargetMethod.Name, out var size) && size.AddressParameterIndex >= 0)
+                if (METHOD_SIZES.TryGetValue(invocation.TargetMethod.Name, out var metadata) && metadata.AddressParameterIndex >= 0)
                 {
                     // Only a conversion wrapping a literal is matched, e.g. an int literal passed
                     // to a ulong parameter; an argument that already has the parameter's type has
                     // no conversion node and is skipped.
-                    if (size.AddressParameterIndex < invocation.Arguments.Length
-                        && invocation.Arguments[size.AddressParameterIndex].Value is IConversionOperation conversionOperation
+                    if (metadata.AddressParameterIndex < invocation.Arguments.Length
+                        && invocation.Arguments[metadata.AddressParameterIndex].Value is IConversionOperation conversionOperation
                         && conversionOperation.Operand is ILiteralOperation literalOperation
                         && literalOperation.ConstantValue.HasValue)
                     {
                         // Convert.ToUInt64 throws OverflowException for a negative literal.
                         var address = Convert.ToUInt64(literalOperation.ConstantValue.Value);
-                        var sizeI = size.Size(invocation);
-                        result = new AnalysisMetadata(invocation, address, sizeI);
+                        var size = metadata.Size(invocation);
+                        result = new AnalysisMetadata(invocation, address, size);
                         return true;
                     }
                 }
