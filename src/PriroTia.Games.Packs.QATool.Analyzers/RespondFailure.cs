@@ -61,12 +61,12 @@ namespace PriroTia.Games.Packs.QATool.Analyzers
                     var symbolInfo = semanticModel.GetSymbolInfo(invocation, context.CancellationToken);
                     // The name is checked again after binding, and a bool return is required, so a
                     // same-named method of another shape is ignored.
-                    if (symbolInfo.Symbol is not IMethodSymbol method_ || method_.Name != "Respond" ||
-                        method_.ReturnType.SpecialType != SpecialType.System_Boolean)
+                    if (symbolInfo.Symbol is not IMethodSymbol respondMethod || respondMethod.Name != "Respond" ||
+                        respondMethod.ReturnType.SpecialType != SpecialType.System_Boolean)
                         continue;
 
                     // Find EffectStatus parameter by type
-                    var statusParam = method_.Parameters.FirstOrDefault(p => IsAssignableTo(p.Type, "PriroTia.Common.EffectStatus", strict: false));
+                    var statusParam = respondMethod.Parameters.FirstOrDefault(p => IsAssignableTo(p.Type, "PriroTia.Common.EffectStatus", strict: false));
                     if (statusParam is null)
                         continue;
 
@@ -75,7 +75,7 @@ namespace PriroTia.Games.Packs.QATool.Analyzers
                     if (invocation.ArgumentList.Arguments.Count >= 2)
                     {
                         // Get the status argument
-                        var statusArg = GetArgument(invocation.ArgumentList, method_, statusParam.Name);
+                        var statusArg = GetArgument(invocation.ArgumentList, respondMethod, statusParam.Name);
                         // Only a Type.Member form naming one of the three failure statuses counts.
                         // A status held in a variable or passed qualified further is not checked.
                         if (statusArg?.Expression is not MemberAccessExpressionSyntax memberAccess ||
@@ -84,10 +84,10 @@ namespace PriroTia.Games.Packs.QATool.Analyzers
                             continue;
 
                         // Find StandardErrors? parameter by type
-                        var standardErrorsParam = method_.Parameters.FirstOrDefault(p => IsAssignableTo(p.Type, "PriroTia.Games.StandardErrors?", strict: false));
+                        var standardErrorsParam = respondMethod.Parameters.FirstOrDefault(p => IsAssignableTo(p.Type, "PriroTia.Games.StandardErrors?", strict: false));
                         // A non-null constant StandardErrors value counts as a reason, so no
                         // message is needed.
-                        if (standardErrorsParam is not null && GetArgument(invocation.ArgumentList, method_, standardErrorsParam.Name) is { } standardErrorsArg)
+                        if (standardErrorsParam is not null && GetArgument(invocation.ArgumentList, respondMethod, standardErrorsParam.Name) is { } standardErrorsArg)
                         {
                             var arg = standardErrorsArg.Expression;
                             var standardErrorsValue = semanticModel.GetConstantValue(arg, context.CancellationToken);
@@ -96,16 +96,16 @@ namespace PriroTia.Games.Packs.QATool.Analyzers
                         }
 
                         // Find ErrorMessage parameter by type
-                        var errorMessageParam = method_.Parameters.FirstOrDefault(p => IsAssignableTo(p.Type, "PriroTia.Games.ErrorMessage", strict: false));
+                        var errorMessageParam = respondMethod.Parameters.FirstOrDefault(p => IsAssignableTo(p.Type, "PriroTia.Games.ErrorMessage", strict: false));
                         // When an ErrorMessage parameter exists, the call is accepted without
                         // checking its argument.
                         if (errorMessageParam is null)
                         {
                             // Fallback: find parameter named "message" of type string (case-insensitive)
-                            var messageParam = method_.Parameters.FirstOrDefault(p =>
+                            var messageParam = respondMethod.Parameters.FirstOrDefault(p =>
                             p.Name.ToLower().Contains("message") && p.Type.SpecialType == SpecialType.System_String);
 
-                            if (messageParam is not null && GetArgument(invocation.ArgumentList, method_, messageParam.Name) is { } messageArg)
+                            if (messageParam is not null && GetArgument(invocation.ArgumentList, respondMethod, messageParam.Name) is { } messageArg)
                             {
                                 var reasonArg = messageArg.Expression;
                                 // Only compile-time constants are measured. An interpolated or
