@@ -89,8 +89,7 @@ namespace PriroTia.Games.Packs.QATool.Analyzers
                         // message is needed.
                         if (standardErrorsParam is not null && GetArgument(invocation.ArgumentList, respondMethod, standardErrorsParam.Name) is { } standardErrorsArg)
                         {
-                            var arg = standardErrorsArg.Expression;
-                            var standardErrorsValue = semanticModel.GetConstantValue(arg, context.CancellationToken);
+                            var standardErrorsValue = semanticModel.GetConstantValue(standardErrorsArg.Expression, context.CancellationToken);
                             if (standardErrorsValue.HasValue && standardErrorsValue.Value != null)
                                 continue;
                         }
