@@ -90,23 +90,23 @@ namespace PriroTia.Games.Packs.QATool.Analyzers
 
             // Only a plain string literal is checked; constants, interpolation and concatenation
             // give null and are skipped.
-            var str = arg.Expression is LiteralExpressionSyntax lex && lex.IsKind(SyntaxKind.StringLiteralExpression) ? lex.Token.ValueText : null;
-            if (String.IsNullOrEmpty(str))
+            var gameID = arg.Expression is LiteralExpressionSyntax lex && lex.IsKind(SyntaxKind.StringLiteralExpression) ? lex.Token.ValueText : null;
+            if (String.IsNullOrEmpty(gameID))
                 return;
 
             // This is null when the first declaration is not a class, such as a record or struct,
             // and the class name check is then skipped.
             var classNode = type.DeclaringSyntaxReferences.FirstOrDefault()?.GetSyntax(context.CancellationToken) as ClassDeclarationSyntax;
             // safe names
-            if (!GAME_SAFENAME.IsMatch(str))
+            if (!GAME_SAFENAME.IsMatch(gameID))
             {
                 context.ReportDiagnostic(Diagnostic.Create(
                     Rules[WarningType.BadGameID],
                     arg.GetLocation(),
-                    str));
+                    gameID));
             }
             // class name vs id match
-            if (classNode != null && str != type.Name)
+            if (classNode != null && gameID != type.Name)
             {
                 // The mismatch is reported twice, on the class name and on the id argument, so it
                 // shows at both places.
@@ -118,15 +118,15 @@ namespace PriroTia.Games.Packs.QATool.Analyzers
                     arg.GetLocation()));
             }
             // namespace vs id match
-            var expected = $"PriroTia.Games.Packs.{str}";
+            var expected = $"PriroTia.Games.Packs.{gameID}";
             // The global namespace displays as "<global namespace>" and never equals the expected
             // name.
             var actual = type.ContainingNamespace?.ToDisplayString() ?? string.Empty;
 
             if (expected != actual)
             {
-                var nsNode = classNode?.FirstAncestorOrSelf<BaseNamespaceDeclarationSyntax>()?.Name?.GetLocation();
-                var span = nsNode ?? type.ContainingNamespace?.Locations.FirstOrDefault();
+                var nsLocation = classNode?.FirstAncestorOrSelf<BaseNamespaceDeclarationSyntax>()?.Name?.GetLocation();
+                var span = nsLocation ?? type.ContainingNamespace?.Locations.FirstOrDefault();
                 if (span != null)
                 {
                     context.ReportDiagnostic(Diagnostic.Create(
