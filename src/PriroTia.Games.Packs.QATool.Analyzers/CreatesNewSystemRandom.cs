@@ -54,8 +54,8 @@ namespace PriroTia.Games.Packs.QATool.Analyzers
                 return;
 
             bool usesRng = false;
-            for (INamedTypeSymbol? type_ = symbol; type_ != null && !usesRng; type_ = type_.BaseType)
-            foreach (var member in type_.GetMembers("RNG"))
+            for (INamedTypeSymbol? current = symbol; current != null && !usesRng; current = current.BaseType)
+            foreach (var member in current.GetMembers("RNG"))
             {
                 if (member is IPropertySymbol prop
                     && !prop.IsStatic
