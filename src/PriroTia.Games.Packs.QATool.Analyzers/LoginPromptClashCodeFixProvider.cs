@@ -34,10 +34,10 @@ public sealed class LoginPromptClashCodeFixProvider : CodeFixProvider
 		{
 			// The diagnostic may sit on the type, the clashing property or the prompt; climbing to
 			// the enclosing type makes all three lead to the same fixes.
-			SyntaxNode findNode = root.FindNode(diagnostic.Location.SourceSpan, getInnermostNodeForTie: true);
-			TypeDeclarationSyntax? contextLocation = findNode.FirstAncestorOrSelf<TypeDeclarationSyntax>();
+			SyntaxNode node = root.FindNode(diagnostic.Location.SourceSpan, getInnermostNodeForTie: true);
+			TypeDeclarationSyntax? typeDecl = node.FirstAncestorOrSelf<TypeDeclarationSyntax>();
 
-			if (contextLocation == null)
+			if (typeDecl == null)
 				continue;
 
 			bool isHost = diagnostic.Id == WarningType.HostPromptClash.ToDiagnosticID();
@@ -51,7 +51,7 @@ public sealed class LoginPromptClashCodeFixProvider : CodeFixProvider
 			{
 				// Only declarations in this type declaration are searched, so in a partial class a
 				// handler declared in another part gets no fix.
-				var errorHandlerProp = contextLocation.Members.OfType<PropertyDeclarationSyntax>()
+				var errorHandlerProp = typeDecl.Members.OfType<PropertyDeclarationSyntax>()
 					.FirstOrDefault(p => p.Identifier.Text == "LoginErrorHandler");
 
 				if (errorHandlerProp != null)
@@ -72,10 +72,10 @@ public sealed class LoginPromptClashCodeFixProvider : CodeFixProvider
 				string flagName = propertyName;
 
 
-				var conflictingProp = contextLocation.Members.OfType<PropertyDeclarationSyntax>()
+				var conflictingProp = typeDecl.Members.OfType<PropertyDeclarationSyntax>()
 					.FirstOrDefault(p => p.Identifier.Text == propertyName);
 
-				var loginPromptProp = contextLocation.Members.OfType<PropertyDeclarationSyntax>()
+				var loginPromptProp = typeDecl.Members.OfType<PropertyDeclarationSyntax>()
 					.FirstOrDefault(p => p.Identifier.Text == "LoginPrompt");
 
 				// The field is looked up only when no LoginPrompt property exists, matching the
@@ -83,7 +83,7 @@ public sealed class LoginPromptClashCodeFixProvider : CodeFixProvider
 				FieldDeclarationSyntax? loginPromptField = null;
 				if (loginPromptProp == null)
 				{
-					loginPromptField = contextLocation.Members.OfType<FieldDeclarationSyntax>()
+					loginPromptField = typeDecl.Members.OfType<FieldDeclarationSyntax>()
 						.FirstOrDefault(f => f.Declaration.Variables.Any(v => v.Identifier.Text == "LoginPrompt"));
 				}
 
