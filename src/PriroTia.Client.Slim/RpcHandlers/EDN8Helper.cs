@@ -16,7 +16,7 @@ namespace PriroTia.Client.Slim.RpcHandlers
     [SuppressMessage("Microsoft.Performance", "CA1812:Remove internal classes that are never instantiated", Justification = "This class declaration is all that's needed to register the handler at startup.")]
     internal class EDN8Helper : ROMProcessorHelper<EverDriveN8ProConnector>
     {
-        public EDN8Helper(IPackProvider pack)
-            : base(pack) { }
+        public EDN8Helper(IPackProvider packProvider)
+            : base(packProvider) { }
     }
 }

@@ -17,19 +17,19 @@ namespace PriroTia.Client.Slim.RpcHandlers
     /// </summary>
     internal class ROMProcessorHelper<T> where T : IROMFileSystem
     {
-        private IPackProvider _pack;
+        private IPackProvider _packProvider;
 
         private const string MANIFEST_PATH = "/PriroTia.manifest";
 
-        public ROMProcessorHelper(IPackProvider pack)
+        public ROMProcessorHelper(IPackProvider packProvider)
         {
-            _pack = pack;
+            _packProvider = packProvider;
         }
 
         private T GetConnector()
         {
             // Throws when no pack is loaded or its connector is a different device type.
-            if (!(_pack?.LoadedPack?.Connector is T conn))
+            if (!(_packProvider?.LoadedPack?.Connector is T conn))
                 throw new InvalidOperationException("The attached game connector was not an T.");
 
             return conn;
@@ -105,11 +105,11 @@ namespace PriroTia.Client.Slim.RpcHandlers
                 if (String.IsNullOrWhiteSpace(json))
                     return new object[] { false, "The manifest file was empty." };
 
-                FileManifest? obj = JsonConvert.DeserializeObject<FileManifest>(json);
-                if (obj is null)
+                FileManifest? manifest = JsonConvert.DeserializeObject<FileManifest>(json);
+                if (manifest is null)
                     return new object[] { false, "The manifest file was null." };
 
-                return new object[] { true, String.Empty, obj };
+                return new object[] { true, String.Empty, manifest };
             }
             catch
             {
@@ -124,11 +124,11 @@ namespace PriroTia.Client.Slim.RpcHandlers
             if (String.IsNullOrWhiteSpace(path))
                 throw new ArgumentNullException(nameof(path), "The path (0) parameter was empty.");
 
-            object[] obj = GetManifest();
-            if (!(bool)obj[0])
-                return obj;
+            object[] result = GetManifest();
+            if (!(bool)result[0])
+                return result;
 
-            FileManifest manifest = (FileManifest)obj[2];
+            FileManifest manifest = (FileManifest)result[2];
             // The manifest is looked up by the given path, which has to match the stored key
             // exactly.
             if (!manifest.TryGetValue(path, out var entry))
@@ -145,10 +145,10 @@ namespace PriroTia.Client.Slim.RpcHandlers
         {
             // Reads the current manifest first; when it is missing or unreadable that failure
             // result is returned and nothing is written.
-            object[] obj = GetManifest();
-            if ((bool)obj[0])
+            object[] result = GetManifest();
+            if ((bool)result[0])
             {
-                FileManifest manifest = (FileManifest)obj[2];
+                FileManifest manifest = (FileManifest)result[2];
                 // Replaces the whole entry for the path, so any other fields it held are lost.
                 manifest[path] = new FileManifest.ManifestEntry() { Version = version };
                 // The whole manifest is written back as UTF-8 JSON.
@@ -157,7 +157,7 @@ namespace PriroTia.Client.Slim.RpcHandlers
 
                 return new object[] { true, String.Empty };
             }
-            return obj;
+            return result;
         }
     }
 }

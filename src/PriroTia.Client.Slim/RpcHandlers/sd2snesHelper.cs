@@ -14,7 +14,7 @@ namespace PriroTia.Client.Slim.RpcHandlers
     [SuppressMessage("Microsoft.Performance", "CA1812:Remove internal classes that are never instantiated", Justification = "This class declaration is all that's needed to register the handler at startup.")]
     internal class sd2snesHelper : ROMProcessorHelper<sd2snesConnector>
     {
-        public sd2snesHelper(IPackProvider pack)
-            : base(pack) { }
+        public sd2snesHelper(IPackProvider packProvider)
+            : base(packProvider) { }
     }
 }
