@@ -25,7 +25,7 @@ namespace PriroTia.Client.Slim.RpcHandlers
         public static readonly ConcurrentDictionary<Guid, Action<PriroTiaBlock>> _response_overrides = new();
 
         private readonly RpcServer _server;
-        private readonly ConcurrentDictionary<Guid, byte> _old_effects = new();
+        private readonly ConcurrentDictionary<Guid, byte> _receivedIDs = new();
         private PackContainer _pack = null;
 
         PackContainer IPackProvider.LoadedPack => _pack;
@@ -180,7 +180,7 @@ namespace PriroTia.Client.Slim.RpcHandlers
         public void FlushEffectQueue() => GetPack().FlushQueue().Forget();
 
         [RpcFunction("setMaxEffectQueueLength")]
-        public void SetMaxEffectQueueLength(int? length) => SetMaxEffectQueueLength((string)null, length);
+        public void SetMaxEffectQueueLength(int? length) => SetMaxEffectQueueLength(null, length);
 
         [RpcFunction("setMaxEffectQueueLength")]
         public void SetMaxEffectQueueLength(string effectID, int? length)
@@ -197,7 +197,7 @@ namespace PriroTia.Client.Slim.RpcHandlers
         public void SetRetryMaxTimeAggressive(float maxTime) => GetPack().RetryMaxTimeAggressive = (SITimeSpan)maxTime;
 
         [RpcFunction("setRetryMaxAttempts")]
-        public void SetRetryRetryMaxAttempts(uint maxAttempts) => GetPack().RetryMaxAttempts = maxAttempts;
+        public void SetRetryMaxAttempts(uint maxAttempts) => GetPack().RetryMaxAttempts = maxAttempts;
 
         [RpcFunction("setRetryMaxAttemptsAggressive")]
         public void SetRetryMaxAttemptsAggressive(uint maxAttempts) => GetPack().RetryMaxAttemptsAggressive = maxAttempts;
@@ -492,13 +492,13 @@ namespace PriroTia.Client.Slim.RpcHandlers
             if(block is not IEffectPackProcessable processable)
                 throw new RpcHandlerException("The request (0) parameter was not an allowed type.");
 
-            if(!_old_effects.TryAdd(processable.ID, 0))
+            if(!_receivedIDs.TryAdd(processable.ID, 0))
                 throw new RpcHandlerException($"A request with ID {processable.ID} was already received.");
 
             pack.ProcessRequest(processable);
         }
 
-        private bool OnPackResponded(PriroTiaBlock obj)
+        private bool OnPackResponded(PriroTiaBlock block)
         {
             JObject format(object o)
             {
@@ -508,14 +508,14 @@ namespace PriroTia.Client.Slim.RpcHandlers
                 return res;
             }
 
-            switch(obj)
+            switch(block)
             {
                 case ConnectorStatusBlock status:
                     _server.CallVoid("connectorStatus", format(status));
                     break;
 
-                case DataResponse dataReq:
-                    _server.CallVoid("dataResponse", format(dataReq));
+                case DataResponse dataResponse:
+                    _server.CallVoid("dataResponse", format(dataResponse));
                     break;
 
                 case EffectReport effectReport:
@@ -545,7 +545,7 @@ namespace PriroTia.Client.Slim.RpcHandlers
                     break;
 
                 default:
-                    _server.CallVoid("packMessage", obj);
+                    _server.CallVoid("packMessage", block);
                     break;
             }
 
