@@ -55,8 +55,7 @@ namespace PriroTia.Client.Slim
 
         public string Serialize()
         {
-            var json = GetJObject();
-            return json.ToString(Formatting.None);
+            return GetJObject().ToString(Formatting.None);
         }
 
         protected virtual JObject GetJObject()

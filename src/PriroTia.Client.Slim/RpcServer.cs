@@ -119,8 +119,7 @@ namespace PriroTia.Client.Slim
         }
         public void CallVoid(string method, params object?[]? args)
         {
-            RpcCall rpc = new RpcCall(method, args);
-            Send(rpc);
+            Send(new RpcCall(method, args));
         }
         public Task<object?> Call(string method, params object?[]? args)
         {
