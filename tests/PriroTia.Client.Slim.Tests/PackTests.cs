@@ -33,7 +33,6 @@ namespace PriroTia.Client.Slim.Tests
         private static JObject EffectResponse(Guid id) =>
             (JObject)H.WaitForCall("effectResponse", m => (Guid?)m["args"]![0]!["id"] == id)["args"]![0]!;
 
-        // C4
         [Fact]
         public void LoadPackThenInfoAndEffectList()
         {
@@ -56,7 +55,7 @@ namespace PriroTia.Client.Slim.Tests
             Assert.Equal("No pack was loaded.", (string?)H.Call("getEffectList")["value"]![1]);
         }
 
-        // C6: the request is answered by an effectResponse call once the retry limit is reached or
+        // The request is answered by an effectResponse call once the retry limit is reached or
         // when the queue is full.
         [Theory]
         [InlineData("setRetryMaxAttemptsAggressive", 0, "The game was not ready for the effect.")]

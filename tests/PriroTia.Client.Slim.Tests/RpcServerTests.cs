@@ -12,7 +12,7 @@ namespace PriroTia.Client.Slim.Tests
     {
         private static readonly Host H = Host.Shared;
 
-        // C1: the client announces itself first, then answers the built-ins.
+        // The client announces itself first, then answers the built-ins.
         [Fact]
         public void BuiltInsAreAnswered()
         {
@@ -59,7 +59,6 @@ namespace PriroTia.Client.Slim.Tests
             Assert.Equal(error, (string?)reply["message"]);
         }
 
-        // C2
         [Fact]
         public void ListConnectorsGroupsProfilesByConnectorType()
         {
@@ -69,7 +68,7 @@ namespace PriroTia.Client.Slim.Tests
             Assert.Equal("edn8", (string?)reply["value"]!["NESConnector"]![0]!["id"]);
         }
 
-        // C3: the client reads both files, applies the patch and writes the result.
+        // The client reads both files, applies the patch and writes the result.
         [Fact]
         public void PatchFileWritesThePatchedFile()
         {
