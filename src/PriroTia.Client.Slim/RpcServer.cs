@@ -1,176 +1,325 @@
-using PriroTia.Client.Slim.IO;
-using PriroTia.Common;
-using Newtonsoft.Json.Linq;
 using System;
-using System.Diagnostics;
-using System.IO;
-using System.Reflection;
+using System.Linq.Expressions;
+using System.Runtime.CompilerServices;
 using System.Runtime.Loader;
-using System.Text;
 using System.Threading;
-
+using System.Threading.Tasks;
+using System.Reflection;
+using System.Collections.Generic;
+using System.Collections.Concurrent;
+using System.Runtime.InteropServices;
+using System.Diagnostics.CodeAnalysis;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using PriroTia.Common;
+using PriroTia.Client.Slim.IO;
+using PriroTia.Client.Slim.RpcHandlers;
 
 namespace PriroTia.Client.Slim
 {
+    [Obfuscation(Exclude = false, Feature = "-rename")]
+    public class RpcServer : IGUIProvider, IDisposable
+    {
+        [SuppressMessage("Microsoft.Design", "CA1001:Types that own disposable fields should be disposable", Justification = "The session is disposed of during the RPC shutdown.")]
+        private readonly IReader _reader;
+        private readonly IWriter _writer;
+        private readonly RpcHandlers.SessionManager _session;
 
-	internal static class ClientInfo
-	{
-		private static string Version => VersionNumber.GetPackVersion();
+        private const bool USE_FILE_LOG = false;
 
-		public static readonly JObject Serialization = new()
-		{
-			["version"] = Version,
-			["workingPath"] = Path.GetFullPath("."),
-			["assemblyPath"] = Path.GetFullPath(Assembly.GetExecutingAssembly().Location),
-		};
-	}
+        ~RpcServer()
+        {
+            Dispose(false);
+        }
 
-	public static class ErrorHandler
-	{
-		public static void Install()
-		{
-			AppDomain.CurrentDomain.UnhandledException += FinalCatch;
-		}
+        #region IDisposable Support
 
-		private static void FinalCatch(object sender, EventArgs args)
-		{
-			Handle(sender, args);
-		}
+        public void Dispose()
+        {
+            Dispose(true);
 
-		public static void Handle(object sender, EventArgs args)
-		{
-			Exception e;
-			switch (args)
-			{
-				case UnhandledExceptionEventArgs ue:
-					e = (Exception)ue.ExceptionObject;
-					break;
-				case ThreadExceptionEventArgs te:
-					e = te.Exception;
-					break;
-				default:
-					return;
-			}
+            GC.SuppressFinalize(this);
+        }
 
-			try {
-				Log.Error(e, false);
-			} catch {
-				// If log throws an exception, dump the exception into the console error.
-				Console.Error.WriteLine(e);
-			}
-		}
-	}
+        protected virtual void Dispose(bool disposing)
+        {
+            if (!disposing)
+                return;
 
-	static class Program
-	{
-		/// <summary>
-		/// The main entry point for the application.
-		/// </summary>
-		static int Main()
-		{
-			ErrorHandler.Install();
+            try
+            {
+                _session?.Dispose();
+            }
+            catch { }
+        }
 
-			Log.ConsoleOutput = false;
-			Log.FileOutput = true;
+        #endregion
 
-			ConsoleEx.AllocConsole();
-			var encoding = new UTF8Encoding(false);
-			Console.SetIn(new StreamReader(Console.OpenStandardInput(8192), encoding));
-			var writer = new StreamWriter(Console.OpenStandardOutput(8192), encoding) { AutoFlush = true };
-			// Standard output and standard error share one writer, so both streams reach the host
-			// over the same pipe in the order they were written.
-			Console.SetOut(new RedirectingTextWriter(writer, LogLevel.Message));
-			// Error output is always turned into a warning-level log entry and is never written to
-			// the pipe as it stands.
-			Console.SetError(new RedirectingTextWriter(writer, LogLevel.Warning, true));
+        public RpcServer(IReader reader, IWriter writer)
+        {
+            _reader    = reader;
+            _writer    = writer;
+            _session   = new RpcHandlers.SessionManager(this);
 
-			//Run In-Place 
-			//Address potential issues if started with elevated privileges.
-			string assemblyDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-			string workingDir = Directory.GetCurrentDirectory();
-			// This is a plain string comparison, so a trailing separator or a difference in letter
-			// case also counts as a mismatch.
-			if (assemblyDir != workingDir)
-			{
-				Log.Message($"The working directory was set to {workingDir}. This is known to cause issues. The working directory has been changed to {assemblyDir}.");
-				Directory.SetCurrentDirectory(assemblyDir);
-			}
+            RegisterHandler(_session);
 
-			// Assembly Resolver
-			AssemblyLoadContext.Default.Resolving += (_, name) => {
-				string location = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), name.Name + ".dll");
-				// Returning null lets resolution fail the normal way when no matching file sits
-				// beside the executable.
-				return File.Exists(location) ? AssemblyLoadContext.Default.LoadFromAssemblyPath(location) : null;
-			};
+            RegisterHandler(new RpcHandlers.sd2snesHelper(_session));
+            RegisterHandler(new RpcHandlers.EDN8Helper(_session));
+            RegisterHandler(new RpcHandlers.ROMTools());
 
-			// NUlid configuration
-			PriroTiaBlock.IDSource = () => NUlid.Ulid.NewUlid().ToGuid();
+            // Announces this client to the host as soon as the handlers are registered.
+            CallVoid("clientInfo", ClientInfo.Serialization);
+        }
 
-			// The named semaphore is shared by every process that opens it under the same name.
-			using var running = new Semaphore(int.MaxValue, int.MaxValue, OperatingSystem.IsWindows() ? nameof(PriroTia) : null);
-			// A zero timeout never blocks, so the result only tells whether this process took a
-			// slot.
-			var isRunning = running.WaitOne(TimeSpan.Zero);
-			try {
-				var rpcProcessor = new RpcServer((PassthroughReader)Console.In, (PassthroughWriter)Console.Out);
-				Log.OnMessage += rpcProcessor.OnLogMessage;
-				rpcProcessor.Run();
-			}
-			finally {
-				// Release only what this process acquired, so the shared count stays balanced.
-				if (isRunning) {
-					running.Release();
-				}
-			}
-			ConsoleEx.FreeConsole();
-			return 0;
-		}
-	}
+        /// <summary>
+        /// Starts with every bit set, so all log levels are forwarded until the host sends
+        /// "logLevel".
+        /// </summary>
+        private LogLevel _log_level = (LogLevel)(-1);
+        private readonly CancellationTokenSource _quitting = new CancellationTokenSource();
+        private readonly ConcurrentDictionary<Guid, Action<RpcReturn>> _response_callbacks = new ConcurrentDictionary<Guid, Action<RpcReturn>>();
+        private static readonly ConcurrentDictionary<string, RpcHandler> _rpc_handlers = new ConcurrentDictionary<string, RpcHandler>();
 
-	public class RedirectingTextWriter : TextWriter
-	{
-		private readonly TextWriter _orig_writer;
-		private readonly LogLevel _redirect_log_level;
-		private readonly bool _redirect_always;
+        public void Run()
+        {
+            CancellationToken stop = _quitting.Token;
+            // Loops until a "shutdown" call cancels the token; a failing read is logged and the
+            // loop keeps going.
+            while (!stop.IsCancellationRequested)
+            {
+                try
+                {
+                    string? line = _reader.ReadLine();
+                    if (line is null)
+                        break;
+                    if (String.IsNullOrWhiteSpace(line))
+                    {
+                        continue;
+                    }
 
-		public override Encoding Encoding => _orig_writer.Encoding;
+                    // Each line is parsed and handled on its own task, so replies can go out in a
+                    // different order than the calls arrived, and the reader is never blocked by a
+                    // slow handler.
+                    Task.Run(() =>
+                    {
+                        if (String.IsNullOrWhiteSpace(line))
+                            return;
 
-		public RedirectingTextWriter(TextWriter origWriter, LogLevel redirectLogLevel, bool redirectAlways = false)
-		{
-			_orig_writer = origWriter;
-			_redirect_log_level = redirectLogLevel;
-			_redirect_always = redirectAlways;
-		}
+                        // Lines that fail to parse are dropped silently, with no failure sent
+                        // back.
+                        if (RpcObject.TryDeserialize(line, out RpcObject? rpc))
+                            Receive(rpc).Forget();
+                    }, stop).Forget();
+                }
+                catch (Exception e)
+                {
+                    Console.Error.WriteLine(e);
+                }
+            }
+        }
+        public void CallVoid(string method, params object?[]? args)
+        {
+            Send(new RpcCall(method, args));
+        }
+        public Task<object?> Call(string method, params object?[]? args)
+        {
+            RpcCall rpc = new RpcCall(method, args);
 
-		public override void Write(string value)
-		{
-			// The write is dropped when the stack is close to exhausted, which stops a write that
-			// logs and then writes again from recursing without end.
-			if (!System.Runtime.CompilerServices.RuntimeHelpers.TryEnsureSufficientExecutionStack())
-				return;
+            TaskCompletionSource<object?> tcs = new TaskCompletionSource<object?>();
+            // The callback is keyed by the call ID and removed when the matching return arrives;
+            // if no return ever comes, the entry stays and the task never completes.
+            _response_callbacks[rpc.ID] = (r => tcs.SetResult(r.Value));
+            Send(rpc);
 
-			// Only whole JSON objects that carry both "id" and "type", plus bare newlines, go to
-			// the pipe. Everything else becomes a log entry.
-			if (!_redirect_always && IsRPCOutput(value))
-				_orig_writer.Write(value);
-			else
-				Log.Message(value, _redirect_log_level);
-		}
+            return tcs.Task;
+        }
+        [SuppressMessage("Microsoft.Design", "CA1720:Identifier contains type name", MessageId = "long", Justification = "This is a natural term for the JSON data type that it represents.")]
+        public async Task<T> Call<T>(string method, params JToken[] args) => (T)(await Call(method, args))!;
+        public void RegisterHandler(object handler, bool throwOnDuplicateFunctions = false)
+        {
+            RpcHandler wrapper = new RpcHandler(handler);
+            // The handler table is static and shared by every instance; on a duplicate name the
+            // first registered handler keeps the method unless throwOnDuplicateFunctions is set.
+            foreach (string method in wrapper.ProvidedFunctions)
+                if (!_rpc_handlers.TryAdd(method, wrapper) && throwOnDuplicateFunctions)
+                    throw new ArgumentException($"An handler that provides the function \"{method}\" has already been added.");
+        }
 
-		[DebuggerStepThrough]
-		private bool IsRPCOutput(string value)
-		{
-			try {
-				// A bare newline counts as protocol output so that the line ending of a message
-				// goes out with it.
-				if (value == Environment.NewLine) return true;
-				var json = JObject.Parse(value);
-				return json.ContainsKey("id") && json.ContainsKey("type");
-			}
-			catch {
-				return false;
-			}
-		}
-	}
+        private void Send(RpcObject rpc)
+        {
+            // When the stack is nearly exhausted the message is dropped rather than risking an
+            // overflow.
+            if (!RuntimeHelpers.TryEnsureSufficientExecutionStack())
+                return;
+
+            _writer.WriteLine(rpc.Serialize());
+        }
+        private void SendResponse(RpcCall rpc) => Send(new RpcReturn(rpc.ID));
+        private void SendResponse(RpcCall rpc, object? value) => Send(new RpcReturn(rpc.ID, value));
+        private void SendResponse(RpcCall rpc, JToken? value) => Send(new RpcReturn(rpc.ID, value));
+        private void SendResponse(RpcCall rpc, params object?[] value) => Send(new RpcReturn(rpc.ID, value));
+        private void SendLog(string message, LogLevel level) => Send(new RpcLog(message, level));
+        private void SendFail(RpcObject rpc, string message) => Send(new RpcException(rpc.ID, message));
+
+        private async Task Receive(RpcObject rpc)
+        {
+            try
+            {
+                switch (rpc)
+                {
+                    // Heartbeats and incoming log messages need no reply.
+                    case RpcHeartbeat:
+                    case RpcLog:
+                        break;
+                    // Echo sends the same message back unchanged.
+                    case RpcEcho echo:
+                        Send(rpc);
+                        break;
+                    case RpcPing ping:
+                        await Receive(ping);
+                        break;
+                    case RpcCall call:
+                        await Receive(call);
+                        break;
+                    case RpcReturn ret:
+                        await Receive(ret);
+                        break;
+                    default:
+                        Log.Error($"Unknown RPC message type: {rpc.GetType().Name}");
+                        break;
+                }
+            }
+            catch (Exception e)
+            {
+                // Any exception while handling a message is logged and reported to the host under
+                // that message's ID.
+                Log.Error(e);
+                SendFail(rpc, $"An exception occurred while trying to handle the request.");
+            }
+        }
+        private async Task Receive(RpcCall rpc)
+        {
+            switch (rpc.Method)
+            {
+                case "clientInfo":
+                    SendResponse(rpc, ClientInfo.Serialization);
+                    break;
+
+                case "logLevel":
+                    if (rpc.Args is null || !rpc.Args.TryGetValue<string[]?>(out var levels))
+                    {
+                        SendFail(rpc, "One or more parameters were not strings.");
+                        return;
+                    }
+
+                    if (levels is null)
+                    {
+                        SendFail(rpc, "The parameter array was null.");
+                        return;
+                    }
+
+                    // The level names are OR-ed together; for example "error" and "warning" give
+                    // both flags, and an empty array gives zero, which silences every log message.
+                    LogLevel unified = 0;
+                    foreach (string level in levels)
+                        if (Enum.TryParse<LogLevel>(level, true, out LogLevel l))
+                            unified |= l;
+                        else
+                        {
+                            SendFail(rpc, $"The logLevel parameter \"{level}\" was not a known value.");
+                            return;
+                        }
+
+                    _log_level = unified;
+                    SendResponse(rpc);
+                    break;
+
+                case "shutdown":
+                    // The reply goes out before cancelling, so the host sees the call acknowledged
+                    // before the loop stops.
+                    SendResponse(rpc);
+                    _quitting.Cancel(false);
+                    break;
+
+                default:
+                    if (!_rpc_handlers.TryGetValue(rpc.Method, out RpcHandler? handler))
+                    {
+                        SendFail(rpc, $"Unknown RPC method \"{rpc.Method}\".");
+                        break;
+                    }
+
+                    // Built-in methods are matched first, so a handler function named
+                    // "clientInfo", "logLevel" or "shutdown" is never reached.
+                    var result = await handler.TryExecute(rpc);
+                    switch (result.Status)
+                    {
+                        case ExecutionResult.ExecutionStatus.Success:
+                            SendResponse(rpc, result.ReturnValue);
+                            break;
+
+                        case ExecutionResult.ExecutionStatus.KeyNotFound:
+                            SendFail(rpc, $"Unknown RPC method \"{rpc.Method}\".");
+                            break;
+
+                        case ExecutionResult.ExecutionStatus.SignatureNotFound:
+                            SendFail(rpc, $"Wrong type or number of parameters for method \"{rpc.Method}\".");
+                            break;
+
+                        case ExecutionResult.ExecutionStatus.ExceptionThrown:
+                            Log.Error(result.Exception);
+                            SendFail(rpc, result.Exception?.Message ?? "The RPC method threw an exception.");
+                            break;
+
+                        default:
+                            SendFail(rpc, $"The RPC method finished with an unknown status \"{result.Status:G}\".");
+                            break;
+                    }
+                    break;
+            }
+        }
+        private async Task Receive(RpcReturn rpc)
+        {
+            // A return with no pending call, or a second return for the same ID, is ignored.
+            if (!_response_callbacks.TryRemove(rpc.ID, out Action<RpcReturn>? callback))
+            {
+                return;
+            }
+
+            try
+            {
+                callback(rpc);
+            }
+            catch (Exception e)
+            {
+                Log.Error(e);
+            }
+        }
+        private async Task Receive(RpcPing rpc)
+        {
+            Send(new RpcPing(rpc.ID));
+        }
+
+        public void OnLogMessage(string message, LogLevel level)
+        {
+            // Only levels whose flag is set in the current mask are forwarded.
+            if ((level & _log_level) == 0)
+                return;
+
+            SendLog(message, level);
+        }
+
+        public Task<DialogResponse> ShowDialog(DialogRequest request)
+            => Call<DialogResponse>("dialog", JObject.FromObject(request));
+        void IGUIProvider.ShowErrorBox(string title, string content)
+            => CallVoid("errorBox", title, content);
+
+        public void EmitEvent(string sender, string eventName, object? value = null)
+        {
+            // A null value is left out, so the host receives two arguments instead of three.
+            if (value is null)
+                CallVoid("event", sender, eventName);
+            else
+                CallVoid("event", sender, eventName, value);
+        }
+    }
 }
