@@ -187,7 +187,7 @@ namespace PriroTia.Games.Packs.QATool
 				// The order matters because the first matching case wins. Packs of this type are
 				// checked as pipeline packs, and the other cases don't run for them.
 				case ISimpleTCPPack p:
-					Verify((ISimplePipelinePack)p, report); break;
+					Verify(p, report); break;
 				case InjectEffectPack p:
 					Verify(p, report); break;
 				case IConsolePack p:
@@ -205,7 +205,7 @@ namespace PriroTia.Games.Packs.QATool
 			// lines are reported as 0.
 			using var adef = AssemblyDefinition.ReadAssembly(path, new ReaderParameters(ReadingMode.Deferred) { ReadSymbols = true });
 
-			var type = ((object)pack).GetType();
+			var type = pack.GetType();
 			var baseType = type.BaseType;
 			// The Cecil definition of the same type, found by full name, is what all IL checks
 			// below inspect.
@@ -391,7 +391,7 @@ namespace PriroTia.Games.Packs.QATool
 
 		private static void Verify(ISimplePipelinePack pack, Report report)
 		{
-			var type = ((object)pack).GetType();
+			var type = pack.GetType();
 			var properties = type.GetProperties();
 
 			var overridesHost = false;
@@ -843,7 +843,7 @@ namespace PriroTia.Games.Packs.QATool
 			{
 				foreach (var step in p.Where(_ => IsCall(_.codeStep.instruction.OpCode) && _.marks.Contains(MARK_MIXED_CALL)))
 				{
-					if ((step?.codeStep.instruction.Operand as MethodReference) is not MethodReference mRef) continue;
+					if (step?.codeStep.instruction.Operand is not MethodReference mRef) continue;
 
 					if (IsSuppressed(pack, WarningType.CCPK6001))
 					{
@@ -874,7 +874,7 @@ namespace PriroTia.Games.Packs.QATool
 			CodeStep codeStep;
 			// StartEffect is recognised by the declaring type and name of the current method, not
 			// by the instruction.
-			var isStartEffect = new Func<bool>(() => GetFullTypeName(method) == ((object)pack).GetType().FullName && method.Name == nameof(EffectPack.StartEffect));
+			var isStartEffect = new Func<bool>(() => GetFullTypeName(method) == pack.GetType().FullName && method.Name == nameof(EffectPack.StartEffect));
 
 			codeStep = new CodeStep(method, ins);
 
@@ -904,7 +904,7 @@ namespace PriroTia.Games.Packs.QATool
 				{
 					// Clearing the visit records of every other method lets helpers called again
 					// from StartEffect be walked afresh for each call.
-					codePath.ClearAllExcept(((object)pack).GetType().FullName + "." + nameof(EffectPack.StartEffect));
+					codePath.ClearAllExcept(pack.GetType().FullName + "." + nameof(EffectPack.StartEffect));
 				}
 
 				if (ins.Operand is MethodReference efMRef && GetFullTypeName(efMRef) == typeof(EffectPack).FullName)
@@ -913,7 +913,7 @@ namespace PriroTia.Games.Packs.QATool
 					// handled on that path, and walking stops with success.
 					if (efMRef.Name is "Respond" or "DelayEffect" or "TryEffect" or "StartTimed" or "RepeatAction" or "BidWar") return true;
 				}
-				else if (ins.Operand is MethodReference mRef && GetFullTypeName(mRef) == ((object)pack).GetType().FullName)
+				else if (ins.Operand is MethodReference mRef && GetFullTypeName(mRef) == pack.GetType().FullName)
 				{
 					var res = VerifyCodePaths(pack, mRef.Resolve(), codePath, node, out var n, report: report);
 					if (n.marks.Contains(MARK_MIXED)) node.marks.Add(MARK_MIXED_CALL);
@@ -1102,7 +1102,7 @@ namespace PriroTia.Games.Packs.QATool
 
 		private static void VerifyStopEffect(IEffectPack pack, TypeDefinition tDef, Report report)
 		{
-			if (!((object)pack).GetType().InheritsOpenGeneric(typeof(ConsolePack<>))) return;
+			if (!pack.GetType().InheritsOpenGeneric(typeof(ConsolePack<>))) return;
 
 			// Make sure the method exists.
 			if (tDef.Methods.FirstOrDefault(m => string.Equals(m.Name, "StopEffect")) is not MethodDefinition mDef) return;
@@ -1121,7 +1121,7 @@ namespace PriroTia.Games.Packs.QATool
 
 		private static void VerifyStopAllEffects(IEffectPack pack, TypeDefinition tDef, Report report)
 		{
-			if (!((object)pack).GetType().InheritsOpenGeneric(typeof(ConsolePack<>))) return;
+			if (!pack.GetType().InheritsOpenGeneric(typeof(ConsolePack<>))) return;
 
 			// Make sure the method exists.
 			if (tDef.Methods.FirstOrDefault(m => string.Equals(m.Name, "StopAllEffects")) is not MethodDefinition mDef)
@@ -1236,7 +1236,7 @@ namespace PriroTia.Games.Packs.QATool
 			{
 				// Undefined values have no enum name, so Enum.GetName returns null and the warning
 				// carries no name.
-				var gameState = (GameState)(sbyte)stateValue;
+				var gameState = (GameState)stateValue;
 				enumName = Enum.IsDefined(gameState) ? $"{nameof(PriroTia.Games.GameState)}.{Enum.GetName(gameState)}" : Enum.GetName(gameState);
 			}
 		}
