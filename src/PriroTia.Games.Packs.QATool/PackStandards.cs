@@ -1307,10 +1307,9 @@ namespace PriroTia.Games.Packs.QATool
 
 		internal static Instruction FindAddressInstruction(Instruction i, int skip, out ulong address, int step = 0)
 		{
-			int t;
 			// Past the first step, meeting another read/write call ends the search. This stops a
 			// call from borrowing the address constant of an earlier call.
-			if (i == null || step > 0 && IsReadWriteCall(i, out t))
+			if (i == null || step > 0 && IsReadWriteCall(i, out _))
 			{
 				address = default;
 				return null;

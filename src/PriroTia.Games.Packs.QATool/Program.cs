@@ -25,8 +25,7 @@ namespace PriroTia.Games.Packs.QATool
                 .ParseArguments<CmdOptions>(args)
                 .WithParsed(o =>
                 {
-                    Program p = new Program();
-                    result = (int)p.Main(o);
+                    result = (int)new Program().Main(o);
                 });
             return result;
         }
