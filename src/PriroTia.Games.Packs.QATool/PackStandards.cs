@@ -38,7 +38,7 @@ namespace PriroTia.Games.Packs.QATool
 		static bool IsCompilerWarningEnabled(IList<string> codeLines, int lineNumber, string warningID)
 		{
 			var disable = "#pragma warning disable " + warningID;
-			var resore = "#pragma warning restore " + warningID;
+			var restore = "#pragma warning restore " + warningID;
 
 			var pragma = true;
 			for (var l = 0; l < codeLines.Count; l++)
@@ -47,7 +47,7 @@ namespace PriroTia.Games.Packs.QATool
 
 				var lT = codeLines[l].Trim();
 				if (lT.StartsWith(disable)) pragma = false;
-				if (lT.StartsWith(resore)) pragma = true;
+				if (lT.StartsWith(restore)) pragma = true;
 			}
 
 			return pragma;
