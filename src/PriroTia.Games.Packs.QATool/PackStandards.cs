@@ -558,7 +558,7 @@ namespace PriroTia.Games.Packs.QATool
 		{
 			if (pack is ISimpleTCPPack) return;
 
-			var read32Addresses = new Dictionary<ulong, List<(int size, string method, int lineNumber)>>();
+			var callsByAddress = new Dictionary<ulong, List<(int size, string method, int lineNumber)>>();
 
 			var isSuppressed = IsSuppressed(pack, WarningType.CCPK4001);
 			foreach (var m in tDef.Methods)
@@ -581,9 +581,9 @@ namespace PriroTia.Games.Packs.QATool
 					// FindAddressInstruction reports when it finds nothing.
 					if (address == default) continue;
 
-					if (!read32Addresses.TryGetValue(address, out var lines))
+					if (!callsByAddress.TryGetValue(address, out var lines))
 					{
-						read32Addresses.Add(address, lines = new List<(int size, string method, int lineNumber)>());
+						callsByAddress.Add(address, lines = new List<(int size, string method, int lineNumber)>());
 					}
 
 					var lineNumber = MethodDebugInformationEx.GetSequencePoint(m.DebugInformation, t)?.StartLine ?? 0;
@@ -591,7 +591,7 @@ namespace PriroTia.Games.Packs.QATool
 				}
 			}
 
-			foreach (var (key, lines) in read32Addresses)
+			foreach (var (key, lines) in callsByAddress)
 			{
 				// Only addresses touched by at least two calls with at least two different sizes
 				// are reported, for example Read8 and Read16 on the same address. Every call site
