@@ -1244,10 +1244,10 @@ namespace PriroTia.Games.Packs.QATool
 		private static void Verify(IEffectPack pack, Effect effect, HashSet<string> context, Report report)
 		{
 			#region Duration Format
-			var category = effect.Name;
+			var effectName = effect.Name;
 			// Effect.DURATION is tested against the effect's name. A match gives CCPK2000, and a
 			// non-positive Duration also gives CCPK2001.
-			if (Effect.DURATION.IsMatch(category))
+			if (Effect.DURATION.IsMatch(effectName))
 			{
 				if (IsSuppressed(pack, WarningType.CCPK2000) || IsSuppressed(effect, WarningType.CCPK2000))
 				{
@@ -1255,7 +1255,7 @@ namespace PriroTia.Games.Packs.QATool
 				}
 				else
 				{
-					report.Add(WarningType.CCPK2000.ToWarning(category));
+					report.Add(WarningType.CCPK2000.ToWarning(effectName));
 				}
 
 				if ((effect.Duration ?? 0) <= 0)
@@ -1266,7 +1266,7 @@ namespace PriroTia.Games.Packs.QATool
 					}
 					else
 					{
-						report.Add(WarningType.CCPK2001.ToWarning(category));
+						report.Add(WarningType.CCPK2001.ToWarning(effectName));
 					}
 				}
 			}
