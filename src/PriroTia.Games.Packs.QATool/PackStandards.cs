@@ -132,7 +132,7 @@ namespace PriroTia.Games.Packs.QATool
 			}
 		}
 
-		private static bool TryGetEffectPack(string packPath, out EffectPack s)
+		private static bool TryGetEffectPack(string packPath, out EffectPack effectPack)
 		{
 			try
 			{
@@ -145,31 +145,31 @@ namespace PriroTia.Games.Packs.QATool
 				if (type == null)
 				{
 					Log.Error("Could not find a valid EffectPack within the assembly.", false);
-					s = null;
+					effectPack = null;
 					return false;
 				}
 
 				// The pack is built with an offline user, a predicate that accepts every block,
 				// and an action that ignores its argument.
-				s = (EffectPack)Activator.CreateInstance(type, new UserRecord("local-0", "offline", "0", "ccBuild", null, null), new Func<PriroTiaBlock, bool>(_ => true), new Action<object>(_ => { }));
+				effectPack = (EffectPack)Activator.CreateInstance(type, new UserRecord("local-0", "offline", "0", "ccBuild", null, null), new Func<PriroTiaBlock, bool>(_ => true), new Action<object>(_ => { }));
 				return true;
 			}
 			catch (ReflectionTypeLoadException e)
 			{
 				Log.Error(e.LoaderExceptions[0], false);
-				s = null;
+				effectPack = null;
 				return false;
 			}
 			catch (TargetInvocationException e)
 			{
 				Log.Error(e.InnerException, false);
-				s = null;
+				effectPack = null;
 				return false;
 			}
 			catch (Exception e)
 			{
 				Log.Error(e, false);
-				s = null;
+				effectPack = null;
 				return false;
 			}
 		}
