@@ -475,9 +475,9 @@ namespace PriroTia.Games.Packs.QATool
 
 		private static void VerifyEffects(IEffectPack pack, Report report)
 		{
-			var context = new HashSet<string>();
+			var seenIDs = new HashSet<string>();
 			foreach (var effect in pack.Effects)
-				Verify(pack, effect, context, report);
+				Verify(pack, effect, seenIDs, report);
 		}
 
 		private static bool IsAddressChainAOBScanCall(Instruction ins)
@@ -1241,7 +1241,7 @@ namespace PriroTia.Games.Packs.QATool
 			}
 		}
 
-		private static void Verify(IEffectPack pack, Effect effect, HashSet<string> context, Report report)
+		private static void Verify(IEffectPack pack, Effect effect, HashSet<string> seenIDs, Report report)
 		{
 			#region Duration Format
 			var effectName = effect.Name;
@@ -1288,9 +1288,9 @@ namespace PriroTia.Games.Packs.QATool
 			#endregion
 
 			#region Duplicate
-			// A null context treats every effect as a duplicate. Otherwise an ID is flagged from
+			// A null seenIDs treats every effect as a duplicate. Otherwise an ID is flagged from
 			// its second occurrence on.
-			if (context?.Contains(efID) ?? true)
+			if (seenIDs?.Contains(efID) ?? true)
 			{
 				if (IsSuppressed(pack, WarningType.CCPK2004) || IsSuppressed(effect, WarningType.CCPK2004))
 				{
@@ -1301,7 +1301,7 @@ namespace PriroTia.Games.Packs.QATool
 					report.Add(WarningType.CCPK2004.ToWarning(efID));
 				}
 			}
-			context?.Add(efID);
+			seenIDs?.Add(efID);
 			#endregion
 		}
 
