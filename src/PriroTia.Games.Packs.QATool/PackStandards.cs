@@ -568,15 +568,15 @@ namespace PriroTia.Games.Packs.QATool
 				var ins = m.Body.Instructions;
 				for (var i = 0; i < ins.Count - 1; i++)
 				{
-					var t = ins[i];
-					if (t.Operand is not MethodReference mRef) continue;
+					var call = ins[i];
+					if (call.Operand is not MethodReference mRef) continue;
 					if (!IsReadWriteCall(ins[i], out var size)) continue;
 
 					// The number of ulong parameters, minus one, is how many address-like
 					// constants to skip walking backwards. With one ulong parameter, skip is 0 and
 					// the nearest constant is taken.
 					var lastParamIndex = mRef.Parameters.Count(p => p.ParameterType.FullName == typeof(ulong).FullName) - 1;
-					if (FindAddressInstruction(t, lastParamIndex, out var address) == null) continue;
+					if (FindAddressInstruction(call, lastParamIndex, out var address) == null) continue;
 					// A zero address is never grouped. Zero is also the value
 					// FindAddressInstruction reports when it finds nothing.
 					if (address == default) continue;
@@ -586,7 +586,7 @@ namespace PriroTia.Games.Packs.QATool
 						callsByAddress.Add(address, lines = new List<(int size, string method, int lineNumber)>());
 					}
 
-					var lineNumber = MethodDebugInformationEx.GetSequencePoint(m.DebugInformation, t)?.StartLine ?? 0;
+					var lineNumber = MethodDebugInformationEx.GetSequencePoint(m.DebugInformation, call)?.StartLine ?? 0;
 					lines.Add((size, m.Name, lineNumber));
 				}
 			}
