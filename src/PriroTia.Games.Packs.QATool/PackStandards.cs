@@ -426,9 +426,9 @@ namespace PriroTia.Games.Packs.QATool
 
 		private static void Verify(InjectEffectPack pack, Report report)
 		{
-			var data = (List<ConnectorLib.Inject.VersionProfiles.VersionProfile>)InjectEffectPack_VersionProfiles_get.Invoke(pack, null);
+			var versionProfiles = (List<ConnectorLib.Inject.VersionProfiles.VersionProfile>)InjectEffectPack_VersionProfiles_get.Invoke(pack, null);
 			// Both a null list and an empty list of version profiles produce CCPK1003.
-			if (!(data?.Any() ?? false))
+			if (!(versionProfiles?.Any() ?? false))
 			{
 				if (IsSuppressed(pack, WarningType.CCPK1003))
 				{
