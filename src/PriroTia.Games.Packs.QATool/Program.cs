@@ -14,7 +14,7 @@ namespace PriroTia.Games.Packs.QATool
     {
         readonly StringBuilder master = new StringBuilder();
         readonly Dictionary<WarningType, List<(string gameID, Warning warning)>> byType = new Dictionary<WarningType, List<(string gameID, Warning warning)>>();
-        static readonly string REPORT_SEPERATOR = new string('=', 40);
+        static readonly string REPORT_SEPARATOR = new string('=', 40);
 
         private static int Main(string[] args)
         {
@@ -118,7 +118,7 @@ namespace PriroTia.Games.Packs.QATool
                         {
                             // Each pack's report plus a separator is collected for the by-game
                             // master file.
-                            master.Append(result + Environment.NewLine.Repeat(2) + REPORT_SEPERATOR + Environment.NewLine.Repeat(2));
+                            master.Append(result + Environment.NewLine.Repeat(2) + REPORT_SEPARATOR + Environment.NewLine.Repeat(2));
                         }
                     }
                     catch (Exception e)
@@ -154,7 +154,7 @@ namespace PriroTia.Games.Packs.QATool
                 {
                     master.Append($"{gameID} : {warning}" + Environment.NewLine);
                 }
-                master.Append(Environment.NewLine + REPORT_SEPERATOR + Environment.NewLine.Repeat(2));
+                master.Append(Environment.NewLine + REPORT_SEPARATOR + Environment.NewLine.Repeat(2));
             }
             File.WriteAllText(Path.Combine(destPath, "qa_master_report_by_type.txt"), master.ToString());
             master.Clear();
