@@ -79,12 +79,12 @@ namespace PriroTia.Games.Packs.QATool
                             destPath + Path.GetFileNameWithoutExtension(options.AsmPath) + ".txt"
                             : destPath; // assume it's a path to a file 
 
-                        int w = report.WarningCount;
+                        int warningCount = report.WarningCount;
                         // For 3 suppressions this gives "3 warnings were suppressed." followed by
                         // two line breaks; with none it adds nothing.
                         string suppressionMessage = report.SuppressionCount > 0 ?
                             $"{report.SuppressionCount} warnings were suppressed." + Environment.NewLine.Repeat(2) : string.Empty;
-                        string warnings = w > 0 ? string.Join(Environment.NewLine, report.Warnings) + Environment.NewLine.Repeat(2) : string.Empty;
+                        string warnings = warningCount > 0 ? string.Join(Environment.NewLine, report.Warnings) + Environment.NewLine.Repeat(2) : string.Empty;
 
                         if (options.Master)
                         {
@@ -102,7 +102,7 @@ namespace PriroTia.Games.Packs.QATool
                                 warningsByType.Add((pack.Game.ID, warning));
                             }
                         }
-                        string totalText = $"{w} total warnings.";
+                        string totalText = $"{warningCount} total warnings.";
 
                         string result = "QA Report for "
                             + pack.Game.Name
