@@ -44,7 +44,7 @@ namespace PriroTia.Games.Packs.JSONTool.Tests
             Directory.Delete(Path.GetDirectoryName(dest), true);
         }
 
-        // J1 with a bare file name and no destination: the menu is written beside the assembly.
+        // With a bare file name and no destination: the menu is written beside the assembly.
         [Fact]
         public void BareSourceNameWritesBesideTheAssembly()
         {
