@@ -38,7 +38,7 @@ namespace PriroTia.Games.Packs.QATool
 		static bool IsCompilerWarningEnabled(IList<string> codeLines, int lineNumber, string warningID)
 		{
 			var disable = "#pragma warning disable " + warningID;
-			var resore = "#pragma warning restore " + warningID;
+			var restore = "#pragma warning restore " + warningID;
 
 			var pragma = true;
 			for (var l = 0; l < codeLines.Count; l++)
@@ -47,7 +47,7 @@ namespace PriroTia.Games.Packs.QATool
 
 				var lT = codeLines[l].Trim();
 				if (lT.StartsWith(disable)) pragma = false;
-				if (lT.StartsWith(resore)) pragma = true;
+				if (lT.StartsWith(restore)) pragma = true;
 			}
 
 			return pragma;
@@ -132,7 +132,7 @@ namespace PriroTia.Games.Packs.QATool
 			}
 		}
 
-		private static bool TryGetEffectPack(string packPath, out EffectPack s)
+		private static bool TryGetEffectPack(string packPath, out EffectPack effectPack)
 		{
 			try
 			{
@@ -145,31 +145,31 @@ namespace PriroTia.Games.Packs.QATool
 				if (type == null)
 				{
 					Log.Error("Could not find a valid EffectPack within the assembly.", false);
-					s = null;
+					effectPack = null;
 					return false;
 				}
 
 				// The pack is built with an offline user, a predicate that accepts every block,
 				// and an action that ignores its argument.
-				s = (EffectPack)Activator.CreateInstance(type, new UserRecord("local-0", "offline", "0", "ccBuild", null, null), new Func<PriroTiaBlock, bool>(_ => true), new Action<object>(_ => { }));
+				effectPack = (EffectPack)Activator.CreateInstance(type, new UserRecord("local-0", "offline", "0", "ccBuild", null, null), new Func<PriroTiaBlock, bool>(_ => true), new Action<object>(_ => { }));
 				return true;
 			}
 			catch (ReflectionTypeLoadException e)
 			{
 				Log.Error(e.LoaderExceptions[0], false);
-				s = null;
+				effectPack = null;
 				return false;
 			}
 			catch (TargetInvocationException e)
 			{
 				Log.Error(e.InnerException, false);
-				s = null;
+				effectPack = null;
 				return false;
 			}
 			catch (Exception e)
 			{
 				Log.Error(e, false);
-				s = null;
+				effectPack = null;
 				return false;
 			}
 		}
@@ -187,7 +187,7 @@ namespace PriroTia.Games.Packs.QATool
 				// The order matters because the first matching case wins. Packs of this type are
 				// checked as pipeline packs, and the other cases don't run for them.
 				case ISimpleTCPPack p:
-					Verify((ISimplePipelinePack)p, report); break;
+					Verify(p, report); break;
 				case InjectEffectPack p:
 					Verify(p, report); break;
 				case IConsolePack p:
@@ -205,7 +205,7 @@ namespace PriroTia.Games.Packs.QATool
 			// lines are reported as 0.
 			using var adef = AssemblyDefinition.ReadAssembly(path, new ReaderParameters(ReadingMode.Deferred) { ReadSymbols = true });
 
-			var type = ((object)pack).GetType();
+			var type = pack.GetType();
 			var baseType = type.BaseType;
 			// The Cecil definition of the same type, found by full name, is what all IL checks
 			// below inspect.
@@ -391,7 +391,7 @@ namespace PriroTia.Games.Packs.QATool
 
 		private static void Verify(ISimplePipelinePack pack, Report report)
 		{
-			var type = ((object)pack).GetType();
+			var type = pack.GetType();
 			var properties = type.GetProperties();
 
 			var overridesHost = false;
@@ -426,9 +426,9 @@ namespace PriroTia.Games.Packs.QATool
 
 		private static void Verify(InjectEffectPack pack, Report report)
 		{
-			var data = (List<ConnectorLib.Inject.VersionProfiles.VersionProfile>)InjectEffectPack_VersionProfiles_get.Invoke(pack, null);
+			var versionProfiles = (List<ConnectorLib.Inject.VersionProfiles.VersionProfile>)InjectEffectPack_VersionProfiles_get.Invoke(pack, null);
 			// Both a null list and an empty list of version profiles produce CCPK1003.
-			if (!(data?.Any() ?? false))
+			if (!(versionProfiles?.Any() ?? false))
 			{
 				if (IsSuppressed(pack, WarningType.CCPK1003))
 				{
@@ -475,9 +475,9 @@ namespace PriroTia.Games.Packs.QATool
 
 		private static void VerifyEffects(IEffectPack pack, Report report)
 		{
-			var context = new HashSet<string>();
+			var seenIDs = new HashSet<string>();
 			foreach (var effect in pack.Effects)
-				Verify(pack, effect, context, report);
+				Verify(pack, effect, seenIDs, report);
 		}
 
 		private static bool IsAddressChainAOBScanCall(Instruction ins)
@@ -558,7 +558,7 @@ namespace PriroTia.Games.Packs.QATool
 		{
 			if (pack is ISimpleTCPPack) return;
 
-			var read32Addresses = new Dictionary<ulong, List<(int size, string method, int lineNumber)>>();
+			var callsByAddress = new Dictionary<ulong, List<(int size, string method, int lineNumber)>>();
 
 			var isSuppressed = IsSuppressed(pack, WarningType.CCPK4001);
 			foreach (var m in tDef.Methods)
@@ -568,30 +568,30 @@ namespace PriroTia.Games.Packs.QATool
 				var ins = m.Body.Instructions;
 				for (var i = 0; i < ins.Count - 1; i++)
 				{
-					var t = ins[i];
-					if (t.Operand is not MethodReference mRef) continue;
+					var call = ins[i];
+					if (call.Operand is not MethodReference mRef) continue;
 					if (!IsReadWriteCall(ins[i], out var size)) continue;
 
 					// The number of ulong parameters, minus one, is how many address-like
 					// constants to skip walking backwards. With one ulong parameter, skip is 0 and
 					// the nearest constant is taken.
 					var lastParamIndex = mRef.Parameters.Count(p => p.ParameterType.FullName == typeof(ulong).FullName) - 1;
-					if (FindAddressInstruction(t, lastParamIndex, out var address) == null) continue;
+					if (FindAddressInstruction(call, lastParamIndex, out var address) == null) continue;
 					// A zero address is never grouped. Zero is also the value
 					// FindAddressInstruction reports when it finds nothing.
 					if (address == default) continue;
 
-					if (!read32Addresses.TryGetValue(address, out var lines))
+					if (!callsByAddress.TryGetValue(address, out var lines))
 					{
-						read32Addresses.Add(address, lines = new List<(int size, string method, int lineNumber)>());
+						callsByAddress.Add(address, lines = new List<(int size, string method, int lineNumber)>());
 					}
 
-					var lineNumber = MethodDebugInformationEx.GetSequencePoint(m.DebugInformation, t)?.StartLine ?? 0;
+					var lineNumber = MethodDebugInformationEx.GetSequencePoint(m.DebugInformation, call)?.StartLine ?? 0;
 					lines.Add((size, m.Name, lineNumber));
 				}
 			}
 
-			foreach (var (key, lines) in read32Addresses)
+			foreach (var (key, lines) in callsByAddress)
 			{
 				// Only addresses touched by at least two calls with at least two different sizes
 				// are reported, for example Read8 and Read16 on the same address. Every call site
@@ -843,7 +843,7 @@ namespace PriroTia.Games.Packs.QATool
 			{
 				foreach (var step in p.Where(_ => IsCall(_.codeStep.instruction.OpCode) && _.marks.Contains(MARK_MIXED_CALL)))
 				{
-					if ((step?.codeStep.instruction.Operand as MethodReference) is not MethodReference mRef) continue;
+					if (step?.codeStep.instruction.Operand is not MethodReference mRef) continue;
 
 					if (IsSuppressed(pack, WarningType.CCPK6001))
 					{
@@ -874,7 +874,7 @@ namespace PriroTia.Games.Packs.QATool
 			CodeStep codeStep;
 			// StartEffect is recognised by the declaring type and name of the current method, not
 			// by the instruction.
-			var isStartEffect = new Func<bool>(() => GetFullTypeName(method) == ((object)pack).GetType().FullName && method.Name == nameof(EffectPack.StartEffect));
+			var isStartEffect = new Func<bool>(() => GetFullTypeName(method) == pack.GetType().FullName && method.Name == nameof(EffectPack.StartEffect));
 
 			codeStep = new CodeStep(method, ins);
 
@@ -904,7 +904,7 @@ namespace PriroTia.Games.Packs.QATool
 				{
 					// Clearing the visit records of every other method lets helpers called again
 					// from StartEffect be walked afresh for each call.
-					codePath.ClearAllExcept(((object)pack).GetType().FullName + "." + nameof(EffectPack.StartEffect));
+					codePath.ClearAllExcept(pack.GetType().FullName + "." + nameof(EffectPack.StartEffect));
 				}
 
 				if (ins.Operand is MethodReference efMRef && GetFullTypeName(efMRef) == typeof(EffectPack).FullName)
@@ -913,7 +913,7 @@ namespace PriroTia.Games.Packs.QATool
 					// handled on that path, and walking stops with success.
 					if (efMRef.Name is "Respond" or "DelayEffect" or "TryEffect" or "StartTimed" or "RepeatAction" or "BidWar") return true;
 				}
-				else if (ins.Operand is MethodReference mRef && GetFullTypeName(mRef) == ((object)pack).GetType().FullName)
+				else if (ins.Operand is MethodReference mRef && GetFullTypeName(mRef) == pack.GetType().FullName)
 				{
 					var res = VerifyCodePaths(pack, mRef.Resolve(), codePath, node, out var n, report: report);
 					if (n.marks.Contains(MARK_MIXED)) node.marks.Add(MARK_MIXED_CALL);
@@ -1102,7 +1102,7 @@ namespace PriroTia.Games.Packs.QATool
 
 		private static void VerifyStopEffect(IEffectPack pack, TypeDefinition tDef, Report report)
 		{
-			if (!((object)pack).GetType().InheritsOpenGeneric(typeof(ConsolePack<>))) return;
+			if (!pack.GetType().InheritsOpenGeneric(typeof(ConsolePack<>))) return;
 
 			// Make sure the method exists.
 			if (tDef.Methods.FirstOrDefault(m => string.Equals(m.Name, "StopEffect")) is not MethodDefinition mDef) return;
@@ -1121,7 +1121,7 @@ namespace PriroTia.Games.Packs.QATool
 
 		private static void VerifyStopAllEffects(IEffectPack pack, TypeDefinition tDef, Report report)
 		{
-			if (!((object)pack).GetType().InheritsOpenGeneric(typeof(ConsolePack<>))) return;
+			if (!pack.GetType().InheritsOpenGeneric(typeof(ConsolePack<>))) return;
 
 			// Make sure the method exists.
 			if (tDef.Methods.FirstOrDefault(m => string.Equals(m.Name, "StopAllEffects")) is not MethodDefinition mDef)
@@ -1236,18 +1236,18 @@ namespace PriroTia.Games.Packs.QATool
 			{
 				// Undefined values have no enum name, so Enum.GetName returns null and the warning
 				// carries no name.
-				var gameState = (GameState)(sbyte)stateValue;
+				var gameState = (GameState)stateValue;
 				enumName = Enum.IsDefined(gameState) ? $"{nameof(PriroTia.Games.GameState)}.{Enum.GetName(gameState)}" : Enum.GetName(gameState);
 			}
 		}
 
-		private static void Verify(IEffectPack pack, Effect effect, HashSet<string> context, Report report)
+		private static void Verify(IEffectPack pack, Effect effect, HashSet<string> seenIDs, Report report)
 		{
 			#region Duration Format
-			var category = effect.Name;
+			var effectName = effect.Name;
 			// Effect.DURATION is tested against the effect's name. A match gives CCPK2000, and a
 			// non-positive Duration also gives CCPK2001.
-			if (Effect.DURATION.IsMatch(category))
+			if (Effect.DURATION.IsMatch(effectName))
 			{
 				if (IsSuppressed(pack, WarningType.CCPK2000) || IsSuppressed(effect, WarningType.CCPK2000))
 				{
@@ -1255,7 +1255,7 @@ namespace PriroTia.Games.Packs.QATool
 				}
 				else
 				{
-					report.Add(WarningType.CCPK2000.ToWarning(category));
+					report.Add(WarningType.CCPK2000.ToWarning(effectName));
 				}
 
 				if ((effect.Duration ?? 0) <= 0)
@@ -1266,7 +1266,7 @@ namespace PriroTia.Games.Packs.QATool
 					}
 					else
 					{
-						report.Add(WarningType.CCPK2001.ToWarning(category));
+						report.Add(WarningType.CCPK2001.ToWarning(effectName));
 					}
 				}
 			}
@@ -1288,9 +1288,9 @@ namespace PriroTia.Games.Packs.QATool
 			#endregion
 
 			#region Duplicate
-			// A null context treats every effect as a duplicate. Otherwise an ID is flagged from
+			// A null seenIDs treats every effect as a duplicate. Otherwise an ID is flagged from
 			// its second occurrence on.
-			if (context?.Contains(efID) ?? true)
+			if (seenIDs?.Contains(efID) ?? true)
 			{
 				if (IsSuppressed(pack, WarningType.CCPK2004) || IsSuppressed(effect, WarningType.CCPK2004))
 				{
@@ -1301,16 +1301,15 @@ namespace PriroTia.Games.Packs.QATool
 					report.Add(WarningType.CCPK2004.ToWarning(efID));
 				}
 			}
-			context?.Add(efID);
+			seenIDs?.Add(efID);
 			#endregion
 		}
 
 		internal static Instruction FindAddressInstruction(Instruction i, int skip, out ulong address, int step = 0)
 		{
-			int t;
 			// Past the first step, meeting another read/write call ends the search. This stops a
 			// call from borrowing the address constant of an earlier call.
-			if (i == null || step > 0 && IsReadWriteCall(i, out t))
+			if (i == null || step > 0 && IsReadWriteCall(i, out _))
 			{
 				address = default;
 				return null;

@@ -14,7 +14,7 @@ namespace PriroTia.Games.Packs.QATool
     {
         readonly StringBuilder master = new StringBuilder();
         readonly Dictionary<WarningType, List<(string gameID, Warning warning)>> byType = new Dictionary<WarningType, List<(string gameID, Warning warning)>>();
-        static readonly string REPORT_SEPERATOR = new string('=', 40);
+        static readonly string REPORT_SEPARATOR = new string('=', 40);
 
         private static int Main(string[] args)
         {
@@ -25,8 +25,7 @@ namespace PriroTia.Games.Packs.QATool
                 .ParseArguments<CmdOptions>(args)
                 .WithParsed(o =>
                 {
-                    Program p = new Program();
-                    result = (int)p.Main(o);
+                    result = (int)new Program().Main(o);
                 });
             return result;
         }
@@ -80,12 +79,12 @@ namespace PriroTia.Games.Packs.QATool
                             destPath + Path.GetFileNameWithoutExtension(options.AsmPath) + ".txt"
                             : destPath; // assume it's a path to a file 
 
-                        int w = report.WarningCount;
+                        int warningCount = report.WarningCount;
                         // For 3 suppressions this gives "3 warnings were suppressed." followed by
                         // two line breaks; with none it adds nothing.
                         string suppressionMessage = report.SuppressionCount > 0 ?
                             $"{report.SuppressionCount} warnings were suppressed." + Environment.NewLine.Repeat(2) : string.Empty;
-                        string warnings = w > 0 ? string.Join(Environment.NewLine, report.Warnings) + Environment.NewLine.Repeat(2) : string.Empty;
+                        string warnings = warningCount > 0 ? string.Join(Environment.NewLine, report.Warnings) + Environment.NewLine.Repeat(2) : string.Empty;
 
                         if (options.Master)
                         {
@@ -103,7 +102,7 @@ namespace PriroTia.Games.Packs.QATool
                                 warningsByType.Add((pack.Game.ID, warning));
                             }
                         }
-                        string totalText = $"{w} total warnings.";
+                        string totalText = $"{warningCount} total warnings.";
 
                         string result = "QA Report for "
                             + pack.Game.Name
@@ -119,7 +118,7 @@ namespace PriroTia.Games.Packs.QATool
                         {
                             // Each pack's report plus a separator is collected for the by-game
                             // master file.
-                            master.Append(result + Environment.NewLine.Repeat(2) + REPORT_SEPERATOR + Environment.NewLine.Repeat(2));
+                            master.Append(result + Environment.NewLine.Repeat(2) + REPORT_SEPARATOR + Environment.NewLine.Repeat(2));
                         }
                     }
                     catch (Exception e)
@@ -155,7 +154,7 @@ namespace PriroTia.Games.Packs.QATool
                 {
                     master.Append($"{gameID} : {warning}" + Environment.NewLine);
                 }
-                master.Append(Environment.NewLine + REPORT_SEPERATOR + Environment.NewLine.Repeat(2));
+                master.Append(Environment.NewLine + REPORT_SEPARATOR + Environment.NewLine.Repeat(2));
             }
             File.WriteAllText(Path.Combine(destPath, "qa_master_report_by_type.txt"), master.ToString());
             master.Clear();
