@@ -50,15 +50,13 @@ namespace PriroTia
         public void Pause()
         {
             timer.Stop();
-            // 6 is Status.Paused.
-            status = 6;
+            status = (int)Connector.Status.Paused;
         }
 
         public void Resume()
         {
             timer.Start();
-            // 7 is Status.Resumed.
-            status = 7;
+            status = (int)Connector.Status.Resumed;
         }
 
         public CCTimedResponse SetFinishedCallback(Action callback)
@@ -76,7 +74,7 @@ namespace PriroTia
 
             if(result)
             {
-                status = 8;
+                status = (int)Connector.Status.Finished;
             }
             
             return result;

@@ -375,7 +375,7 @@ namespace PriroTia
                             // without running any effect.
                             if (responseJson["type"].ToObject<Status>() == Status.GameUpdate)
                             {
-                                CCResponse gameUpdateResponse = new CCResponse(responseJson["id"].ToObject<int>(), 0, 253);
+                                CCResponse gameUpdateResponse = new CCResponse(responseJson["id"].ToObject<int>(), 0, (int)Status.GameUpdate);
 
                                 string ccResponseResult = JsonConvert.SerializeObject(gameUpdateResponse);
                                 Logger.InfoLog(ccResponseResult);

@@ -156,7 +156,7 @@ namespace PriroTia
         {
             // The wheel value is cumulative, so only the change since the last frame counts, and
             // any change of one unit or more is reported.
-            if (direction == 0)
+            if (direction == ScrollDirection.Up)
                 return ms.ScrollWheelValue - pms.ScrollWheelValue >= 1;
             else
                 return ms.ScrollWheelValue - pms.ScrollWheelValue <= -1;
