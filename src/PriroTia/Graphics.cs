@@ -98,7 +98,7 @@ namespace PriroTia {
             // The offset centres the scaled base canvas in the window. At 1280x720 both parts are
             // 0. At 1280x1024 the scale is 0.667, the canvas is 1280x720, and y = (720 - 1024) /
             // -2 = 152, so the canvas sits centred vertically.
-            Vector3 offset = new Vector3(((float)BaseResolution.Width * Scale - Resolution.Width) / -2, ((float)BaseResolution.Height * Scale - Resolution.Height) / -2, 0);
+            Vector3 offset = new Vector3((BaseResolution.Width * Scale - Resolution.Width) / -2, (BaseResolution.Height * Scale - Resolution.Height) / -2, 0);
             TransformMatrix = Matrix.CreateScale(Scale, Scale, 1);
             // Only the translation is replaced, so points are scaled first and then shifted in
             // window pixels.
@@ -200,11 +200,11 @@ namespace PriroTia {
         public static void DrawText(SpriteBatch spriteBatch, BitmapFont font, string text, Vector2 position, Color color, float rotation, Justify justify, float scale, SpriteEffects effects = SpriteEffects.None, float layer = 0)
         {
             Vector2 origin = Vector2.Zero;
-            switch ((int)justify)
+            switch (justify)
             {
-                case (int)Justify.Left:
+                case Justify.Left:
                     break;
-                case (int)Justify.Center:
+                case Justify.Center:
                     // The origin is half the unscaled text size, so the text is centred on the
                     // given position, and scaling and rotation happen around that centre.
                     origin = font.MeasureString(text) / 2;

@@ -484,10 +484,10 @@ namespace PriroTia
                 switch (passive.Level)
                 {
                     case 2:
-                        (passive.OwnedPlayer as Player).SlowdownMult = 0.875f;
+                        passive.OwnedPlayer.SlowdownMult = 0.875f;
                         break;
                     case 3:
-                        (passive.OwnedPlayer as Player).SlowdownMult = 1.25f;
+                        passive.OwnedPlayer.SlowdownMult = 1.25f;
                         break;
                 }
             }, new List<string>() { "Reduce slowdown on hit by 10%", "Cut slowdown in half on hit", "Get a 25% speed boost on hit" }, Graphics.GetTexture("escape_module")));
