@@ -364,18 +364,18 @@ namespace PriroTia
                         int end = pending.IndexOf('\0');
                         if (end >= 0)
                         {
-                            string response = pending.Substring(0, end);
+                            string message = pending.Substring(0, end);
                             pending = pending.Substring(end + 1);
-                            Logger.DebugLog(response);
+                            Logger.DebugLog(message);
 
                             // we convert the JSON Object that is sent by the app into a C# object
-                            JObject responseJson = JObject.Parse(response);
+                            JObject request = JObject.Parse(message);
 
                             // Game update requests are echoed back with type 0 and status 253,
                             // without running any effect.
-                            if (responseJson["type"].ToObject<Status>() == Status.GameUpdate)
+                            if (request["type"].ToObject<Status>() == Status.GameUpdate)
                             {
-                                CCResponse gameUpdateResponse = new CCResponse(responseJson["id"].ToObject<int>(), 0, (int)Status.GameUpdate);
+                                CCResponse gameUpdateResponse = new CCResponse(request["id"].ToObject<int>(), 0, (int)Status.GameUpdate);
 
                                 string ccResponseResult = JsonConvert.SerializeObject(gameUpdateResponse);
                                 Logger.InfoLog(ccResponseResult);
@@ -386,13 +386,13 @@ namespace PriroTia
                             {
                                 CCResponse responseResult = null;
 
-                                var result = responseJson["code"];
-                                int id = responseJson["id"].ToObject<int>();
+                                var code = request["code"];
+                                int id = request["id"].ToObject<int>();
 
-                                if (result != null)
+                                if (code != null)
                                 {
                                     // Acquire our response and call the effect with the Id; an unknown code fails
-                                    responseResult = Effects.TryGetValue(result.ToObject<string>(), out var effect) ? effect(id) : new CCResponse(id, 0, (int)Status.Failure);
+                                    responseResult = Effects.TryGetValue(code.ToObject<string>(), out var effect) ? effect(id) : new CCResponse(id, 0, (int)Status.Failure);
 
                                     if (responseResult != null)
                                     {
@@ -427,7 +427,7 @@ namespace PriroTia
                                         {
                                             // The Queue status is still sent to the app below, and
                                             // the retry later sends the final result.
-                                            QueuedEffects.Add(new CCQueue(result.ToObject<string>(), responseResult.id));
+                                            QueuedEffects.Add(new CCQueue(code.ToObject<string>(), responseResult.id));
                                         }
                                         string ccResponseResult = "";
 
