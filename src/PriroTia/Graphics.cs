@@ -173,13 +173,13 @@ namespace PriroTia {
         }
 
         /// <summary>
-        /// With pixelArt true textures are smoothed; with it false they use point sampling for
-        /// sharp pixels. Both clamp at the edges. With toneMapping false, drawing is in raw window
+        /// With smooth true textures are smoothed; with it false they use point sampling for
+        /// sharp pixels. Both clamp at the edges. With scaled false, drawing is in raw window
         /// pixels instead of base-resolution coordinates.
         /// </summary>
-        public static bool Begin(SpriteBatch spriteBatch, bool toneMapping = true, bool pixelArt = true, SpriteSortMode sort = SpriteSortMode.Immediate, BlendState blendState = null, Effect shader = null)
+        public static bool Begin(SpriteBatch spriteBatch, bool scaled = true, bool smooth = true, SpriteSortMode sort = SpriteSortMode.Immediate, BlendState blendState = null, Effect shader = null)
         {
-            spriteBatch.Begin(sortMode: sort, blendState: blendState, samplerState: pixelArt ? LinearSampler : PointSampler, transformMatrix: !toneMapping ? null : TransformMatrix, effect: shader);
+            spriteBatch.Begin(sortMode: sort, blendState: blendState, samplerState: smooth ? LinearSampler : PointSampler, transformMatrix: !scaled ? null : TransformMatrix, effect: shader);
             return true;
         }
         public static void End(SpriteBatch spriteBatch)

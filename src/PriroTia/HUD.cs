@@ -269,7 +269,7 @@ namespace PriroTia
             // plus a 16-pixel gap.
             float inventorySlotOffset = (iconWidth * (iconScale + offset)) + 16f;
 
-            if (Graphics.Begin(spriteBatch, toneMapping: true, pixelArt: true))
+            if (Graphics.Begin(spriteBatch, scaled: true, smooth: true))
             {
                 bool hasInventory = Manager.Player.Inventory != null;
 
@@ -319,7 +319,7 @@ namespace PriroTia
 
             // The empty bar and the fill are drawn in separate batches so the mask shader gets its
             // samplers set for each one.
-            if (Graphics.Begin(spriteBatch, toneMapping: true, pixelArt: true, blendState: BlendState.NonPremultiplied, shader: Graphics.ShaderCache["sprite_mask"]))
+            if (Graphics.Begin(spriteBatch, scaled: true, smooth: true, blendState: BlendState.NonPremultiplied, shader: Graphics.ShaderCache["sprite_mask"]))
             {
                 Graphics.ShaderCache["sprite_mask"].Parameters["TextureSampler"].SetValue(xpBar);
                 Graphics.ShaderCache["sprite_mask"].Parameters["MaskSampler"].SetValue(Graphics.GetTexture("xpbar_mask"));
@@ -334,7 +334,7 @@ namespace PriroTia
                 Graphics.End(spriteBatch);
             }
 
-            if (Graphics.Begin(spriteBatch, toneMapping: true, pixelArt: true, blendState: BlendState.NonPremultiplied, shader: Graphics.ShaderCache["sprite_mask"]))
+            if (Graphics.Begin(spriteBatch, scaled: true, smooth: true, blendState: BlendState.NonPremultiplied, shader: Graphics.ShaderCache["sprite_mask"]))
             {
                 Graphics.ShaderCache["sprite_mask"].Parameters["TextureSampler"].SetValue(xpBar);
                 Graphics.ShaderCache["sprite_mask"].Parameters["MaskSampler"].SetValue(Graphics.GetTexture("xpbar_mask"));
@@ -354,7 +354,7 @@ namespace PriroTia
                 Graphics.End(spriteBatch);
             }
 
-            if (Graphics.Begin(spriteBatch, toneMapping: true, pixelArt: true, blendState: BlendState.NonPremultiplied))
+            if (Graphics.Begin(spriteBatch, scaled: true, smooth: true, blendState: BlendState.NonPremultiplied))
             {
                 Graphics.Draw(spriteBatch, xpBar, xpPos, new Rectangle(0, 0, xpBar.Width, xpBar.Height), 0f, Vector2.Zero, new Vector2(iconScale), SpriteEffects.None, Color.White, 0f);
                 Graphics.End(spriteBatch);
@@ -365,7 +365,7 @@ namespace PriroTia
             float percent = Manager.Player.Health/Manager.Player.MaxHealth;
 
             iconScale = 0.75f;
-            if (Graphics.Begin(spriteBatch, toneMapping: true, pixelArt: true, shader: Graphics.ShaderCache["sprite_mask"]))
+            if (Graphics.Begin(spriteBatch, scaled: true, smooth: true, shader: Graphics.ShaderCache["sprite_mask"]))
             {
                 Graphics.ShaderCache["sprite_mask"].Parameters["TextureSampler"].SetValue(Graphics.GetTexture("health"));
                 Graphics.ShaderCache["sprite_mask"].Parameters["MaskSampler"].SetValue(Graphics.GetTexture("health_mask"));
@@ -375,21 +375,21 @@ namespace PriroTia
                 Graphics.End(spriteBatch);
             }
 
-            if (Graphics.Begin(spriteBatch, toneMapping: true, pixelArt: true))
+            if (Graphics.Begin(spriteBatch, scaled: true, smooth: true))
             {
                 Graphics.Draw(spriteBatch, Graphics.GetTexture("health_tank"), new Vector2(64f, Graphics.BaseResolution.Height - (428f * iconScale) - 32f), new Rectangle(0, 0, 191, 428), 0f, Vector2.Zero, new Vector2(iconScale), SpriteEffects.FlipHorizontally, Color.White, 0f);
                 Graphics.End(spriteBatch);
             }
 
-            if (Graphics.Begin(spriteBatch, toneMapping: false, pixelArt: true))
+            if (Graphics.Begin(spriteBatch, scaled: false, smooth: true))
             {
-                // Covers the real window resolution rather than the base resolution, with tone
-                // mapping off, so the black overlay is not scaled or tinted.
+                // Covers the real window resolution rather than the base resolution, with scaling
+                // off, so the black overlay fills the whole window.
                 Graphics.Draw(spriteBatch, Graphics.GetTexture("null"), Vector2.Zero, new Rectangle(0, 0, (int)Graphics.Resolution.Width, (int)Graphics.Resolution.Height), 0f, Vector2.Zero, Vector2.One, SpriteEffects.None, new Color(0f, 0f, 0f, DimmerAlpha), 0f);
                 Graphics.End(spriteBatch);
             }
 
-            if (Graphics.Begin(spriteBatch, toneMapping: true, pixelArt: true))
+            if (Graphics.Begin(spriteBatch, scaled: true, smooth: true))
             {
                 if (Manager.HasState(GameState.LevelUp))
                 {
@@ -425,7 +425,7 @@ namespace PriroTia
 
             // Buttons are drawn after the dimmer so pause, death and level-up choices sit above
             // it.
-            if (Graphics.Begin(spriteBatch, toneMapping: true, pixelArt: true, blendState: BlendState.NonPremultiplied))
+            if (Graphics.Begin(spriteBatch, scaled: true, smooth: true, blendState: BlendState.NonPremultiplied))
             {
                 foreach (KeyValuePair<string, Element> element in Elements)
                 {
@@ -433,7 +433,7 @@ namespace PriroTia
                 }
                 Graphics.End(spriteBatch);
             }
-            if (Graphics.Begin(spriteBatch, toneMapping: true, pixelArt: true))
+            if (Graphics.Begin(spriteBatch, scaled: true, smooth: true))
             {
                 if (Manager.HasState(GameState.LevelUp) && Finished)
                 {
