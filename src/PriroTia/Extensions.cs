@@ -21,13 +21,13 @@ namespace PriroTia
         }
 
         /// <summary>
-        /// With ceil false every field is rounded up, and with ceil true every field is rounded
+        /// With floor false every field is rounded up, and with floor true every field is rounded
         /// down.
         /// </summary>
-        public static Rectangle ToRectangle(this RectangleF rect, bool ceil = false)
+        public static Rectangle ToRectangle(this RectangleF rect, bool floor = false)
         {
             Rectangle result;
-            if(!ceil)
+            if(!floor)
             {
                 // Example: X 2.3 gives 3 here and 2 in the other branch.
                 result.X = (int)MathF.Ceiling(rect.X);
