@@ -22,7 +22,7 @@ namespace PriroTia
         /// pattern, and a missing one gives density 1 or a tick rate of 0 (a spawn on every tick).
         /// </summary>
         private static readonly Regex SetSpawnerRegex = new Regex(@"SetSpawner\((\d+),\s*(\w+)(?:,\s*(\d+))?(?:,\s*(\d+))?\);", RegexOptions.Compiled);
-        private static readonly Regex ClearEnemyRegex = new Regex(@"ClearSpawner\(\s*(\d+)\s*\);", RegexOptions.Compiled);
+        private static readonly Regex ClearSpawnerRegex = new Regex(@"ClearSpawner\(\s*(\d+)\s*\);", RegexOptions.Compiled);
         /// <summary>
         /// The optional rate must contain a decimal point, like 0.5; without it the rate defaults
         /// to 1.
@@ -64,7 +64,7 @@ namespace PriroTia
                         continue;
                     }
                     // ClearSpawner
-                    match = ClearEnemyRegex.Match(line);
+                    match = ClearSpawnerRegex.Match(line);
                     if (match.Success)
                     {
                         int timestamp = int.Parse(match.Groups[1].Value);
@@ -155,13 +155,13 @@ namespace PriroTia
         /// Case-insensitive match against the enum names, starting at value 1; a name with no match
         /// gives Unknown.
         /// </summary>
-        public static EnemyType StringToEnemy(string e)
+        public static EnemyType StringToEnemy(string name)
         {
             // Assumes the enum values run from 0 to count-1.
             for (int i = 1; i < Enum.GetNames(typeof(EnemyType)).Length; i++)
             {
                 EnemyType enemyType = (EnemyType)i;
-                if (enemyType.ToString().ToLower() == e.ToLower())
+                if (enemyType.ToString().ToLower() == name.ToLower())
                 {
                     return enemyType;
                 }
