@@ -257,10 +257,10 @@ namespace PriroTia
                     // first half and frame 1 for the second half. For example, 1.5/2*2 = 1.5,
                     // which rounds up to frame 2. Frames are square, tex.Height wide. The same
                     // ratio fades alpha from 1 to 0.
-                    int textId = (int)MathF.Ceiling((NukeAnimTime / NukeAnimResetTime) * 2);
+                    int frame = (int)MathF.Ceiling((NukeAnimTime / NukeAnimResetTime) * 2);
                     float alpha = (NukeAnimTime / NukeAnimResetTime);
 
-                    Graphics.Draw(spriteBatch, tex, new Vector2(Graphics.BaseResolution.Width, Graphics.BaseResolution.Height) / 2f, new Rectangle(textId * tex.Height, 0, tex.Height, tex.Height), 0, new Vector2(tex.Height, tex.Height) / 2f, Vector2.One, SpriteEffects.None, new Color(1f, 1f, 1f, alpha), 0f);
+                    Graphics.Draw(spriteBatch, tex, new Vector2(Graphics.BaseResolution.Width, Graphics.BaseResolution.Height) / 2f, new Rectangle(frame * tex.Height, 0, tex.Height, tex.Height), 0, new Vector2(tex.Height, tex.Height) / 2f, Vector2.One, SpriteEffects.None, new Color(1f, 1f, 1f, alpha), 0f);
 
                     Graphics.End(spriteBatch);
                 }
@@ -659,9 +659,9 @@ namespace PriroTia
                     if (stinger != null && stinger.Level >= 3)
                     {
                         Audio.PlaySFX(Audio.SoundEffectCache["small_explosion"], 0.5f);
-                        foreach (Enemy etenemy in GetEnemiesInRadius(projectile.Position, 50))
+                        foreach (Enemy nearby in GetEnemiesInRadius(projectile.Position, 50))
                         {
-                            etenemy.DoDamage(projectile.OwnedPlayer, projectile.Attack * 0.75f, projectile.Traj, projectile.Knockback);
+                            nearby.DoDamage(projectile.OwnedPlayer, projectile.Attack * 0.75f, projectile.Traj, projectile.Knockback);
                         }
                     }
                 }
