@@ -88,13 +88,13 @@ namespace PriroTia
                     // Maps the scale from 0.75 (idle) to 0.85 onto an alpha of 0 to 1, so the
                     // description fades in as the bubble grows on hover. The hover target is 0.95,
                     // so alpha reaches 1 before the scale settles.
-                    float ab = MathHelper.Clamp((button.Scale - 0.75f) / (0.85f - 0.75f), 0f, 1f);
+                    float descriptionAlpha = MathHelper.Clamp((button.Scale - 0.75f) / (0.85f - 0.75f), 0f, 1f);
                     Item owned = Manager.Player.FindItem(Manager.NextItems[0].ID);
                     position.Y += 320f;
                     // Descriptions are indexed by the owned item's level, so each item needs at
                     // least Level + 1 entries or this index throws.
                     string txt = owned != null ? Manager.NextItems[0].Descriptions[owned.Level] : Manager.NextItems[0].Descriptions[0];
-                    Graphics.DrawText(spriteBatch, Graphics.FontCache["pixel"], txt, position, new Color(1f, 1f, 1f, ab), 0f, Graphics.Justify.Center, 0.55f * button.Scale, SpriteEffects.None, 0f);
+                    Graphics.DrawText(spriteBatch, Graphics.FontCache["pixel"], txt, position, new Color(1f, 1f, 1f, descriptionAlpha), 0f, Graphics.Justify.Center, 0.55f * button.Scale, SpriteEffects.None, 0f);
                 }
             )
             .SetAdditionalUpdate((gameTime, button) =>
@@ -127,11 +127,11 @@ namespace PriroTia
                     Vector2 position = button.Rect.Position;
                     position.Y -= 160f;
                     Graphics.DrawText(spriteBatch, Graphics.FontCache["pixel"], Manager.NextItems[1].Name, position, Color.White, 0f, Graphics.Justify.Center, button.Scale, SpriteEffects.None, 0f);
-                    float ab = MathHelper.Clamp((button.Scale - 0.75f) / (0.85f - 0.75f), 0f, 1f);
+                    float descriptionAlpha = MathHelper.Clamp((button.Scale - 0.75f) / (0.85f - 0.75f), 0f, 1f);
                     Item owned = Manager.Player.FindItem(Manager.NextItems[1].ID);
                     position.Y += 320f;
                     string txt = owned != null ? Manager.NextItems[1].Descriptions[owned.Level] : Manager.NextItems[1].Descriptions[0];
-                    Graphics.DrawText(spriteBatch, Graphics.FontCache["pixel"], txt, position, new Color(1f, 1f, 1f, ab), 0f, Graphics.Justify.Center, 0.55f * button.Scale, SpriteEffects.None, 0f);
+                    Graphics.DrawText(spriteBatch, Graphics.FontCache["pixel"], txt, position, new Color(1f, 1f, 1f, descriptionAlpha), 0f, Graphics.Justify.Center, 0.55f * button.Scale, SpriteEffects.None, 0f);
                 }
             )
             .SetAdditionalUpdate((gameTime, button) =>
@@ -159,11 +159,11 @@ namespace PriroTia
                     Vector2 position = button.Rect.Position;
                     position.Y -= 160f;
                     Graphics.DrawText(spriteBatch, Graphics.FontCache["pixel"], Manager.NextItems[2].Name, position, Color.White, 0f, Graphics.Justify.Center, button.Scale, SpriteEffects.None, 0f);
-                    float ab = MathHelper.Clamp((button.Scale - 0.75f) / (0.85f - 0.75f), 0f, 1f);
+                    float descriptionAlpha = MathHelper.Clamp((button.Scale - 0.75f) / (0.85f - 0.75f), 0f, 1f);
                     Item owned = Manager.Player.FindItem(Manager.NextItems[2].ID);
                     position.Y += 320f;
                     string txt = owned != null ? Manager.NextItems[2].Descriptions[owned.Level] : Manager.NextItems[2].Descriptions[0];
-                    Graphics.DrawText(spriteBatch, Graphics.FontCache["pixel"], txt, position , new Color(1f, 1f, 1f, ab), 0f, Graphics.Justify.Center, 0.55f * button.Scale, SpriteEffects.None, 0f);
+                    Graphics.DrawText(spriteBatch, Graphics.FontCache["pixel"], txt, position , new Color(1f, 1f, 1f, descriptionAlpha), 0f, Graphics.Justify.Center, 0.55f * button.Scale, SpriteEffects.None, 0f);
                 }
             )
             .SetAdditionalUpdate((gameTime, button) =>
@@ -276,11 +276,11 @@ namespace PriroTia
                 // Centres a row of five slot widths (5 * 76.8 = 384 pixels) on screen; the
                 // 16-pixel gaps and MaxInventory are not in this sum, so the row is only centred
                 // for the width it assumes.
-                Vector2 Icon = new Vector2(Graphics.BaseResolution.Width / 2f - (((iconWidth * (iconScale + offset)) * 5) / 2), Graphics.BaseResolution.Height - 64);
+                Vector2 slotPosition = new Vector2(Graphics.BaseResolution.Width / 2f - (((iconWidth * (iconScale + offset)) * 5) / 2), Graphics.BaseResolution.Height - 64);
 
                 for (var i = 0; i < Manager.Player.MaxInventory; i++)
                 {
-                    Graphics.Draw(spriteBatch, Graphics.GetTexture("inventory_slot"), Icon, new Rectangle(0, 0, iconWidth, iconWidth), 0f, new Vector2(iconWidth / 2f, iconWidth / 2f), new Vector2(iconScale + offset), SpriteEffects.None, Color.White, 0f);
+                    Graphics.Draw(spriteBatch, Graphics.GetTexture("inventory_slot"), slotPosition, new Rectangle(0, 0, iconWidth, iconWidth), 0f, new Vector2(iconWidth / 2f, iconWidth / 2f), new Vector2(iconScale + offset), SpriteEffects.None, Color.White, 0f);
 
                     // Slots beyond the current item count still draw as empty frames; only filled
                     // slots get an icon and cooldown.
@@ -297,13 +297,13 @@ namespace PriroTia
                                 // covers floor(128 * 0.25) = 32 rows. A CooldownReset of 0 makes
                                 // this infinite or NaN.
                                 float cd = MathF.Abs(wp.Cooldown / wp.CooldownReset);
-                                Graphics.Draw(spriteBatch, Graphics.GetTexture("inventory_slot"), Icon, new Rectangle(0, 0, iconWidth, (int)Math.Floor(iconWidth * cd)), 0f, new Vector2(iconWidth / 2f, iconWidth / 2f), new Vector2(iconScale + offset), SpriteEffects.None, Color.Black, 0f);
+                                Graphics.Draw(spriteBatch, Graphics.GetTexture("inventory_slot"), slotPosition, new Rectangle(0, 0, iconWidth, (int)Math.Floor(iconWidth * cd)), 0f, new Vector2(iconWidth / 2f, iconWidth / 2f), new Vector2(iconScale + offset), SpriteEffects.None, Color.Black, 0f);
                             }
                         }
 
-                            Graphics.Draw(spriteBatch, Manager.Player.Inventory[i].Icon, Icon, new Rectangle(0, 0, iconWidth, iconWidth), 0f, new Vector2(iconWidth / 2f, iconWidth / 2f), new Vector2(iconScale), SpriteEffects.None, Color.White, 0f);
+                            Graphics.Draw(spriteBatch, Manager.Player.Inventory[i].Icon, slotPosition, new Rectangle(0, 0, iconWidth, iconWidth), 0f, new Vector2(iconWidth / 2f, iconWidth / 2f), new Vector2(iconScale), SpriteEffects.None, Color.White, 0f);
                     }
-                    Icon.X += inventorySlotOffset;
+                    slotPosition.X += inventorySlotOffset;
                 }
                 // Ticks are treated as milliseconds and floored to whole seconds before formatting
                 // as mm:ss.
