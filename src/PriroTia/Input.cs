@@ -108,8 +108,8 @@ namespace PriroTia
 
         public static bool Clicked(bool right = false)
         {
-            var a = right ? ms.RightButton : ms.LeftButton;
-            var b = right ? pms.RightButton : pms.LeftButton;
+            var button = right ? ms.RightButton : ms.LeftButton;
+            var previousButton = right ? pms.RightButton : pms.LeftButton;
             // A click counts for touch only when the first touch was down or moving last frame and
             // is released now. While any touch is present the mouse buttons are ignored.
             if (touches.Count > 0 && ptouches.Count > 0)
@@ -126,16 +126,16 @@ namespace PriroTia
 
             // A click is reported on release, not on press: the button is up this frame and was
             // down the frame before.
-            return a == ButtonState.Released && b == ButtonState.Pressed;
+            return button == ButtonState.Released && previousButton == ButtonState.Pressed;
         }
 
         public static bool Dragging(bool right = false)
         {
-            var a = right ? ms.RightButton : ms.LeftButton;
+            var button = right ? ms.RightButton : ms.LeftButton;
             if (touches.Count > 0)
                 return touches[0].State == Microsoft.Xna.Framework.Input.Touch.TouchLocationState.Moved;
 
-            return a == ButtonState.Pressed;
+            return button == ButtonState.Pressed;
         }
 
         public static bool Hovering(Rectangle rect)
