@@ -9,7 +9,7 @@ namespace PriroTia.Tests
     {
         private static void Click(string button) => ((Button)MainMenu.Elements[button]).Callback.Invoke(null);
 
-        // G2 and G6: Connect opens the link to the app on 127.0.0.1:43384 (refused: the menu stays as it was),
+        // Connect opens the link to the app on 127.0.0.1:43384 (refused: the menu stays as it was),
         // Disconnect closes it and brings Connect back, Quit asks the game to close.
         [Fact]
         public void MenuButtons_ConnectDisconnectQuit()
@@ -33,7 +33,7 @@ namespace PriroTia.Tests
             Assert.True(Manager.HasState(GameState.Quit));
         }
 
-        // G3 and G4: every code answers with the status Connector.cs sets; a queued spawn reveals Start in the menu
+        // Every code answers with the status Connector.cs sets; a queued spawn reveals Start in the menu
         // and runs once the level is on.
         [Fact]
         public void Effects_AnswerTheirStatus_QueueRunsInGame()
@@ -97,7 +97,7 @@ namespace PriroTia.Tests
             Assert.Equal(9, (int)app.Read()["id"]);
         }
 
-        // G3: a timed effect reports Running, then Finished after 5 s, and undoes its change.
+        // A timed effect reports Running, then Finished after 5 s, and undoes its change.
         [Fact]
         public void TimedEffect_RunsThenFinishes()
         {

@@ -14,7 +14,7 @@ namespace PriroTia.Tests
 {
     public class LevelTests
     {
-        // G4: Start loads Content/levels/moon.evt; its events fire at their times and the spawners spawn.
+        // Start loads Content/levels/moon.evt; its events fire at their times and the spawners spawn.
         [Fact]
         public void MoonLevel_EventsFireAndSpawnersSpawn()
         {
@@ -75,7 +75,7 @@ namespace PriroTia.Tests
             Assert.Equal(EnemyType.Unknown, EventParser.StringToEnemy("Wasp"));
         }
 
-        // G5: enemies chase and hit the player, die, fade and are removed after Manager.CorpseTime.
+        // Enemies chase and hit the player, die, fade and are removed after Manager.CorpseTime.
         [Fact]
         public void Enemies_ChaseHitDieAndAreRemoved()
         {
@@ -98,7 +98,7 @@ namespace PriroTia.Tests
             Assert.DoesNotContain(fly, Manager.Entities);
         }
 
-        // G5: kills give XP to the player, a level-up offers three different items, and a pick adds it.
+        // Kills give XP to the player, a level-up offers three different items, and a pick adds it.
         [Fact]
         public void Kills_GiveXP_LevelUpOffersThreeItems_PickIsAdded()
         {
