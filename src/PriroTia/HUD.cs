@@ -88,13 +88,13 @@ namespace PriroTia
                     // Maps the scale from 0.75 (idle) to 0.85 onto an alpha of 0 to 1, so the
                     // description fades in as the bubble grows on hover. The hover target is 0.95,
                     // so alpha reaches 1 before the scale settles.
-                    float ab = MathHelper.Clamp((button.Scale - 0.75f) / (0.85f - 0.75f), 0f, 1f);
+                    float descriptionAlpha = MathHelper.Clamp((button.Scale - 0.75f) / (0.85f - 0.75f), 0f, 1f);
                     Item owned = Manager.Player.FindItem(Manager.NextItems[0].ID);
                     position.Y += 320f;
                     // Descriptions are indexed by the owned item's level, so each item needs at
                     // least Level + 1 entries or this index throws.
                     string txt = owned != null ? Manager.NextItems[0].Descriptions[owned.Level] : Manager.NextItems[0].Descriptions[0];
-                    Graphics.DrawText(spriteBatch, Graphics.FontCache["pixel"], txt, position, new Color(1f, 1f, 1f, ab), 0f, Graphics.Justify.Center, 0.55f * button.Scale, SpriteEffects.None, 0f);
+                    Graphics.DrawText(spriteBatch, Graphics.FontCache["pixel"], txt, position, new Color(1f, 1f, 1f, descriptionAlpha), 0f, Graphics.Justify.Center, 0.55f * button.Scale, SpriteEffects.None, 0f);
                 }
             )
             .SetAdditionalUpdate((gameTime, button) =>
@@ -127,11 +127,11 @@ namespace PriroTia
                     Vector2 position = button.Rect.Position;
                     position.Y -= 160f;
                     Graphics.DrawText(spriteBatch, Graphics.FontCache["pixel"], Manager.NextItems[1].Name, position, Color.White, 0f, Graphics.Justify.Center, button.Scale, SpriteEffects.None, 0f);
-                    float ab = MathHelper.Clamp((button.Scale - 0.75f) / (0.85f - 0.75f), 0f, 1f);
+                    float descriptionAlpha = MathHelper.Clamp((button.Scale - 0.75f) / (0.85f - 0.75f), 0f, 1f);
                     Item owned = Manager.Player.FindItem(Manager.NextItems[1].ID);
                     position.Y += 320f;
                     string txt = owned != null ? Manager.NextItems[1].Descriptions[owned.Level] : Manager.NextItems[1].Descriptions[0];
-                    Graphics.DrawText(spriteBatch, Graphics.FontCache["pixel"], txt, position, new Color(1f, 1f, 1f, ab), 0f, Graphics.Justify.Center, 0.55f * button.Scale, SpriteEffects.None, 0f);
+                    Graphics.DrawText(spriteBatch, Graphics.FontCache["pixel"], txt, position, new Color(1f, 1f, 1f, descriptionAlpha), 0f, Graphics.Justify.Center, 0.55f * button.Scale, SpriteEffects.None, 0f);
                 }
             )
             .SetAdditionalUpdate((gameTime, button) =>
@@ -159,11 +159,11 @@ namespace PriroTia
                     Vector2 position = button.Rect.Position;
                     position.Y -= 160f;
                     Graphics.DrawText(spriteBatch, Graphics.FontCache["pixel"], Manager.NextItems[2].Name, position, Color.White, 0f, Graphics.Justify.Center, button.Scale, SpriteEffects.None, 0f);
-                    float ab = MathHelper.Clamp((button.Scale - 0.75f) / (0.85f - 0.75f), 0f, 1f);
+                    float descriptionAlpha = MathHelper.Clamp((button.Scale - 0.75f) / (0.85f - 0.75f), 0f, 1f);
                     Item owned = Manager.Player.FindItem(Manager.NextItems[2].ID);
                     position.Y += 320f;
                     string txt = owned != null ? Manager.NextItems[2].Descriptions[owned.Level] : Manager.NextItems[2].Descriptions[0];
-                    Graphics.DrawText(spriteBatch, Graphics.FontCache["pixel"], txt, position , new Color(1f, 1f, 1f, ab), 0f, Graphics.Justify.Center, 0.55f * button.Scale, SpriteEffects.None, 0f);
+                    Graphics.DrawText(spriteBatch, Graphics.FontCache["pixel"], txt, position , new Color(1f, 1f, 1f, descriptionAlpha), 0f, Graphics.Justify.Center, 0.55f * button.Scale, SpriteEffects.None, 0f);
                 }
             )
             .SetAdditionalUpdate((gameTime, button) =>
@@ -269,18 +269,18 @@ namespace PriroTia
             // plus a 16-pixel gap.
             float inventorySlotOffset = (iconWidth * (iconScale + offset)) + 16f;
 
-            if (Graphics.Begin(spriteBatch, toneMapping: true, pixelArt: true))
+            if (Graphics.Begin(spriteBatch, scaled: true, smooth: true))
             {
                 bool hasInventory = Manager.Player.Inventory != null;
 
                 // Centres a row of five slot widths (5 * 76.8 = 384 pixels) on screen; the
                 // 16-pixel gaps and MaxInventory are not in this sum, so the row is only centred
                 // for the width it assumes.
-                Vector2 Icon = new Vector2(Graphics.BaseResolution.Width / 2f - (((iconWidth * (iconScale + offset)) * 5) / 2), Graphics.BaseResolution.Height - 64);
+                Vector2 slotPosition = new Vector2(Graphics.BaseResolution.Width / 2f - (((iconWidth * (iconScale + offset)) * 5) / 2), Graphics.BaseResolution.Height - 64);
 
                 for (var i = 0; i < Manager.Player.MaxInventory; i++)
                 {
-                    Graphics.Draw(spriteBatch, Graphics.GetTexture("inventory_slot"), Icon, new Rectangle(0, 0, iconWidth, iconWidth), 0f, new Vector2(iconWidth / 2f, iconWidth / 2f), new Vector2(iconScale + offset), SpriteEffects.None, Color.White, 0f);
+                    Graphics.Draw(spriteBatch, Graphics.GetTexture("inventory_slot"), slotPosition, new Rectangle(0, 0, iconWidth, iconWidth), 0f, new Vector2(iconWidth / 2f, iconWidth / 2f), new Vector2(iconScale + offset), SpriteEffects.None, Color.White, 0f);
 
                     // Slots beyond the current item count still draw as empty frames; only filled
                     // slots get an icon and cooldown.
@@ -297,13 +297,13 @@ namespace PriroTia
                                 // covers floor(128 * 0.25) = 32 rows. A CooldownReset of 0 makes
                                 // this infinite or NaN.
                                 float cd = MathF.Abs(wp.Cooldown / wp.CooldownReset);
-                                Graphics.Draw(spriteBatch, Graphics.GetTexture("inventory_slot"), Icon, new Rectangle(0, 0, iconWidth, (int)Math.Floor(iconWidth * cd)), 0f, new Vector2(iconWidth / 2f, iconWidth / 2f), new Vector2(iconScale + offset), SpriteEffects.None, Color.Black, 0f);
+                                Graphics.Draw(spriteBatch, Graphics.GetTexture("inventory_slot"), slotPosition, new Rectangle(0, 0, iconWidth, (int)Math.Floor(iconWidth * cd)), 0f, new Vector2(iconWidth / 2f, iconWidth / 2f), new Vector2(iconScale + offset), SpriteEffects.None, Color.Black, 0f);
                             }
                         }
 
-                            Graphics.Draw(spriteBatch, Manager.Player.Inventory[i].Icon, Icon, new Rectangle(0, 0, iconWidth, iconWidth), 0f, new Vector2(iconWidth / 2f, iconWidth / 2f), new Vector2(iconScale), SpriteEffects.None, Color.White, 0f);
+                            Graphics.Draw(spriteBatch, Manager.Player.Inventory[i].Icon, slotPosition, new Rectangle(0, 0, iconWidth, iconWidth), 0f, new Vector2(iconWidth / 2f, iconWidth / 2f), new Vector2(iconScale), SpriteEffects.None, Color.White, 0f);
                     }
-                    Icon.X += inventorySlotOffset;
+                    slotPosition.X += inventorySlotOffset;
                 }
                 // Ticks are treated as milliseconds and floored to whole seconds before formatting
                 // as mm:ss.
@@ -319,7 +319,7 @@ namespace PriroTia
 
             // The empty bar and the fill are drawn in separate batches so the mask shader gets its
             // samplers set for each one.
-            if (Graphics.Begin(spriteBatch, toneMapping: true, pixelArt: true, blendState: BlendState.NonPremultiplied, shader: Graphics.ShaderCache["sprite_mask"]))
+            if (Graphics.Begin(spriteBatch, scaled: true, smooth: true, blendState: BlendState.NonPremultiplied, shader: Graphics.ShaderCache["sprite_mask"]))
             {
                 Graphics.ShaderCache["sprite_mask"].Parameters["TextureSampler"].SetValue(xpBar);
                 Graphics.ShaderCache["sprite_mask"].Parameters["MaskSampler"].SetValue(Graphics.GetTexture("xpbar_mask"));
@@ -334,7 +334,7 @@ namespace PriroTia
                 Graphics.End(spriteBatch);
             }
 
-            if (Graphics.Begin(spriteBatch, toneMapping: true, pixelArt: true, blendState: BlendState.NonPremultiplied, shader: Graphics.ShaderCache["sprite_mask"]))
+            if (Graphics.Begin(spriteBatch, scaled: true, smooth: true, blendState: BlendState.NonPremultiplied, shader: Graphics.ShaderCache["sprite_mask"]))
             {
                 Graphics.ShaderCache["sprite_mask"].Parameters["TextureSampler"].SetValue(xpBar);
                 Graphics.ShaderCache["sprite_mask"].Parameters["MaskSampler"].SetValue(Graphics.GetTexture("xpbar_mask"));
@@ -354,7 +354,7 @@ namespace PriroTia
                 Graphics.End(spriteBatch);
             }
 
-            if (Graphics.Begin(spriteBatch, toneMapping: true, pixelArt: true, blendState: BlendState.NonPremultiplied))
+            if (Graphics.Begin(spriteBatch, scaled: true, smooth: true, blendState: BlendState.NonPremultiplied))
             {
                 Graphics.Draw(spriteBatch, xpBar, xpPos, new Rectangle(0, 0, xpBar.Width, xpBar.Height), 0f, Vector2.Zero, new Vector2(iconScale), SpriteEffects.None, Color.White, 0f);
                 Graphics.End(spriteBatch);
@@ -365,7 +365,7 @@ namespace PriroTia
             float percent = Manager.Player.Health/Manager.Player.MaxHealth;
 
             iconScale = 0.75f;
-            if (Graphics.Begin(spriteBatch, toneMapping: true, pixelArt: true, shader: Graphics.ShaderCache["sprite_mask"]))
+            if (Graphics.Begin(spriteBatch, scaled: true, smooth: true, shader: Graphics.ShaderCache["sprite_mask"]))
             {
                 Graphics.ShaderCache["sprite_mask"].Parameters["TextureSampler"].SetValue(Graphics.GetTexture("health"));
                 Graphics.ShaderCache["sprite_mask"].Parameters["MaskSampler"].SetValue(Graphics.GetTexture("health_mask"));
@@ -375,21 +375,21 @@ namespace PriroTia
                 Graphics.End(spriteBatch);
             }
 
-            if (Graphics.Begin(spriteBatch, toneMapping: true, pixelArt: true))
+            if (Graphics.Begin(spriteBatch, scaled: true, smooth: true))
             {
                 Graphics.Draw(spriteBatch, Graphics.GetTexture("health_tank"), new Vector2(64f, Graphics.BaseResolution.Height - (428f * iconScale) - 32f), new Rectangle(0, 0, 191, 428), 0f, Vector2.Zero, new Vector2(iconScale), SpriteEffects.FlipHorizontally, Color.White, 0f);
                 Graphics.End(spriteBatch);
             }
 
-            if (Graphics.Begin(spriteBatch, toneMapping: false, pixelArt: true))
+            if (Graphics.Begin(spriteBatch, scaled: false, smooth: true))
             {
-                // Covers the real window resolution rather than the base resolution, with tone
-                // mapping off, so the black overlay is not scaled or tinted.
+                // Covers the real window resolution rather than the base resolution, with scaling
+                // off, so the black overlay fills the whole window.
                 Graphics.Draw(spriteBatch, Graphics.GetTexture("null"), Vector2.Zero, new Rectangle(0, 0, (int)Graphics.Resolution.Width, (int)Graphics.Resolution.Height), 0f, Vector2.Zero, Vector2.One, SpriteEffects.None, new Color(0f, 0f, 0f, DimmerAlpha), 0f);
                 Graphics.End(spriteBatch);
             }
 
-            if (Graphics.Begin(spriteBatch, toneMapping: true, pixelArt: true))
+            if (Graphics.Begin(spriteBatch, scaled: true, smooth: true))
             {
                 if (Manager.HasState(GameState.LevelUp))
                 {
@@ -425,7 +425,7 @@ namespace PriroTia
 
             // Buttons are drawn after the dimmer so pause, death and level-up choices sit above
             // it.
-            if (Graphics.Begin(spriteBatch, toneMapping: true, pixelArt: true, blendState: BlendState.NonPremultiplied))
+            if (Graphics.Begin(spriteBatch, scaled: true, smooth: true, blendState: BlendState.NonPremultiplied))
             {
                 foreach (KeyValuePair<string, Element> element in Elements)
                 {
@@ -433,7 +433,7 @@ namespace PriroTia
                 }
                 Graphics.End(spriteBatch);
             }
-            if (Graphics.Begin(spriteBatch, toneMapping: true, pixelArt: true))
+            if (Graphics.Begin(spriteBatch, scaled: true, smooth: true))
             {
                 if (Manager.HasState(GameState.LevelUp) && Finished)
                 {
