@@ -52,7 +52,7 @@ namespace PriroTia
                     Match match = Comment.Match(line);
                     if (match.Success)
                         continue;
-                    // SpawnEnemy
+                    // SetSpawner
                     match = SetSpawnerRegex.Match(line);
                     if (match.Success)
                     {

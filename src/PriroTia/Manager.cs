@@ -604,7 +604,7 @@ namespace PriroTia
                     weapon.Attack *= 1.15f;
             }, new List<string>() { "Fast, piercing projectile, little damage", "Increase damage by 15%", "Explosive Tip: Small AOE" }, Graphics.GetTexture("stinger_icon")));
 
-            // project id dictionary
+            // projectile id dictionary
             ProjectileType.Add("raygun", new Projectile(5, Graphics.GetTexture("raygun_projectile"), (projectile, entity) =>
             {
                 projectile.Lifetime = projectile.MaxLifetime;
